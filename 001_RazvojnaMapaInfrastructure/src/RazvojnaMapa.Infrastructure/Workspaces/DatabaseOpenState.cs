@@ -1,0 +1,12 @@
+namespace RazvojnaMapa.Infrastructure.Workspaces;
+
+internal enum DatabaseOpenState
+{
+    Created,
+    Ready,
+    Migrated,
+    Incompatible,
+    Damaged,
+    MigrationFailed,
+    MigrationSuspended,
+}

@@ -1,0 +1,9 @@
+namespace RazvojnaMapa.Infrastructure.Workspaces;
+
+internal enum MarkerReadState
+{
+    Ok,
+    Missing,
+    Unreadable,
+    NewerFormat,
+}

@@ -1,0 +1,8 @@
+namespace RazvojnaMapa.Application.Documentation;
+
+public enum CaptureSource
+{
+    Desktop,
+    Educator,
+    Guardian,
+}

@@ -1,0 +1,10 @@
+namespace RazvojnaMapa.Application.Documentation;
+
+public enum FaceAnalysisState
+{
+    NotAnalyzed,
+    Faces,
+    NoFaces,
+    Unavailable,
+    Failed,
+}

@@ -1,0 +1,10 @@
+namespace RazvojnaMapa.Application.Documentation;
+
+public enum FaceModelStatus
+{
+    Unknown,
+    Available,
+    Missing,
+    Invalid,
+    Incompatible,
+}

@@ -1,0 +1,10 @@
+namespace RazvojnaMapa.Application.Documentation;
+
+public enum MaterialKind
+{
+    Note,
+    Photo,
+    Video,
+    Audio,
+    Document,
+}

@@ -1,0 +1,10 @@
+namespace RazvojnaMapa.Application.Documentation;
+
+public enum PhotoComposition
+{
+    NotAnalyzed,
+    NoPeople,
+    Individual,
+    TwoPeople,
+    Group,
+}

@@ -1,0 +1,7 @@
+namespace RazvojnaMapa.Application.Documentation;
+
+public enum TagMatch
+{
+    All,
+    Any,
+}

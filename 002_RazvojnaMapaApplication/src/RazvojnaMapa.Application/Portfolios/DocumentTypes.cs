@@ -1,0 +1,6 @@
+namespace RazvojnaMapa.Application.Portfolios;
+
+public static class DocumentTypes
+{
+    public const string Portfolio = "portfolio";
+}

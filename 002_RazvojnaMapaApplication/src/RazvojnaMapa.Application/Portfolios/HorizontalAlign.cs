@@ -1,0 +1,8 @@
+namespace RazvojnaMapa.Application.Portfolios;
+
+public enum HorizontalAlign
+{
+    Left,
+    Center,
+    Right,
+}

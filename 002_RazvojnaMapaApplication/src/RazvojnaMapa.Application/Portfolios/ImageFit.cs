@@ -1,0 +1,7 @@
+namespace RazvojnaMapa.Application.Portfolios;
+
+public enum ImageFit
+{
+    Cover,
+    Contain,
+}

@@ -1,0 +1,8 @@
+namespace RazvojnaMapa.Application.Portfolios;
+
+public enum ImageSourceKind
+{
+    Material,
+    Media,
+    Resource,
+}

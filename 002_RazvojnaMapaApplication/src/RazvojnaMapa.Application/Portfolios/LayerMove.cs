@@ -1,0 +1,9 @@
+namespace RazvojnaMapa.Application.Portfolios;
+
+public enum LayerMove
+{
+    Forward,
+    Backward,
+    Front,
+    Back,
+}

@@ -1,0 +1,13 @@
+namespace RazvojnaMapa.Application.Portfolios;
+
+public enum ResizeHandle
+{
+    TopLeft,
+    Top,
+    TopRight,
+    Right,
+    BottomRight,
+    Bottom,
+    BottomLeft,
+    Left,
+}

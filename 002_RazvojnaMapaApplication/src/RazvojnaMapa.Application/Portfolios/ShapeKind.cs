@@ -1,0 +1,9 @@
+namespace RazvojnaMapa.Application.Portfolios;
+
+public enum ShapeKind
+{
+    Rectangle,
+    RoundedRectangle,
+    Ellipse,
+    Line,
+}

@@ -1,0 +1,8 @@
+namespace RazvojnaMapa.Application.Portfolios;
+
+public enum VerticalAlign
+{
+    Top,
+    Middle,
+    Bottom,
+}

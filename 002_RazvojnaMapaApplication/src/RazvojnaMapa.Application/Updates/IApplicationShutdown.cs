@@ -1,0 +1,8 @@
+namespace RazvojnaMapa.Application.Updates;
+
+public interface IApplicationShutdown
+{
+    Task PrepareForShutdownAsync(CancellationToken cancellationToken);
+    void ResumeAfterFailedShutdown();
+    void RequestShutdown();
+}

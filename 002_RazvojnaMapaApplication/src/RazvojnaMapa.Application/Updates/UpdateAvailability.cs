@@ -1,0 +1,9 @@
+namespace RazvojnaMapa.Application.Updates;
+
+public enum UpdateAvailability
+{
+    Supported,
+    NotInstalled,
+    SourceNotConfigured,
+    SourceInvalid,
+}

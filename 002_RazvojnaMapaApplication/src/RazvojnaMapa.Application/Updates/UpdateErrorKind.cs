@@ -1,0 +1,15 @@
+namespace RazvojnaMapa.Application.Updates;
+
+public enum UpdateErrorKind
+{
+    Unknown,
+    Network,
+    SecureConnection,
+    InvalidFeed,
+    InvalidPackage,
+    InsufficientDiskSpace,
+    AccessDenied,
+    UpdateInProgress,
+    NotSupported,
+    ShutdownPreparation,
+}

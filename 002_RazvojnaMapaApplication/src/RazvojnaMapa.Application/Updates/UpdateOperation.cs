@@ -1,0 +1,7 @@
+namespace RazvojnaMapa.Application.Updates;
+
+public enum UpdateOperation
+{
+    Check,
+    Install,
+}

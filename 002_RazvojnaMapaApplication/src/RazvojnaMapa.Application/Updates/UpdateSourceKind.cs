@@ -1,0 +1,9 @@
+namespace RazvojnaMapa.Application.Updates;
+
+public enum UpdateSourceKind
+{
+    NotConfigured,
+    Https,
+    LocalDirectory,
+    Invalid,
+}

@@ -1,0 +1,14 @@
+namespace RazvojnaMapa.Application.Updates;
+
+public enum UpdateStatus
+{
+    NotSupported,
+    Idle,
+    Checking,
+    UpToDate,
+    UpdateAvailable,
+    Downloading,
+    ReadyToInstall,
+    PreparingRestart,
+    Failed,
+}

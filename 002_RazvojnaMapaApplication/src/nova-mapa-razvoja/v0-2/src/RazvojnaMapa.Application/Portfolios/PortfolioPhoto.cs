@@ -1,0 +1,5 @@
+using RazvojnaMapa.Domain;
+
+namespace RazvojnaMapa.Application.Portfolios;
+
+public sealed record PortfolioPhoto(ImageSource Source, DateOnly Date, string Caption);

@@ -1,0 +1,7 @@
+namespace RazvojnaMapa.Desktop.Navigation;
+
+public interface IModulePage
+{
+    Task<bool> PrepareLeaveAsync(IDecisionHost decisions);
+    void ShowOverview();
+}

@@ -1,0 +1,12 @@
+namespace RazvojnaMapa.Desktop.Navigation;
+
+public enum NavigationDestination
+{
+    Home,
+    Children,
+    Materials,
+    Portfolios,
+    Events,
+    Settings,
+    Questionnaires
+}

@@ -1,0 +1,3 @@
+namespace RazvojnaMapa.Desktop.Portfolio.Export;
+
+internal sealed record PrintChoice(IReadOnlyList<int> Pages, int Copies);

@@ -1,0 +1,3 @@
+namespace RazvojnaMapa.Desktop.ViewModels.Pages;
+
+public enum MaterialSort { Newest, Oldest, Name }

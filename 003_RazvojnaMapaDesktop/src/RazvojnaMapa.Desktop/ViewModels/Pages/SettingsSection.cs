@@ -1,0 +1,3 @@
+namespace RazvojnaMapa.Desktop.ViewModels.Pages;
+
+internal enum SettingsSection { MobileUpload, Updates, Top }

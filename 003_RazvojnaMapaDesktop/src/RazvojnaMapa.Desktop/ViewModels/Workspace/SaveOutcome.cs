@@ -1,0 +1,3 @@
+namespace RazvojnaMapa.Desktop.ViewModels.Workspace;
+
+public enum SaveOutcome { None, Saved, Failed }

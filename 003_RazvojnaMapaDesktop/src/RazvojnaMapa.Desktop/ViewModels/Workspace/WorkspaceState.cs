@@ -1,0 +1,3 @@
+namespace RazvojnaMapa.Desktop.ViewModels.Workspace;
+
+public enum WorkspaceState { Loading, Setup, Recovery, Ready }

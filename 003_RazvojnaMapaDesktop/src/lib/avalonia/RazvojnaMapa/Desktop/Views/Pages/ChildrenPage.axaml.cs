@@ -1,0 +1,39 @@
+using Avalonia.Input;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
+using RazvojnaMapa.Desktop.Controls;
+using RazvojnaMapa.Desktop.Localization;
+using RazvojnaMapa.Desktop.ViewModels.Pages;
+
+namespace RazvojnaMapa.Desktop.Views.Pages;
+
+public partial class ChildrenPage : PageBody
+{
+    public ChildrenPage()
+    {
+        InitializeComponent();
+    }
+
+    private ChildFormViewModel? Form => ViewModel?.Form;
+
+    private async void TakePortrait(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (Form is null) return;
+        var proxied = await ConfirmProxyIfNeededAsync();
+        if (proxied is null) return;
+        if (await PickWithSourceAsync(proxied.Value, MotherPortraitSource.Camera) is not { } portrait) return;
+        if (CropSelectedPortrait() is not { } cropped) return;
+        Form.Portrait = cropped;
+        Form.PortraitRemovalPending = false;
+    }
+
+    private async void RemovePortrait(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (Form is null) return;
+        if (Form.HasSaveState) { await Task.Delay(60); DiscardRequested?.Invoke(this, EventArgs.Empty); return; }
+        if (!await Shell!.AskUserAsync(StatusText.Localized(Form.SubjectId is null ? "Dialog.ReviewDiscard.Title" : "Dialog.LeaveEdit.Title"), StatusText.Localized(Form.SubjectId is null ? "Dialog.ReviewDiscard.Message" : "Dialog.LeaveEdit.Message"), StatusText.Localized(Form.SubjectId is null ? "Dialog.ReviewDiscard.Confirm" : "Dialog.LeaveEdit.Confirm"), Localized("Dialog.StayInForm"), false, true))
+            return;
+        Form.Portrait = null;
+        Form.PortraitRemovalPending = Form.SubjectId is not null;
+    }
+}
