@@ -68,7 +68,7 @@ internal static class PortfolioContent
     }
     public static string Word(string key, string language) => LocalizationService.GetContent(key, language);
     public static string GroupType(Application.Workspaces.GroupTypeDetails? type, string language) => type is null ? null! : type.Kind
-        == Application.Workspaces.EducationalGroupKind.Other ? type.Label : Word("GroupKind" + type.Kind, language);
+        == Application.Workspaces.EducationalGroupKind.Custom ? type.Label : Word("GroupKind" + type.Kind, language);
     /// <summary>Used after a failed write left the in-memory library unrelated to any file.</summary>
     internal static void Reload() { using (Gate.EnterScope()) _library = null; }
 }

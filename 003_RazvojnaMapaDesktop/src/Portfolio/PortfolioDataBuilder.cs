@@ -34,7 +34,7 @@ internal static class PortfolioDataBuilder
         {
             if (!byMaterial.TryGetValue(item.Id, out MediaInfo? file)) continue;
             MaterialDetails? details = await store.Materials.GetAsync(item.Id);
-            photos.Add(new(new(ImageSourceKind.Hash, file.Hash, item.Id, null, file.Width, file.Height), item.Date, Shorten(details?.SubmissionText, CaptionLength)));
+            photos.Add(new(new(ImageSourceKind.Material, file.Hash, item.Id, null, file.Width, file.Height), item.Date, Shorten(details?.SubmissionText, CaptionLength)));
         }
         List<PortfolioNote> notes = [];
         foreach (MaterialSummary item in PortfolioMaterials.Notes(materials, child.Id, noteSlots))
@@ -120,7 +120,7 @@ internal static class PortfolioDataBuilder
         List<PortfolioPhoto> photos = [.. file.Photos.Select(photo =>
         {
             DesignResource? resource = library.Resources.GetValueOrDefault(photo.Resource);
-            return new PortfolioPhoto(new(ImageSourceKind.Bundled, null, null, photo.Resource, resource?.Width ?? 0,
+            return new PortfolioPhoto(new(ImageSourceKind.Resource, null, null, photo.Resource, resource?.Width ?? 0,
                 resource?.Height ?? 0), today.AddDays(-photo.DaysAgo), photo.Caption.Resolve(language));
         })];
         List<PortfolioNote> notes = [.. file.Notes.Select((note, index) => new PortfolioNote(new(index + 1, 0, 0, new byte[8]),
@@ -137,7 +137,7 @@ internal static class PortfolioDataBuilder
         List<string>? educators = [.. master?.Educators.Select(e => e.FullName) ?? []];
         string? portrait = file.Portrait;
         var portraitResource = portrait is null ? null : library.Resources.GetValueOrDefault(portrait);
-        ImageSource? portrait1 = portrait is null || portraitResource is null ? null : new(ImageSourceKind.Bundled, 
+        ImageSource? portrait1 = portrait is null || portraitResource is null ? null : new(ImageSourceKind.Resource, 
             null, null, portrait, portraitResource.Width, portraitResource.Height);
         PortfolioData data = new( subject, facts, period1, groupType, educators, portrait1, photos, notes, results, today, true);
         return (data, file.Title.Resolve(language) + " – " + name);

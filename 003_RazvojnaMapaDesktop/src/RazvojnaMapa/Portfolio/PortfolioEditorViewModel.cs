@@ -194,7 +194,7 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
             Fill = kind == ShapeKind.Line ? null : "@soft",
             Stroke = kind == ShapeKind.Line ? "@primary" : "@line",
             StrokeWidth = kind == ShapeKind.Line ? .8 : .5,
-            CornerRadius = kind == ShapeKind.Rect ? 5 : 0
+            CornerRadius = kind == ShapeKind.Rectangle ? 5 : 0
         };
         element.X = Math.Round((page.Width - element.Width) / 2, 2);
         element.Y = Math.Round((page.Height - element.Height) / 2, 2);
@@ -233,7 +233,7 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
             Source = source,
             Width = Math.Round(width, 2),
             Height = Math.Round(height, 2),
-            Fit = decoration ? ImageFit.Fill : ImageFit.Contain,
+            Fit = decoration ? ImageFit.Cover : ImageFit.Contain,
             CornerRadius = decoration ? 0 : 2
         };
         element.X = Math.Round(Math.Clamp(x0 - width / 2, -width / 2, page.Width - width / 2), 2);

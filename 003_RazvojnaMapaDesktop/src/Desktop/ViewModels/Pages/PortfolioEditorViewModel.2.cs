@@ -9,14 +9,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using RazvojnaMapa.Application.Activities;
-using RazvojnaMapa.Application.Apps;
-using RazvojnaMapa.Application.Auth;
-using RazvojnaMapa.Application.Catalog;
-using RazvojnaMapa.Application.Dashboard;
 using RazvojnaMapa.Application.Documentation;
 using RazvojnaMapa.Application.Portfolios;
-using RazvojnaMapa.Desktop.CrossCutting;
 using RazvojnaMapa.Desktop.Localization;
 using RazvojnaMapa.Desktop.Portfolio;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -55,7 +49,7 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
                              .OrderBy(resource => resource.Id, StringComparer.Ordinal))
                 {
                     created.Add(new EditorMaterial(
-                        new ImageSource(ImageSourceKind.Resource, PictureHash: null, MaterialId: null, ResourceId: resource.Id, resource.Width, resource.Height),
+                        new ImageSource(ImageSourceKind.Resource, Hash: null, MaterialId: null, ResourceId: resource.Id, resource.Width, resource.Height),
                         resource.Name.Resolve(Text.Culture.Name),
                         () => File.OpenRead(resource.Path)));
                 }
@@ -235,7 +229,7 @@ public sealed partial class LayerItem : ViewModelBase
     private void ToggleLock() => _owner.ToggleLock(this);
 
     [RelayCommand]
-    private void Select() => _owner.SelectLayer(this, keepExisting: false);
+    private void Select() => _owner.SelectLayer(this, toggle: false);
 
     [RelayCommand]
     private void StartRename()
@@ -262,17 +256,22 @@ public sealed partial class LayerItem : ViewModelBase
 /// <summary>One choice for element fill or background colour: a named swatch or none.</summary>
 public sealed class ColorChoice
 {
-    public ColorChoice(string? value, string name, IBrush brush)
+    public ColorChoice(string? value, string name, string color)
     {
         Value = value;
         Name = name;
-        Brush = brush;
+        Hex = color;
+        var (alpha, red, green, blue) = ColorValue.Parse(color);
+        Brush = new ImmutableSolidColorBrush(Color.FromArgb(alpha, red, green, blue));
     }
 
     /// <summary>Hex value; null means none.</summary>
     public string? Value { get; }
 
     public string Name { get; }
+
+    /// <summary>The colour the swatch shows, as a literal.</summary>
+    public string Hex { get; }
 
     public IBrush Brush { get; }
 
@@ -316,7 +315,7 @@ public sealed partial class ResourceItem : ObservableObject
                               LocalizationService.Current.Culture.Name) is { Length: > 0 } resolved
                               ? resolved : Resource.Id;
 
-    public ImageSource Source => new(ImageSourceKind.Resource, PictureHash: null, MaterialId: null,
+    public ImageSource Source => new(ImageSourceKind.Resource, Hash: null, MaterialId: null,
         ResourceId: Resource.Id, Resource.Width, Resource.Height);
 
     public double Aspect => Resource.Height <= 0 ? 1 : (double)Resource.Width / Resource.Height;
@@ -324,3 +323,6 @@ public sealed partial class ResourceItem : ObservableObject
     [ObservableProperty]
     public partial Bitmap? Thumbnail { get; set; }
 }
+
+/// <summary>One category of library resources in the picker.</summary>
+public sealed record ResourceGroup(string Id, string Title, IReadOnlyList<ResourceItem> Items);

@@ -8,7 +8,6 @@ using RazvojnaMapa.Application.Workspaces;
 using RazvojnaMapa.Desktop.Localization;
 using RazvojnaMapa.Desktop.Navigation;
 using RazvojnaMapa.Desktop.Portfolio;
-using RazvojnaMapa.Desktop.Themes;
 using RazvojnaMapa.Desktop.ViewModels.Workspace;
 using RazvojnaMapa.Infrastructure.Workspaces;
 

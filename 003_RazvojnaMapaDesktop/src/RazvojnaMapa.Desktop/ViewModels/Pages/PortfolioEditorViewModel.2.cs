@@ -2,12 +2,8 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RazvojnaMapa.Application.Backup;
 using RazvojnaMapa.Application.Portfolios;
-using RazvojnaMapa.Desktop.Desktop;
 using RazvojnaMapa.Desktop.Portfolio;
-using RazvojnaMapa.Desktop.Preview;
-using RazvojnaMapa.Desktop.Services;
 
 namespace RazvojnaMapa.Desktop.ViewModels.Pages;
 
@@ -34,7 +30,7 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
     {
         if (item is not null)
         {
-            PlaceImage(item.Source, item.Aspect, null, null, scaleToPage: false);
+            PlaceImage(item.Source, item.Aspect, null, null, decoration: false);
         }
     }
 
@@ -53,7 +49,7 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
         switch (item)
         {
             case EditorMaterial material:
-                PlaceImage(material.Source, material.Aspect, hit, (x, y), scaleToPage: false);
+                PlaceImage(material.Source, material.Aspect, hit, (x, y), decoration: false);
 
                 break;
             case ResourceItem { Resource.Category: "background" } resource:
@@ -75,7 +71,7 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
 
         if (source is not null)
         {
-            PlaceImage(source, resource.Aspect, null, (x, y), scaleToPage: true);
+            PlaceImage(source, resource.Aspect, null, (x, y), decoration: true);
         }
     }
 
@@ -130,6 +126,8 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
 
     partial void OnShowAllPhotosChanged(bool value) => _ = LoadMaterialsAsync();
 
+    // An older variant of the editor on another model (editService, presenter, WorkingDocument); kept out of the build.
+#if PORTFOLIO_EDITOR_OLDER_VARIANT
     [RelayCommand]
     private Task BackAsync() => behavior.OpenPortfolioAsync();
 
@@ -566,4 +564,5 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
 
     [RelayCommand]
     private void ViewFitWidth() => presenter.SetFit(false);
+#endif
 }

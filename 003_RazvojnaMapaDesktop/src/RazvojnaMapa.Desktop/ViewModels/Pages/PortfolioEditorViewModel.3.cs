@@ -8,9 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 using RazvojnaMapa.Application.Documentation;
 using RazvojnaMapa.Application.Portfolios;
 using RazvojnaMapa.Desktop.Localization;
-using RazvojnaMapa.Desktop.Portfolio.Editing;
 using RazvojnaMapa.Desktop.Portfolio.Export;
-using RazvojnaMapa.Desktop.Services;
 
 namespace RazvojnaMapa.Desktop.ViewModels.Pages;
 
@@ -30,7 +28,7 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
         [nameof(ElementX), nameof(ElementY), nameof(ElementWidth), nameof(ElementHeight), nameof(ElementRotation)];
 
     private static readonly string[] Tokens =
-        ["primary", "secondary", "accent", "text", "muted", "soft", "highlight", "line", "paper"];
+        ["@primary", "@secondary", "@accent", "@text", "@muted", "@soft", "@highlight", "@line", "@paper"];
 
     private static readonly string[] ResourceOrder =
         ["decoration", "illustration", "frame", "border", "icon", "background"];

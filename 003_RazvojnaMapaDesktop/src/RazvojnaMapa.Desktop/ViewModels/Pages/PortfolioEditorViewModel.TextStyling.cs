@@ -289,7 +289,7 @@ public sealed partial class PortfolioEditorViewModel
             var flat => flat,
         },
         TextElement => Text.EditorLayerText,
-        ImageElement image => image.Source is { Kind: ImageSourceKind.Asset } or { ResourceId: not null }
+        ImageElement image => image.Source is { Kind: ImageSourceKind.Resource } or { ResourceId: not null }
             ? Text.EditorLayerDecoration
             : Text.EditorLayerPhoto,
         ShapeElement { Shape: ShapeKind.Line } => Text.EditorShapeLine,

@@ -3,7 +3,6 @@ using RazvojnaMapa.Application.Portfolios;
 using RazvojnaMapa.Desktop.Portfolio;
 using RazvojnaMapa.Desktop.ViewModels.Workspace;
 using RazvojnaMapa.Infrastructure.Workspaces;
-using RazvojnaMapa.Infrastructure.Portfolios;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
@@ -31,7 +30,6 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
     private ThemeChoice _selectedTheme;
     private IReadOnlyCollection<Guid>? _restoreSelection;
     private Guid? _newText;
-    private CancellationTokenSource? _materialLoad = new();
     private CancellationTokenSource? _outputCancel;
     private bool _presentFromPreview;
     private static WorkspaceStore? ImagesStore { get; set; }

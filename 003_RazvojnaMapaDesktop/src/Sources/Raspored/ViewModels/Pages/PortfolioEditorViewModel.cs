@@ -131,7 +131,7 @@ public sealed partial class PortfolioEditorViewModel
     private void BuildColors()
     {
         var tokens = Tokens.Select(token => new ColorChoice(token,
-            token == "@paper" ? Text.EditorColorPaper : Text.Get("EditorColor" + token[1..]),
+            token == "@paper" ? Text.EditorColorPaper : Text.Get("EditorColor" + char.ToUpperInvariant(token[1]) + token[2..]),
             ColorValue.Resolve(token, CurrentPage, Document.Theme)!)).ToList();
         var fixedColors = new[]
         {
@@ -141,7 +141,7 @@ public sealed partial class PortfolioEditorViewModel
         var text = new List<ColorChoice>(tokens.Where(choice => choice.Value != "@paper"));
         text.AddRange(fixedColors);
         TextColors = [.. text];
-        ShapeColors = [new(null, Text.EditorColorNone, "@paper"), .. tokens, .. fixedColors];
+        ShapeColors = [new(null, Text.EditorColorNone, ColorValue.Resolve("@paper", CurrentPage, Document.Theme)), .. tokens, .. fixedColors];
         var page = new List<ColorChoice>(tokens.Where(choice => choice.Value
             is "@paper" or "@soft" or "@highlight" or "@secondary" or "@accent" or "@primary"));
         page.Add(fixedColors[0]);
@@ -170,8 +170,8 @@ public sealed partial class PortfolioEditorViewModel
         if (CurrentPage is not { } page) return;
         ChangeDocument(() => page.Background.Image = item == null
             ? null : new ImageSource(ImageSourceKind.Resource,
-                ResourceId: item.Resource.Id, OriginalWidth: item.Resource.Width,
-                OriginalHeight: item.Resource.Height), page, null);
+                ResourceId: item.Resource.Id, PixelWidth: item.Resource.Width,
+                PixelHeight: item.Resource.Height), page, null);
     }
 
     private void BuildResources()
@@ -219,13 +219,13 @@ public sealed partial class PortfolioEditorViewModel
     private async Task<ImageSource?> PortableSourceAsync(DesignResource resource)
     {
         var fallback = new ImageSource(ImageSourceKind.Resource,
-            ResourceId: resource.Id, OriginalWidth: resource.Width, OriginalHeight: resource.Height);
+            ResourceId: resource.Id, PixelWidth: resource.Width, PixelHeight: resource.Height);
         if (resource.BuiltIn) return fallback;
         try
         {
             string hash = await _store.Portfolios.ImportDocumentMediaAsync(Document.Id, resource.Path);
-            return new ImageSource(ImageSourceKind.Local, MediaHash: hash,
-                ResourceId: resource.Id, OriginalWidth: resource.Width, OriginalHeight: resource.Height);
+            return new ImageSource(ImageSourceKind.Media, Hash: hash,
+                ResourceId: resource.Id, PixelWidth: resource.Width, PixelHeight: resource.Height);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException
             or InvalidOperationException or SqliteException)
@@ -246,7 +246,7 @@ public sealed partial class PortfolioEditorViewModel
         if (ids.Count == 0) return;
         var copies = new Dictionary<string, ImageSource>(StringComparer.Ordinal);
         foreach (string id in ids)
-            if (await PortableSourceAsync(library.Resources[id]) is { Kind: ImageSourceKind.Local } copy)
+            if (await PortableSourceAsync(library.Resources[id]) is { Kind: ImageSourceKind.Media } copy)
                 copies[id] = copy;
         if (copies.Count == 0) return;
         foreach (var page in Document.Pages)

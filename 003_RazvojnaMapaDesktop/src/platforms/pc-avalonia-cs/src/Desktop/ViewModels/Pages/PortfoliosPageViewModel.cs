@@ -4,8 +4,6 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RazvojnaMapa.Application.Portfolios;
-using RazvojnaMapa.Application.Services;
-using RazvojnaMapa.Desktop.Services;
 
 namespace RazvojnaMapa.Desktop.ViewModels.Pages;
 
