@@ -1,4 +1,3 @@
-using RazvojnaMapa.Application.Family;
 
 namespace RazvojnaMapa.Application.Documentation;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using RazvojnaMapa.Application.Projects;
 
 namespace RazvojnaMapa.Application.Portfolios;
 
@@ -63,7 +62,7 @@ public sealed class PortfolioDocument
         Pages
             .SelectMany(page => page.Elements.OfType<ImageElement>().Select(image => image.Source)
                 .Append(page.Background.Image))
-            .Where(source => source is { Kind: ImageSourceKind.Material or ImageSourceKind.Writable, Hash: not null })
+            .Where(source => source is { Kind: ImageSourceKind.Material or ImageSourceKind.Media, Hash: not null })
             .Select(source => source.Hash!)
             .Distinct(StringComparer.Ordinal);
 }

@@ -99,7 +99,7 @@ public sealed class UpdateCoordinator : IDisposable
 
     private UpdateState CreateInitialState()
     {
-        if (_updater.Environment.Availability != UpdateAvailability.Available)
+        if (_updater.Environment.Availability != UpdateAvailability.Supported)
         {
             return new UpdateState(UpdateStatus.NotSupported);
         }

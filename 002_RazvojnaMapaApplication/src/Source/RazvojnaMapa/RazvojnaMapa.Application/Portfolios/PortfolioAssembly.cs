@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using RazvojnaMapa.Application.Children;
 using RazvojnaMapa.Application.Documentation;
-using RazvojnaMapa.Application.Kindergartens;
 
 namespace RazvojnaMapa.Application.Portfolios;
 

@@ -1,4 +1,3 @@
-using RazvojnaMapa.Domain;
 
 namespace RazvojnaMapa.Application.Portfolios;
 
