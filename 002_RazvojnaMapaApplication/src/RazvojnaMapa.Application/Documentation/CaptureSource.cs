@@ -5,4 +5,5 @@ public enum CaptureSource
     Desktop,
     Educator,
     Guardian,
+    Import,
 }
