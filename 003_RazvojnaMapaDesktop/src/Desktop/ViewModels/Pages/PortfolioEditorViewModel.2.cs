@@ -262,7 +262,7 @@ public sealed class ColorChoice
         Name = name;
         Hex = color;
         var (alpha, red, green, blue) = ColorValue.Parse(color);
-        Brush = new ImmutableSolidColorBrush(Color.FromArgb(alpha, red, green, blue));
+        Brush = new SolidColorBrush(Color.FromArgb(alpha, red, green, blue));
     }
 
     /// <summary>Hex value; null means none.</summary>
