@@ -10,7 +10,8 @@ namespace RazvojnaMapa.Desktop.Portfolio;
 /// Lays out and draws page text with Avalonia's TextLayout, in the page's own units (millimetres;
 /// font sizes are points). The page control draws with it on screen, and the export records the
 /// same drawing to take its glyph runs, so the PDF shows the lines the editor shows. Rotation and
-/// opacity belong to the element and are applied by whoever draws it.
+/// opacity belong to the element and are applied by whoever draws it. A layout is not disposed
+/// here: the glyph runs drawn from it live in its buffers, and a recorded drawing still reads them.
 /// </summary>
 internal static class PortfolioText
 {
@@ -23,7 +24,7 @@ internal static class PortfolioText
     {
         var style = StyleResolver.Resolve(text, page, theme);
         var size = style.FontSize * PortfolioRendering.PointToMillimetre;
-        using var layout = Layout(text.Text, style.FontFamily, size, style.Bold, style.Italic, style.Color,
+        var layout = Layout(text.Text, style.FontFamily, size, style.Bold, style.Italic, style.Color,
             text.Underline == true, text.Align, text.Wrap, bounds.Width, size * text.LineHeight);
         layout.Draw(context, new Point(bounds.X, bounds.Y + Offset(text.VerticalAlign, bounds.Height, layout.Height)));
     }
@@ -34,7 +35,7 @@ internal static class PortfolioText
         if (string.IsNullOrEmpty(image.Fallback)) return;
         var inner = bounds.Deflate(Math.Min(FallbackPadding, Math.Min(bounds.Width, bounds.Height) / 4));
         var size = FallbackSize * PortfolioRendering.PointToMillimetre;
-        using var layout = Layout(image.Fallback, FallbackFamily, size, false, false,
+        var layout = Layout(image.Fallback, FallbackFamily, size, false, false,
             ColorValue.Resolve("@muted", page, theme), false, HorizontalAlign.Center, true, inner.Width, double.NaN);
         layout.Draw(context, new Point(inner.X, inner.Y + Offset(VerticalAlign.Middle, inner.Height, layout.Height)));
     }

@@ -104,7 +104,7 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
 
     partial void OnScopeChanged(ExportScope value)
     {
-        if (value == ExportScope.Range && RangeText.Length == 0 && SelectedPage is { } page)
+        if (value == ExportScope.Range && string.IsNullOrEmpty(RangeText) && SelectedPage is { } page)
         {
             RangeText = page.Number.ToString(Text.Culture);
         }
