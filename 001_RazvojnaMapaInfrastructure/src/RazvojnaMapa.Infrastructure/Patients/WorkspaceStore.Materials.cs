@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Data.Sqlite;
+using RazvojnaMapa.Application.Children;
 using RazvojnaMapa.Application.Documentation;
 using RazvojnaMapa.Application.Portfolios;
 
@@ -123,7 +124,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
                 try
                 {
                     DateTimeOffset now = _time.GetUtcNow();
-                    MaterialRow row = ImportFile(file, MaxDesktopFileBytes, CaptureSource.Manual, file.CapturedAt ?? now, now, cancellationToken).Material;
+                    MaterialRow row = ImportFile(file, MaxDesktopFileBytes, CaptureSource.Desktop, file.CapturedAt ?? now, now, cancellationToken).Row;
                     context.Materials.Add(row); context.SaveChanges(); return row.Id;
                 }
                 finally { TryCleanFiles(context); }
@@ -137,7 +138,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         ValidateNote(text);
         return Run(context =>
         {
-            DateTimeOffset now = _time.GetUtcNow(); MaterialRow row = NewMaterial(MaterialKind.Note, CaptureSource.Manual, now, now, text);
+            DateTimeOffset now = _time.GetUtcNow(); MaterialRow row = NewMaterial(MaterialKind.Note, CaptureSource.Desktop, now, now, text, null, null);
             context.Materials.Add(row); context.SaveChanges(); return row.Id;
         });
     }
@@ -162,21 +163,55 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         return Run<MaterialResult>(context =>
         {
             ExpireNew(context);
-            string key = SearchKey(query.Search);
-            IQueryable<MaterialRow> filtered = context.Materials.AsNoTracking();
-            if (query.OnlyTag is { } tag) filtered = filtered.Where(row => Enumerable.Any(row.Tags, link => link.TagId == tag));
-            if (query is { From: { } start, To: { } end }) filtered = filtered.Where(row => row.Date >= start && row.Date <= end);
-            if (key.Length != 0) filtered = filtered.Where(row => ((IList<string>)row.SearchKey.Split(' ')).Contains(key));
-            if (query.NewOnly) filtered = filtered.Where(row => row.NewSince != null);
-            if (query.Source is { } source) filtered = filtered.Where(row => row.Source == source);
-            if (query.OnlyWithChild is { } child) filtered = filtered.Where(row => Enumerable.Any(row.Children, link => link.ChildId == child));
-            filtered = query.NewestFirst
-                ? filtered.OrderByDescending(row => row.Date).ThenByDescending(row => row.Kind).ThenByDescending(row => row.CreatedAt).ThenByDescending(row => row.Id)
-                : filtered.OrderBy(row => row.Date).ThenBy(row => row.Kind).ThenBy(row => row.CreatedAt).ThenBy(row => row.Id);
-            int total = filtered.Count(), offset = Math.Clamp(query.Offset, 0, Math.Max(0, total - 1));
-            List<MaterialRow> rows = filtered.Skip(offset).Take(query.Limit).Include(row => row.Tags).Include(row => row.Children).ToList();
-            return new(rows.Select(row => Summary(row, _time.GetUtcNow(), row.Tags.Select(link => link.TagId), row.Children.Select(link => link.ChildId))).ToList(),
-                offset, total, Counts(context));
+            var rows = context.Materials.AsNoTracking();
+            if (query.NewOnly) rows = rows.Where(row => row.NewSince != null);
+            if (query.UntaggedOnly) rows = rows.Where(row => !row.Children.Any() && !row.Tags.Any());
+            if (query.Kinds.Count > 0)
+            {
+                var kinds = query.Kinds.Distinct().ToList();
+                rows = rows.Where(row => kinds.Contains(row.Kind));
+            }
+            if (query.From is { } from) rows = rows.Where(row => row.Date >= from);
+            if (query.To is { } to) rows = rows.Where(row => row.Date <= to);
+            if (!string.IsNullOrWhiteSpace(query.Search))
+            {
+                // Every word must match: a phrase, or a person and an event
+                // together, narrows rather than guessing what the join meant.
+                foreach (var word in UnicodeText.Key(query.Search).Split(' ', StringSplitOptions.RemoveEmptyEntries).Distinct().Take(8))
+                    rows = rows.Where(row => row.SearchKey!.Contains(word));
+            }
+            if (query.Compositions.Count > 0) rows = WithComposition(context, rows, query.Compositions);
+            var children = query.Children.Distinct().ToList();
+            var tags = query.Tags.Distinct().ToList();
+            if (query.Match is TagMatch.All)
+            {
+                foreach (var child in children) rows = rows.Where(row => row.Children.Any(link => link.ChildId == child));
+                foreach (var tag in tags) rows = rows.Where(row => row.Tags.Any(link => link.TagId == tag));
+            }
+            else if (children.Count + tags.Count > 0)
+            {
+                rows = rows.Where(row => row.Children.Any(link => children.Contains(link.ChildId))
+                    || row.Tags.Any(link => tags.Contains(link.TagId)));
+            }
+            var page = rows
+                .OrderByDescending(row => row.Date).ThenByDescending(row => row.CreatedAt).ThenBy(row => row.Id)
+                .Select(row => new { row.Id, row.Kind, row.FileName, row.Size, row.Date, row.CreatedAt, row.NewSince, Preview = row.Text == null ? null : row.Text.Substring(0, PreviewLength) })
+                .ToList();
+            var childLinks = context.MaterialChildren.AsNoTracking().ToLookup(row => row.MaterialId, row => row.ChildId);
+            var tagLinks = context.MaterialTags.AsNoTracking().ToLookup(row => row.MaterialId, row => row.TagId);
+            // The face assessments are a single grouping pass, attached per row.
+            var faces = FaceTotals(context);
+            var compositions = Compositions(context);
+            return new MaterialResult(
+                page.Select(row => new MaterialSummary(row.Id, row.Kind, row.FileName ?? "", row.Size, row.Preview ?? "", row.Date, DateTimeOffset.FromUnixTimeMilliseconds(row.CreatedAt), row.NewSince is not null, childLinks[row.Id].ToList(), tagLinks[row.Id].ToList())
+                {
+                    Faces = faces.GetValueOrDefault(row.Id).Faces,
+                    PendingFaces = faces.GetValueOrDefault(row.Id).Pending,
+                    Composition = compositions.GetValueOrDefault(row.Id).Composition,
+                    People = compositions.GetValueOrDefault(row.Id).PersonCount,
+                    CompositionIsManual = compositions.GetValueOrDefault(row.Id).ManualOverride
+                }).ToList(),
+                Counts(context));
         });
     }
 
@@ -200,8 +235,15 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         });
     }
 
-    public Task<IReadOnlyList<MaterialTag>> GetTagsAsync() => Run(context => (IReadOnlyList<MaterialTag>)context.Tags.AsNoTracking()
-        .OrderBy(row => row.Name).Select(row => new MaterialTag(row.Id, row.Name, null)).ToList());
+    public Task<IReadOnlyList<MaterialTag>> GetTagsAsync() => Run<IReadOnlyList<MaterialTag>>(context =>
+    {
+        var counts = context.MaterialTags.GroupBy(row => row.TagId).ToDictionary(group => group.Key, group => group.Count());
+        return context.Tags.AsNoTracking()
+            .OrderBy(row => row.Name)
+            .AsEnumerable()
+            .Select(row => new MaterialTag(row.Id, row.Name, counts.GetValueOrDefault(row.Id)))
+            .ToList();
+    });
 
     public Task<MaterialTag> CreateTagAsync(string name)
     {
@@ -233,13 +275,26 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
     public Task AddTagsAsync(IReadOnlyCollection<Guid> materials, IReadOnlyCollection<Guid> tags, IReadOnlyCollection<Guid> children) => Run(context =>
     {
         var materialIds = materials.Distinct().ToList();
-        var existing = tags.Distinct().ToList();
-        foreach (MaterialRow material in context.Materials.Where(row => materialIds.Contains(row.Id)))
+        var tagIds = tags.Distinct().ToList();
+        var childIds = children.Distinct().ToList();
+        // Tags and children must already be registered — an id that doesn't
+        // name a registered one is no tag, and a foreign key must not be the
+        // thing that mentions that.
+        if (context.Tags.Count(tag => tagIds.Contains(tag.Id)) != tagIds.Count) throw new ArgumentException("Unknown tag.");
+        if (context.Children.Count(child => childIds.Contains(child.Id)) != childIds.Count) throw new ArgumentException("Unknown child.");
+        var existing = context.Materials.Where(row => materialIds.Contains(row.Id)).Select(row => row.Id).ToList();
+        var haveTags = context.MaterialTags
+            .Where(link => existing.Contains(link.MaterialId) && tagIds.Contains(link.TagId))
+            .Select(link => new { link.MaterialId, link.TagId }).ToList().Select(link => (link.MaterialId, link.TagId)).ToHashSet();
+        var haveChildren = context.MaterialChildren
+            .Where(link => existing.Contains(link.MaterialId) && childIds.Contains(link.ChildId))
+            .Select(link => new { link.MaterialId, link.ChildId }).ToList().Select(link => (link.MaterialId, link.ChildId)).ToHashSet();
+        foreach (var material in existing)
         {
-            var linked = material.Tags.Select(link => link.TagId).ToHashSet();
-            var linkedChildren = material.Children.Select(link => link.ChildId).ToHashSet();
-            foreach (Guid id in existing.Where(linked.Add)) context.MaterialTags.Add(new MaterialTagRow { MaterialId = material.Id, TagId = id });
-            foreach (Guid id in children.Where(linkedChildren.Add)) context.MaterialChildren.Add(new MaterialChildRow { MaterialId = material.Id, ChildId = id });
+            foreach (var tag in tagIds.Where(tag => !haveTags.Contains((material, tag))))
+                context.MaterialTags.Add(new MaterialTagRow { MaterialId = material, TagId = tag });
+            foreach (var child in childIds.Where(child => !haveChildren.Contains((material, child))))
+                context.MaterialChildren.Add(new MaterialChildRow { MaterialId = material, ChildId = child });
         }
         context.SaveChanges(); return true;
     });
@@ -258,8 +313,16 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         return true;
     });
 
-    public Task MarkSeenAsync(IReadOnlyCollection<Guid> ids) => Run(context => context.Materials
-        .Where(row => ids.Contains(row.Id) && row.NewSince != null).ExecuteUpdate(set => set.SetProperty(row => row.NewSince, (long?)null)));
+    public Task MarkSeenAsync(IReadOnlyCollection<Guid>? ids) => Run(context =>
+    {
+        var query = context.Materials.Where(row => row.NewSince != null);
+        if (ids != null)
+        {
+            var list = ids.Distinct().ToList();
+            query = query.Where(row => list.Contains(row.Id));
+        }
+        return query.ExecuteUpdate(set => set.SetProperty(row => row.NewSince, (long?)null));
+    });
 
     public Task DeleteAsync(IReadOnlyCollection<Guid> ids) => Run(context =>
     {
@@ -279,7 +342,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
 
     public Task<Stream?> TryOpenImageAsync(Guid id, CancellationToken token) => Run<Stream?>(context =>
     {
-        MaterialRow? row = context.Materials.AsNoTracking().SingleOrDefault(item => item.Id == id && item.Kind == MaterialKind.Image && item.Hash != null);
+        MaterialRow? row = context.Materials.AsNoTracking().SingleOrDefault(item => item.Id == id && item.Kind == MaterialKind.Photo && item.Hash != null);
         return row is null ? null : Media.OpenVerified(row.Hash!, row.Size);
     });
 }

@@ -44,7 +44,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         // The label is only needed next to the "Ostalo" kind, so saving a named type
         // simply writes no label.
         row.GroupTypeId = type?.Kind;
-        row.GroupTypeLabel = type is { Kind: EducationalGroupKind.Other }
+        row.GroupTypeLabel = type is { Kind: EducationalGroupKind.Custom }
             ? MasterDataRules.Normalize(type.Label)
             : null;
     }

@@ -9,15 +9,15 @@ namespace RazvojnaMapa.Infrastructure.Workspaces;
 /// <summary>Reads and writes the technical workspace through EF Core packages.</summary>
 public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureStore, IFaceRegions, IPortfolioStore, IDisposable
 {
-    public Task<WorkspaceMasterData> UpdatePedagogicalYearAsync(PedagogicalYearDetails year, CancellationToken ct = default)
+    public Task<WorkspaceMasterData> SaveYearAsync(PedagogicalYearDetails year, CancellationToken ct = default)
+        => Run(context =>
     {
-        using var context = CreateContext();
         if (context.Children.AsNoTracking().Any(c =>
             (c.AdmissionDate != null && (c.AdmissionDate < year.Start || c.AdmissionDate > year.End)) ||
             (c.WithdrawalDate != null && (c.WithdrawalDate < year.Start || c.WithdrawalDate > year.End))))
         {
             var problem = new ValidationResult();
-            problem.Add("YearEnd", ValidationProblem.PedagogicalYearHasAttendance);
+            problem.Add("YearEnd", ValidationProblem.ChildrenOutsideYear);
             throw new MasterDataValidationException(problem);
         }
 
@@ -27,8 +27,8 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         work.YearEnd = year.End;
         work.UpdatedUtc = _time.GetUtcNow();
         context.SaveChanges();
-        return Task.FromResult(Load(context));
-    }
+        return Load(context);
+    });
 
     /// <summary>Imports a whole roster in one try.</summary>
     /// <remarks>
@@ -39,16 +39,16 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         DateOnly? admission,
         IReadOnlyList<ChildImportEntry> entries,
         CancellationToken ct = default)
+        => ChildrenChange(Run(context =>
     {
-        using var context = CreateContext();
         using var transaction = context.Database.BeginTransaction();
         var window = ToYear(context.Workspace.AsNoTracking().Single());
         if (admission is { } date && !window.Contains(date))
-            return Task.FromResult((ChildImportOutcome.OutsideYear, 0));
+            return (ChildImportOutcome.AdmissionOutsideYear, 0);
 
         var today = Today;
         if (entries.Any(entry => !MasterDataRules.ValidateChild(new ChildDetails(Guid.Empty, entry.FirstName, entry.LastName, entry.BirthDate, admission, null, Array.Empty<GuardianContactDetails>()), window, today).IsValid))
-            return Task.FromResult((ChildImportOutcome.Invalid, 0));
+            return (ChildImportOutcome.Invalid, 0);
 
         var existing = context.Children.AsNoTracking()
             .Select(c => new { c.FirstName, c.LastName, c.BirthDate })
@@ -63,7 +63,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
             var key = ChildImport.NameKey(entry.FirstName, entry.LastName);
             if (existing[key].Any(birth => ChildImport.MatchingBirth(birth, entry.BirthDate))
                 || batch[key].Any(other => !ReferenceEquals(other, entry) && ChildImport.MatchingBirth(other.BirthDate, entry.BirthDate)))
-                return Task.FromResult((ChildImportOutcome.Duplicate, 0));
+                return (ChildImportOutcome.DuplicatesChanged, 0);
         }
 
         var now = _time.GetUtcNow();
@@ -80,6 +80,6 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
             });
         context.SaveChanges();
         transaction.Commit();
-        return Task.FromResult((ChildImportOutcome.Success, entries.Count));
-    }
+        return (ChildImportOutcome.Imported, entries.Count);
+    }));
 }

@@ -27,7 +27,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
     public Task SetCompositionAsync(IReadOnlyCollection<Guid> materials, PhotoComposition? manual)
     {
         ArgumentNullException.ThrowIfNull(materials);
-        if (manual is { } value && (!Enum.IsDefined(value) || value == PhotoComposition.Unanalysed))
+        if (manual is { } value && (!Enum.IsDefined(value) || value == PhotoComposition.NotAnalyzed))
         {
             throw new ArgumentException("Invalid photo composition.");
         }
@@ -35,44 +35,20 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         var list = materials.Distinct().ToList();
         return Run(context =>
         {
-            if (list.Count == 0)
+            var photos = context.Materials.Where(row => list.Contains(row.Id) && row.Kind == MaterialKind.Photo && row.Hash != null)
+                .Select(row => new { row.Id, row.Hash }).ToList();
+            var analyses = context.FaceAnalyses.Where(row => list.Contains(row.MaterialId)).ToDictionary(row => row.MaterialId);
+            foreach (var photo in photos)
             {
-                return true;
-            }
-
-            var now = _time.GetUtcNow().ToUnixTimeMilliseconds();
-            var rows = context.Materials.Where(row => list.Contains(row.Id)).ToList();
-            var existing = context.FaceAnalyses.Where(row => list.Contains(row.MaterialId))
-                .ToDictionary(row => row.MaterialId);
-            foreach (var material in rows)
-            {
-                if (existing.TryGetValue(material.Id, out var row))
+                if (analyses.TryGetValue(photo.Id, out var row))
                 {
-                    row.Composition = manual ?? PhotoComposition.Unanalysed;
                     row.CompositionOverride = manual;
-                    row.Score = manual is null ? row.Score : 1;
-                    row.Automatic = manual is null;
-                    UpdateOrigin(material, row.Composition, row.FaceCount, row.PersonCount, row.AnalysedAt,
-                        row.CompositionOverride);
                 }
-                else
+                else if (manual.HasValue)
                 {
-                    var added = new FaceAnalysisRow
-                    {
-                        MaterialId = material.Id,
-                        Composition = manual ?? PhotoComposition.Unanalysed,
-                        CompositionOverride = manual,
-                        Score = manual is null ? 0 : 1,
-                        Automatic = manual is null,
-                        AnalysedAt = now,
-                    };
-                    context.FaceAnalyses.Add(added);
-                    UpdateOrigin(material, added.Composition, added.FaceCount, added.PersonCount, added.AnalysedAt,
-                        added.CompositionOverride);
+                    context.FaceAnalyses.Add(new FaceAnalysisRow { MaterialId = photo.Id, SourceHash = photo.Hash!, CompositionOverride = manual });
                 }
-                material.UpdatedAt = now;
             }
-
             context.SaveChanges();
             return true;
         });
@@ -99,7 +75,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
             row.PersonCount,
         }).ToList().ToDictionary(
             row => row.MaterialId,
-            row => (row.Composition, row.PersonCount, row.CompositionOverride is not null));
+            row => (row.CompositionOverride ?? row.Composition, row.PersonCount, row.CompositionOverride is not null));
 
     private static IQueryable<MaterialRow> WithComposition(
         WorkspaceDbContext context,
@@ -107,7 +83,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         IReadOnlyCollection<PhotoComposition> wanted)
     {
         var list = wanted.Distinct().ToList();
-        var unanalysed = list.Contains(PhotoComposition.Unanalysed);
+        var unanalysed = list.Contains(PhotoComposition.NotAnalyzed);
         return rows.Where(row => row.Kind == MaterialKind.Photo &&
             (context.FaceAnalyses.Any(analysis => analysis.MaterialId == row.Id &&
                 list.Contains(analysis.CompositionOverride ?? analysis.Composition)) ||
@@ -115,14 +91,16 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
     }
 
     public IPortfolioStore Portfolios => this;
-    public Task<IReadOnlyList<PortfolioSummary>> GetPortfoliosAsync(Guid? childId) =>
+    public Task<IReadOnlyList<PortfolioSummary>> GetPortfoliosAsync(Guid? childId = null) =>
         Run<IReadOnlyList<PortfolioSummary>>(context =>
     {
         return context.Portfolios.AsNoTracking()
-            .Where(row => childId == null || row.OwnerChildId == childId)
-            .OrderByDescending(row => row.RightsAccepted).ThenByDescending(row => row.CreatedAt)
-            .Select(row => new PortfolioSummary(row.Id, row.OwnerChildId, row.Name,
-                row.CreatedAt, row.RightsAccepted))
+            .Where(row => childId == null || row.ChildId == childId)
+            .Select(row => new PortfolioSummary(row.Id, row.ChildId, row.Title, row.TemplateId,
+                row.PageCount, row.IsDemonstration, row.CreatedUtc, row.ModifiedUtc))
+            .AsEnumerable()
+            .OrderByDescending(row => row.Modified)
+            .ThenBy(row => row.Id)
             .ToList();
     });
 
@@ -133,7 +111,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         return content is null ? null : PortfolioJson.Deserialize(content);
     });
     public Task SavePortfolioAsync(PortfolioDocument document) => SavePortfolioAsync(document, null);
-    public Task<string> ImportDocumentMediaAsync(Guid portfolioId, string path, CancellationToken token)
+    public Task<string> ImportDocumentMediaAsync(Guid portfolioId, string path, CancellationToken token = default)
     {
         return Run(context =>
         {
@@ -155,43 +133,57 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
     {
         return Run(context =>
         {
-            var now = _time.GetUtcNow().ToUnixTimeMilliseconds();
-            var content = PortfolioJson.Serialize(document);
-            var row = context.Portfolios.SingleOrDefault(item => item.Id == document.Id);
-            var owner = context.Children.Where(child => child.Id == document.OwnerChildId)
-                .Select(child => child.Active).SingleOrDefault();
-            if (!owner)
+            ArgumentNullException.ThrowIfNull(document);
+            var json = PortfolioJson.Serialize(document);
+            if (json.Length > MaxPortfolioCharacters)
             {
-                throw new InvalidOperationException("Portfolio owner does not exist.");
+                throw new InvalidOperationException("Portfolio document too large.");
             }
-            if (row is null)
+
+            PortfolioJson.Deserialize(json);
+            var childId = document.Subject?.ChildId;
+            if (childId is { } child &&
+                !context.Children.Any(row => row.Id == child))
             {
-                context.Portfolios.Add(new PortfolioRow
-                {
-                    Id = document.Id,
-                    OwnerChildId = document.OwnerChildId,
-                    Name = document.Name,
-                    Content = content,
-                    CreatedAt = now,
-                    RightsAccepted = document.RightsBasis is not null,
-                });
+                throw new InvalidOperationException("The child does not belong to this workspace.");
             }
-            else
+
+            using var transaction = context.Database.BeginTransaction();
+            var row = context.Portfolios.Include(item => item.Media)
+                .SingleOrDefault(item => item.Id == document.Id);
+            if (row == null)
             {
-                row.OwnerChildId = document.OwnerChildId;
-                row.Name = document.Name;
-                row.Content = content;
-                row.RightsAccepted = document.RightsBasis is not null;
-                if (retainedMedia is not null)
+                row = new PortfolioRow { Id = document.Id, CreatedUtc = document.Created };
+                context.Portfolios.Add(row);
+            }
+
+            row.ChildId = childId;
+            row.Title = document.Title.Length > 200 ? document.Title[..200] : document.Title;
+            row.TemplateId = document.Template?.Id;
+            row.PageCount = document.Pages.Count;
+            row.IsDemonstration = document.IsDemonstration;
+            row.Schema = document.Schema;
+            row.ModifiedUtc = document.Modified;
+            row.Content = json;
+            var hashes = document.MediaHashes().ToHashSet(StringComparer.Ordinal);
+            if (retainedMedia != null)
+            {
+                foreach (var hash in retainedMedia.Where(hash =>
+                    hash.Length == 64 && hash.All(character => character is >= '0' and <= '9' or >= 'a' and <= 'f')))
                 {
-                    var retained = retainedMedia.ToHashSet(StringComparer.OrdinalIgnoreCase);
-                    context.PortfolioMedia.Where(image =>
-                            image.PortfolioId == document.Id && !retained.Contains(image.Hash))
-                        .ExecuteDelete();
+                    hashes.Add(hash);
                 }
             }
 
+            row.Media.RemoveAll(media => !hashes.Contains(media.Hash));
+            foreach (var hash in hashes.Where(hash =>
+                         row.Media.All(media => media.Hash != hash)))
+            {
+                row.Media.Add(new PortfolioMediaRow { PortfolioId = row.Id, Hash = hash });
+            }
+
             context.SaveChanges();
+            transaction.Commit();
             return true;
         });
     }
@@ -208,7 +200,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         }
     });
 
-    public Task<Stream?> OpenMediaAsync(string hash, CancellationToken token)
+    public Task<Stream?> OpenMediaAsync(string hash, CancellationToken token = default)
     {
         return Run(context =>
         {
@@ -232,10 +224,18 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         Run<IReadOnlyList<MediaInfo>>(context =>
     {
         var ids = materials.Distinct().ToList();
-        return context.Materials.AsNoTracking()
-            .Where(row => row.Kind == MaterialKind.Photo && ids.Contains(row.Id))
-            .Select(row => new MediaInfo(row.Id, row.Hash, row.OriginalName))
+        var rows = context.Materials.AsNoTracking()
+            .Where(row => ids.Contains(row.Id) && row.Kind == MaterialKind.Photo && row.Hash != null)
+            .Select(row => new { row.Id, row.Hash })
             .ToList();
+        var result = new List<MediaInfo>();
+        foreach (var row in rows)
+        {
+            var (width, height) = PixelSize(row.Hash!);
+            result.Add(new MediaInfo(row.Id, row.Hash!, width, height));
+        }
+
+        return result;
     });
 
     public Task<ImageSource?> GetPortraitSourceAsync(Guid childId) => Run(context =>
@@ -248,6 +248,6 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         }
 
         var (width, height) = PixelSize(hash);
-        return new ImageSource(ImageSourceKind.Media, hash, MediaWidth: width, MediaHeight: height);
+        return new ImageSource(ImageSourceKind.Media, hash, PixelWidth: width, PixelHeight: height);
     });
 }

@@ -209,22 +209,22 @@ public sealed partial class WorkspaceStore : IFaceRegions
 
     private static IQueryable<MaterialRow> Pending(WorkspaceDbContext context, string revision) =>
         context.Materials.AsNoTracking().Where(row => row.Kind == MaterialKind.Photo && row.Hash != null && !context.FaceAnalyses.Any(analysis =>
-            analysis.MaterialId == row.Id && analysis.Revision == revision && analysis.SourceHash == row.Hash && analysis.State != FaceAnalysisState.Temporary));
+            analysis.MaterialId == row.Id && analysis.Revision == revision && analysis.SourceHash == row.Hash && analysis.State != FaceAnalysisState.Unavailable));
 
     public Task<bool> SaveFaceAnalysisAsync(FaceWorkItem item, string revision, PhotoDetectionResult result)
     {
         ArgumentNullException.ThrowIfNull(item); ArgumentNullException.ThrowIfNull(result);
         System.ArgumentException.ThrowIfNullOrEmpty(revision);
         if (revision.Length > 100 || !System.Enum.IsDefined(result.State)
-            || result.State == FaceAnalysisState.Pending
+            || result.State == FaceAnalysisState.NotAnalyzed
             || result.Faces.Count > MaxFacesPerPhoto || result.Faces.Any(face => !Valid(face))
             || result.Persons.Count > MaxFacesPerPhoto || result.Persons.Any(person => !Valid(person))
-            || result.State != FaceAnalysisState.Complete && result.Faces.Count > 0)
+            || result.State != FaceAnalysisState.Faces && result.Faces.Count > 0)
         {
             throw new ArgumentException("Invalid face analysis.");
         }
-        var state = result.State == FaceAnalysisState.Complete && result.Faces.Count == 0
-            ? FaceAnalysisState.CompleteEmpty : result.State;
+        var state = result.State == FaceAnalysisState.Faces && result.Faces.Count == 0
+            ? FaceAnalysisState.NoFaces : result.State;
         var saver = new FaceAnalysisSaver { Item = item, revision = revision, Store = this, result = result, state = state };
         return Run<bool>(saver.Save);
     }
@@ -248,7 +248,7 @@ public sealed partial class WorkspaceStore : IFaceRegions
         var analysis = context.FaceAnalyses.AsNoTracking().SingleOrDefault(row => row.MaterialId == material);
         if (analysis is null)
         {
-            return new FaceAnalysis(material, FaceAnalysisState.Pending, []);
+            return new FaceAnalysis(material, FaceAnalysisState.NotAnalyzed, []);
         }
         var rows = context.Faces.AsNoTracking().Where(row => row.MaterialId == material)
             .OrderBy(row => row.Ordinal).ToList();
