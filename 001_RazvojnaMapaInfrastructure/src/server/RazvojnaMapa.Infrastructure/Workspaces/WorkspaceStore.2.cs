@@ -202,7 +202,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
 
     public Task<Stream?> OpenMediaAsync(string hash, CancellationToken token = default)
     {
-        return Run(context =>
+        return Run<Stream?>(context =>
         {
             if (token.IsCancellationRequested)
             {

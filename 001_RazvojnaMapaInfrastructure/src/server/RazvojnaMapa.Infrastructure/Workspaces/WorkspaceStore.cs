@@ -132,7 +132,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
     {
         // The client may send a device path; never let it choose a filesystem location.
         string name = Path.GetFileName(file.Name.Replace('\\', '/'));
-        if (!System.Enum.IsDefined(file.Kind) || file.Kind == MaterialKind.Text || string.IsNullOrWhiteSpace(name)
+        if (!System.Enum.IsDefined(file.Kind) || file.Kind == MaterialKind.Note || string.IsNullOrWhiteSpace(name)
             || name.Length > 255 || name == "." || name == ".." || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
         {
             throw new ArgumentException("Invalid material file.");
