@@ -90,7 +90,7 @@ internal sealed class LatestOnlyUpdateManager : UpdateManager
         return new UpdateInfo(
             latestRemoteFull,
             isDowngrade: false,
-            baseRelease: latestLocalFull,
+            deltaBaseRelease: latestLocalFull,
             new[] { delta });
     }
 }

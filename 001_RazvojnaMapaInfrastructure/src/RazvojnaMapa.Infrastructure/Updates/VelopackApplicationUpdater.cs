@@ -34,12 +34,12 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
         var installedByVelopack = installed is not null && locator?.IsPortable == false;
 
         var availability = !installedByVelopack
-            ? UpdateAvailability.Disabled
+            ? UpdateAvailability.NotInstalled
             : updateSource.Kind switch
             {
-                UpdateSourceKind.None => UpdateAvailability.NotConfigured,
-                UpdateSourceKind.Invalid => UpdateAvailability.InvalidSource,
-                _ => UpdateAvailability.Enabled,
+                UpdateSourceKind.NotConfigured => UpdateAvailability.SourceNotConfigured,
+                UpdateSourceKind.Invalid => UpdateAvailability.SourceInvalid,
+                _ => UpdateAvailability.Supported,
             };
 
         var version = installedByVelopack
@@ -53,7 +53,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
             installedByVelopack ? locator!.Channel : null,
             installedByVelopack ? locator!.RootAppDir : null);
 
-        if (availability != UpdateAvailability.Enabled)
+        if (availability != UpdateAvailability.Supported)
         {
             return;
         }
@@ -76,7 +76,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
                 options),
         };
 
-        _localSourceDirectory = updateSource.Kind == UpdateSourceKind.Path
+        _localSourceDirectory = updateSource.Kind == UpdateSourceKind.LocalDirectory
             ? updateSource.Location
             : null;
     }
@@ -88,7 +88,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
         if (_localSourceDirectory is not null && !Directory.Exists(_localSourceDirectory))
         {
             throw new UpdateException(
-                UpdateErrorKind.Feed,
+                UpdateErrorKind.InvalidFeed,
                 $"The local update directory '{_localSourceDirectory}' is not available.");
         }
 
@@ -107,7 +107,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
                     out var version))
             {
                 throw new UpdateException(
-                    UpdateErrorKind.Manifest,
+                    UpdateErrorKind.InvalidFeed,
                     "The release feed contains an invalid version.");
             }
 
@@ -170,7 +170,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
         if (pending is null)
         {
             throw new UpdateException(
-                UpdateErrorKind.Verification,
+                UpdateErrorKind.InvalidPackage,
                 "No downloaded update is waiting to be applied.");
         }
 
@@ -179,7 +179,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
 
     UpdateManager RequireManager() =>
         _manager ?? throw new UpdateException(
-            UpdateErrorKind.Disabled,
+            UpdateErrorKind.NotSupported,
             "Updates are not supported in this installation.");
 
     void EnsureEnoughDiskSpace(long packageSize)
@@ -204,7 +204,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
         if (available < required)
         {
             throw new UpdateException(
-                UpdateErrorKind.DiskSpace,
+                UpdateErrorKind.InsufficientDiskSpace,
                 $"At least {required} bytes of free space are required, {available} available.");
         }
     }
@@ -228,7 +228,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
         if (exception is ChecksumFailedException)
         {
             return new UpdateException(
-                UpdateErrorKind.Verification,
+                UpdateErrorKind.InvalidPackage,
                 exception.Message,
                 exception);
         }
@@ -236,7 +236,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
         if (exception is AcquireLockFailedException)
         {
             return new UpdateException(
-                UpdateErrorKind.ApplyBusy,
+                UpdateErrorKind.UpdateInProgress,
                 exception.Message,
                 exception);
         }
@@ -244,7 +244,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
         if (exception is NotInstalledException)
         {
             return new UpdateException(
-                UpdateErrorKind.Disabled,
+                UpdateErrorKind.NotSupported,
                 exception.Message,
                 exception);
         }

@@ -101,7 +101,7 @@ public sealed partial class LocalPhotoDetector : IPhotoDetector, IDisposable
             ObjectDisposedException.ThrowIf(_disposed, this);
             return await Task.Run(() =>
             {
-                if (Load() != FaceModelStatus.Ready)
+                if (Load() != FaceModelStatus.Available)
                     throw new InvalidOperationException("The detection models are unavailable.");
                 return Detect(image, cancellationToken);
             }, cancellationToken).ConfigureAwait(false);
@@ -130,7 +130,7 @@ public sealed partial class LocalPhotoDetector : IPhotoDetector, IDisposable
     internal static int Rank(FaceModelStatus status) => status switch
     {
         FaceModelStatus.Incompatible => 3,
-        FaceModelStatus.Corrupt => 2,
+        FaceModelStatus.Invalid => 2,
         FaceModelStatus.Missing => 1,
         _ => 0
     };
@@ -149,7 +149,7 @@ public sealed partial class LocalPhotoDetector : IPhotoDetector, IDisposable
             bitmap = null;
         }
         if (bitmap is null)
-            return new PhotoDetectionResult(FaceAnalysisState.Unreadable, Array.Empty<DetectionBox>());
+            return new PhotoDetectionResult(FaceAnalysisState.Failed, Array.Empty<DetectionBox>());
         using (bitmap)
         {
             DecodeMilliseconds += Stopwatch.GetElapsedTime(start).TotalMilliseconds;
@@ -164,7 +164,7 @@ public sealed partial class LocalPhotoDetector : IPhotoDetector, IDisposable
                 PersonMilliseconds += Stopwatch.GetElapsedTime(start).TotalMilliseconds;
                 Photographs++;
                 return new PhotoDetectionResult(
-                    face.Count == 0 ? FaceAnalysisState.NoFace : FaceAnalysisState.Analyzed,
+                    face.Count == 0 ? FaceAnalysisState.NoFaces : FaceAnalysisState.Faces,
                     face)
                 { Persons = people };
             }
@@ -174,7 +174,7 @@ public sealed partial class LocalPhotoDetector : IPhotoDetector, IDisposable
             }
             catch (Exception exception) when (exception is Microsoft.ML.OnnxRuntime.OnnxRuntimeException or InvalidDataException)
             {
-                return new PhotoDetectionResult(FaceAnalysisState.Unreadable, Array.Empty<DetectionBox>());
+                return new PhotoDetectionResult(FaceAnalysisState.Failed, Array.Empty<DetectionBox>());
             }
         }
     }
@@ -346,7 +346,7 @@ public sealed partial class LocalPhotoDetector : IPhotoDetector, IDisposable
             foreach (string directory in directories.Where(directory => !string.IsNullOrWhiteSpace(directory)))
             {
                 FaceModelStatus status = LoadFrom(Path.Combine(directory, _model.File));
-                if (status == FaceModelStatus.Ready)
+                if (status == FaceModelStatus.Available)
                     return status;
                 if (Rank(status) > Rank(best))
                     best = status;
@@ -360,11 +360,11 @@ public sealed partial class LocalPhotoDetector : IPhotoDetector, IDisposable
             {
                 using FileStream stream = File.OpenRead(path);
                 if (stream.Length != _model.Size)
-                    return FaceModelStatus.Corrupt;
+                    return FaceModelStatus.Invalid;
                 byte[] weights = new byte[_model.Size];
                 stream.ReadExactly(weights);
                 if (!Convert.ToHexStringLower(SHA256.HashData(weights)).Equals(_model.Hash, StringComparison.Ordinal))
-                    return FaceModelStatus.Corrupt;
+                    return FaceModelStatus.Invalid;
                 OrtEnv.Instance().DisableTelemetryEvents();
                 using var options = new SessionOptions { IntraOpNumThreads = 1, InterOpNumThreads = 1 };
                 var session = new InferenceSession(weights, options);
@@ -381,7 +381,7 @@ public sealed partial class LocalPhotoDetector : IPhotoDetector, IDisposable
                     return FaceModelStatus.Incompatible;
                 }
                 _session = session;
-                return FaceModelStatus.Ready;
+                return FaceModelStatus.Available;
             }
             catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException)
             {
@@ -389,13 +389,37 @@ public sealed partial class LocalPhotoDetector : IPhotoDetector, IDisposable
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
-                return FaceModelStatus.Corrupt;
+                return FaceModelStatus.Invalid;
             }
             catch (Exception exception) when (exception is OnnxRuntimeException or TypeInitializationException
                 or DllNotFoundException or BadImageFormatException or EntryPointNotFoundException)
             {
                 return FaceModelStatus.Incompatible;
             }
+        }
+
+        /// <summary>Letterboxes the bitmap into the model's input, runs the session and
+        /// decodes its outputs into normalized boxes of the bitmap.</summary>
+        public IReadOnlyList<DetectionBox> Detect(SKBitmap bitmap, int edge, CancellationToken token)
+        {
+            InferenceSession session = _session ?? throw new InvalidOperationException("The model is not loaded.");
+            var (width, height) = InputSize(bitmap.Width, bitmap.Height, _model, edge);
+            if (_input is null || _input.Length < 3 * width * height)
+                _input = new float[3 * width * height];
+            var (tensor, content) = Letterbox(bitmap, width, height, _model.Face, _input);
+            token.ThrowIfCancellationRequested();
+            // The YuNet decoder reads its outputs by stride; the person decoder by size.
+            string[] outputs = _model.Face && DetectorOutput.YuNetOutputs.All(session.OutputMetadata.ContainsKey)
+                ? DetectorOutput.YuNetOutputs
+                : [.. session.OutputMetadata.Keys];
+            using var options = new RunOptions();
+            using CancellationTokenRegistration registration = token.Register(() => options.Terminate = true);
+            using IDisposableReadOnlyCollection<DisposableNamedOnnxValue> results = session.Run(
+                [NamedOnnxValue.CreateFromTensor(session.InputMetadata.Keys.Single(), tensor)], outputs, options);
+            Tensor<float>[] tensors = [.. results.Select(result => result.AsTensor<float>())];
+            return _model.Face
+                ? DetectorOutput.Faces(tensors, content, width, height)
+                : DetectorOutput.Persons(tensors, content);
         }
 
         public void Dispose()

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using RazvojnaMapa.Application.Persistence;
 using RazvojnaMapa.Application.Storage;
 using RazvojnaMapa.Application.Workspaces;
 
@@ -153,7 +152,7 @@ public sealed class WorkspaceManager : IDisposable
         if (registry is null) return new(WorkspaceOpenStatus.RegistryUnreadable);
         return registry.Current is null
             ? new(WorkspaceOpenStatus.NoWorkspace)
-            : await OpenAsync(registry.Current, remember: false).ConfigureAwait(false);
+            : await OpenAsync(registry.Current, remember: false, retryMigration: false).ConfigureAwait(false);
     }
 
     public Task<WorkspaceOpenResult> OpenAsync(string folder, bool retryMigration = false) => OpenAsync(folder, remember: true, retryMigration);
@@ -211,7 +210,7 @@ public sealed class WorkspaceManager : IDisposable
             }
             WorkspaceTemp.Clean(folder);
             if (remember) (WorkspaceRegistryData.Load(_profile.SettingsDirectory) ?? WorkspaceRegistryData.Empty).WithCurrent(folder).Save(_profile.SettingsDirectory);
-            var outcome = database.State == DatabaseOpenState.Migrated ? WorkspaceOpenStatus.Migrated : WorkspaceOpenStatus.Ready;
+            var outcome = database.State == DatabaseOpenState.Migrated ? WorkspaceOpenStatus.Migrated : WorkspaceOpenStatus.Opened;
             var store = new WorkspaceStore(folder, _time, acquired);
             store.PrepareMaterials();
             acquired = null;
@@ -289,7 +288,7 @@ public sealed class WorkspaceManager : IDisposable
             Directory.CreateDirectory(WorkspaceLayout.TempDirectory(folder));
             // The marker commits last: a crash before this line leaves a folder the next attempt resumes.
             JsonFiles.WriteAtomic(Path.Combine(folder, "workspace.json"),
-                new WorkspaceMarker(1, identity, "Wellevel", _applicationVersion, _time.GetUtcNow()));
+                new WorkspaceMarker(1, identity, WorkspaceMarker.ApplicationName, _applicationVersion, _time.GetUtcNow()));
             (WorkspaceRegistryData.Load(_profile.SettingsDirectory) ?? WorkspaceRegistryData.Empty).WithCurrent(folder).Save(_profile.SettingsDirectory);
             var store = new WorkspaceStore(folder, _time, acquired);
             acquired = null;

@@ -53,21 +53,21 @@ public sealed record WorkspaceYearTransfer(WorkspaceStore Source, System.Collect
                 var bytes = Source.GetPortraitAsync(child.Id).GetAwaiter().GetResult();
                 if (bytes is not null)
                 {
-                    var result = media.Import(new("portrait", Kind: RazvojnaMapa.Application.Documentation.MaterialKind.Image,
-                        Open: () => new System.IO.MemoryStream(bytes, writable: false)), 8L * 1024 * 1024, System.Threading.CancellationToken.None).Hash;
+                    var result = media.Import(new("portrait", Kind: RazvojnaMapa.Application.Documentation.MaterialKind.Photo,
+                        OpenRead: () => new System.IO.MemoryStream(bytes, writable: false)), 8L * 1024 * 1024, System.Threading.CancellationToken.None).Hash;
                     context.Portraits.Add(new PortraitRow { ChildId = child.Id, Hash = result });
                 }
             }
         }
-        foreach (var summary in Source.GetPortfoliosAsync().GetAwaiter().GetResult().Where(item => item.ChildId is { } id && Children.Contains(id) && !item.IsDemonstration))
+        foreach (var summary in Source.GetPortfoliosAsync(null).GetAwaiter().GetResult().Where(item => item.ChildId is { } id && Children.Contains(id) && !item.IsDemonstration))
         {
             var document = Source.GetPortfolioAsync(summary.Id).GetAwaiter().GetResult();
             if (document is null) continue;
             foreach (var hash in document.MediaHashes())
             {
-                using var stream = Source.OpenMediaAsync(hash).GetAwaiter().GetResult(); if (stream is null) continue;
+                using var stream = Source.OpenMediaAsync(hash, System.Threading.CancellationToken.None).GetAwaiter().GetResult(); if (stream is null) continue;
                 var buffer = new System.IO.MemoryStream(); stream.CopyTo(buffer);
-                media.Import(new("portfolio", Kind: RazvojnaMapa.Application.Documentation.MaterialKind.Image, Open: () => new System.IO.MemoryStream(buffer.ToArray(), writable: false)), 128L * 1024 * 1024, System.Threading.CancellationToken.None);
+                media.Import(new("portfolio", Kind: RazvojnaMapa.Application.Documentation.MaterialKind.Photo, OpenRead: () => new System.IO.MemoryStream(buffer.ToArray(), writable: false)), 128L * 1024 * 1024, System.Threading.CancellationToken.None);
             }
             context.Portfolios.Add(new PortfolioRow { Id = document.Id, ChildId = document.Subject?.ChildId, Title = summary.Title, TemplateId = summary.TemplateId, PageCount = document.Pages.Count, Schema = document.Schema, CreatedUtc = document.Created, ModifiedUtc = document.Modified, Content = PortfolioJson.Serialize(document), Media = document.MediaHashes().Select(hash => new PortfolioMediaRow { PortfolioId = document.Id, Hash = hash }).ToList() });
         }

@@ -147,10 +147,10 @@ public sealed partial class WorkspaceViewModel : ViewModelBase, IDisposable
                     TransferChildren
                         ? TransferChoices.Where(child => child.Selected).Select(child => child.Child.Id).ToArray()
                         : Array.Empty<Guid>(),
-                    includeKindergarten: TransferKindergarten,
-                    includeEducators: TransferEducators,
-                    includeGuardians: TransferChildren && TransferGuardians,
-                    includePortraits: TransferChildren && TransferPortraits)
+                    CopyKindergarten: TransferKindergarten,
+                    CopyEducators: TransferEducators,
+                    CopyGuardians: TransferChildren && TransferGuardians,
+                    CopyPortraits: TransferChildren && TransferPortraits)
                 : null;
             var result = await _manager.CreateAsync(SetupFolder, setup, transfer);
             if (result.IsOpen)
