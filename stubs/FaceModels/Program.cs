@@ -64,14 +64,15 @@ internal static class Models
             foreach (var output in outputs.Where(output => output.Name.StartsWith(kind + "_", StringComparison.Ordinal)))
                 g.Output(output.Name, output.Value, output.Shape);
         return g.Model(Stand + "Face detector in the YuNet output layout (decoder yunet-v1): a bright, isolated square "
-            + "of about 90-190 px in the 640x640 input (a window of 128x128 around an anchor at least 0.44 brighter "
+            + "of about 92-185 px in the 640x640 input (a window of 128x128 around an anchor at least 0.44 brighter "
             + "than each 64-pixel band beside it) is a face.");
     }
 
     /// <summary>
     /// MediaPipe person layout: input [1,3,224,224] (RGB, -1..1); anchors 28x28x2, 14x14x2, 7x7x6 at the cell
     /// centres; regressors [1,2254,12] (centre offset, width, height in pixels, four key points) and
-    /// classificators [1,2254,1] (logits): 12 (contrast - 0.44) of a 44x44 window against 22-pixel bands.
+    /// classificators [1,2254,1] (logits): 12 (contrast - 0.44) of a 44x44 window against 22-pixel bands, the
+    /// best within the anchor's 8-pixel cell; the box is that window (44x44 px).
     /// </summary>
     public static byte[] Person()
     {
@@ -82,6 +83,8 @@ internal static class Models
         // On the 2-pixel grid, anchor centres (x + 0.5) * 224 / cells fall on grid lines 2, 6, ...; 4, 12, ...; 8, 24, ...
         string contrast = Contrasts(g, Cells(g, unit, 2), 112, 22, 11);
         string logit = g.Node("Add", [g.Node("Mul", [contrast, g.Floats([1], Steepness)]), g.Floats([1], -Steepness * Contrast)]);
+        // An anchor of the finest layer takes the best of the four grid lines of its 8-pixel cell.
+        logit = g.Node("MaxPool", [logit], null, NodeAttribute.Ints("kernel_shape", 4, 4), NodeAttribute.Ints("pads", 2, 2, 1, 1));
         var layers = new List<string>();
         foreach (var (cells, anchors, start, step) in new[] { (28, 2, 2, 4), (14, 2, 4, 8), (7, 6, 8, 16) })
         {
@@ -93,7 +96,7 @@ internal static class Models
         g.Output("regressors", Spread(g, scores, 0, 0, 44, 44, 0, 0, 0, 0, 0, 0, 0, 0), 1, 2254, 12);
         g.Output("classificators", scores, 1, 2254, 1);
         return g.Model(Stand + "Person detector in the MediaPipe output layout (decoder mediapipe-person-v1): a bright, "
-            + "isolated square of about 30-65 px in the 224x224 input (a window of 44x44 around an anchor at least 0.44 "
+            + "isolated square of about 32-65 px in the 224x224 input (a window of 44x44 around an anchor at least 0.44 "
             + "brighter than each 22-pixel band beside it) is a person.");
     }
 
