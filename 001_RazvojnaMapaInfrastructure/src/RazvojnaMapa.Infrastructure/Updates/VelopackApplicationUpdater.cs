@@ -19,17 +19,20 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
     const int RequiredFreeSpaceFactor = 3;
 
     readonly UpdateManager? _manager;
+    readonly IVelopackLocator? _locator;
     readonly string? _localSourceDirectory;
     public UpdateEnvironment Environment { get; }
 
     public VelopackApplicationUpdater(
         UpdateSource updateSource,
-        AppVersion assemblyVersion)
+        AppVersion assemblyVersion,
+        IVelopackLocator? locator = null)
     {
         ArgumentNullException.ThrowIfNull(updateSource);
         ArgumentNullException.ThrowIfNull(assemblyVersion);
 
-        var locator = VelopackLocator.IsCurrentSet ? VelopackLocator.Current : null;
+        locator ??= VelopackLocator.IsCurrentSet ? VelopackLocator.Current : null;
+        _locator = locator;
         var installed = locator?.CurrentlyInstalledVersion;
         var installedByVelopack = installed is not null && locator?.IsPortable == false;
 
@@ -70,10 +73,12 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
                 new SimpleWebSource(
                     updateSource.Location,
                     new MinimalDisclosureFileDownloader()),
-                options),
+                options,
+                locator),
             _ => new LatestOnlyUpdateManager(
                 new SimpleFileSource(new DirectoryInfo(updateSource.Location)),
-                options),
+                options,
+                locator),
         };
 
         _localSourceDirectory = updateSource.Kind == UpdateSourceKind.LocalDirectory
@@ -184,7 +189,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
 
     void EnsureEnoughDiskSpace(long packageSize)
     {
-        var packages = VelopackLocator.Current.PackagesDir ?? Environment.InstallationDirectory;
+        var packages = _locator?.PackagesDir ?? Environment.InstallationDirectory;
 
         if (string.IsNullOrEmpty(packages) || packageSize <= 0)
         {

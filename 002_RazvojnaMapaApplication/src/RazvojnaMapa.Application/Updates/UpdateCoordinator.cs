@@ -202,6 +202,7 @@ public sealed class UpdateCoordinator : IDisposable
 
         await _updater.DownloadUpdateAsync(update, progress, cancellationToken)
             .ConfigureAwait(false);
+        cancellationToken.ThrowIfCancellationRequested();
     }
 
     private async Task InstallCoreAsync(CancellationToken cancellationToken)
