@@ -866,10 +866,10 @@ public sealed class LocalizationService : ObservableObject {
         ValidationProblem.InvalidText => ValInvalidText,
         ValidationProblem.InvalidEmail => ValInvalidEmail,
         ValidationProblem.InvalidDateRange => ValInvalidDateRange,
-        ValidationProblem.OutsideWorkingYear => ValOutsideYear,
+        ValidationProblem.OutsideYear => ValOutsideYear,
         ValidationProblem.InFuture => ValInFuture,
         ValidationProblem.TooManyGuardians => ValTooManyGuardians,
-        ValidationProblem.ChildrenOutsideWorkingYear => ValChildrenOutsideYear,
+        ValidationProblem.ChildrenOutsideYear => ValChildrenOutsideYear,
         _ => ValInvalidText,
     };
 
@@ -881,7 +881,7 @@ public sealed class LocalizationService : ObservableObject {
             string.Format(Culture, WsStatusNewerVersionFormat, "Mraz"),
         WorkspaceOpenStatus.Damaged => WsStatusDamaged,
         WorkspaceOpenStatus.RegistryUnreadable => WsStatusRegistryUnreadable,
-        WorkspaceOpenStatus.AlreadyWorkspace => WsStatusAlreadyAWorkspace,
+        WorkspaceOpenStatus.AlreadyAWorkspace => WsStatusAlreadyAWorkspace,
         WorkspaceOpenStatus.FolderNotEmpty => WsStatusFolderNotEmpty,
         WorkspaceOpenStatus.ProtectedLocation => WsStatusProtectedLocation,
         WorkspaceOpenStatus.InUse => WsStatusInUse,

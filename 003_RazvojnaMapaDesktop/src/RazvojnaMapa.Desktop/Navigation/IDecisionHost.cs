@@ -2,5 +2,5 @@ namespace RazvojnaMapa.Desktop.Navigation;
 
 public interface IDecisionHost
 {
-    Task<string> AskAsync(string title, string message, IReadOnlyList<DecisionOption> options);
+    Task<string?> AskAsync(string title, string message, IReadOnlyList<DecisionOption> options);
 }

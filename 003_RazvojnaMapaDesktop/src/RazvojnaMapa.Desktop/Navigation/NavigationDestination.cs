@@ -2,6 +2,7 @@ namespace RazvojnaMapa.Desktop.Navigation;
 
 public enum NavigationDestination
 {
+    None,
     Home,
     Children,
     Materials,

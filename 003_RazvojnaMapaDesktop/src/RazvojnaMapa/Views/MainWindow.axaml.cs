@@ -30,27 +30,6 @@ namespace RazvojnaMapa.Desktop.Views;
 
 public partial class MainWindow : Window
 {
-    private static void AttachSupportWindow(SupportViewModel support, SupportWindow window)
-    {
-        void OnSupportPropertyChanged(object? sender, PropertyChangedEventArgs args)
-        {
-            if (args.PropertyName == "IsAvailable" && OperatingSystem.IsWindows() && !support.IsAvailable)
-            {
-                window.Close();
-            }
-        }
-
-        support.PropertyChanged += OnSupportPropertyChanged;
-        window.Closed += (_, _) =>
-        {
-            support.PropertyChanged -= OnSupportPropertyChanged;
-            if (OperatingSystem.IsWindows())
-            {
-                support.End();
-            }
-        };
-    }
-
     private static IDataTemplate[] CreatePageTemplates() =>
     [
         new FuncDataTemplate<HomePageViewModel>((_, _) => new HomePageView()),

@@ -52,7 +52,7 @@ public partial class SettingsPageView : UserControl
             || SettingsScroll.Viewport.Height <= 0) return;
 
         _model.PendingSection = null;
-        if (section is SettingsSection.Online) OnlineToggle.Focus();
+        if (section is SettingsSection.MobileUpload) OnlineToggle.Focus();
         target.BringIntoView(new Avalonia.Rect(
             0, 0, target.Bounds.Width, Math.Min(target.Bounds.Height, SettingsScroll.Viewport.Height)));
     }

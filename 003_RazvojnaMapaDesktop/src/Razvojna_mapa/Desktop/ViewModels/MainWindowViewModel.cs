@@ -351,8 +351,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDecisionHost
         string? answer = await AskAsync(
             Text.ImportUnfinishedTitle,
             string.Format(Text.Culture, Text.ImportCloseText, AppName),
-            [new DecisionOption("close", Text.ImportCloseConfirm, IsDestructive: true),
-             new DecisionOption("back", Text.ImportBack, IsPrimary: true)]);
+            [new DecisionOption("close", Text.ImportCloseConfirm, Danger: true),
+             new DecisionOption("back", Text.ImportBack, Primary: true)]);
         if (answer == "close")
         {
             return true;
@@ -377,8 +377,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDecisionHost
         return await AskAsync(
             Text.ImportUnfinishedTitle,
             Text.ImportWorkspaceText,
-            [new DecisionOption("replace", Text.ImportDiscard, IsDestructive: true),
-             new DecisionOption("back", Text.ImportBack, IsPrimary: true)]) == "replace";
+            [new DecisionOption("replace", Text.ImportDiscard, Danger: true),
+             new DecisionOption("back", Text.ImportBack, Primary: true)]) == "replace";
     }
 
     private ViewModelBase GetOrCreatePage(NavigationDestination destination)

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -162,13 +163,30 @@ public partial class MainWindow : Window
             shell.Text.Culture.Name, module, record, shell.Online?.DiagnosticReference);
         support.Begin(SupportScreenshot.Capture(this), context);
         var window = new SupportWindow { DataContext = support };
-        support.PropertyChanged += (_, args) =>
-        {
-            if (args.PropertyName == nameof(SupportViewModel.IsSent) && support.IsSent) window.Close();
-        };
-        window.Closed += (_, _) => support.Close();
+        AttachSupportWindow(support, window);
         window.ShowDialog(this);
         return window;
+    }
+
+    private static void AttachSupportWindow(SupportViewModel support, SupportWindow window)
+    {
+        void OnSupportPropertyChanged(object? sender, PropertyChangedEventArgs args)
+        {
+            if (args.PropertyName == "IsAvailable" && OperatingSystem.IsWindows() && !support.IsAvailable)
+            {
+                window.Close();
+            }
+        }
+
+        support.PropertyChanged += OnSupportPropertyChanged;
+        window.Closed += (_, _) =>
+        {
+            support.PropertyChanged -= OnSupportPropertyChanged;
+            if (OperatingSystem.IsWindows())
+            {
+                support.End();
+            }
+        };
     }
 
     private void OpenUpdateControls(object? sender, RoutedEventArgs args)

@@ -147,10 +147,10 @@ public sealed partial class WorkspaceViewModel : ViewModelBase, IDisposable
                     TransferChildren
                         ? TransferChoices.Where(child => child.Selected).Select(child => child.Child.Id).ToArray()
                         : Array.Empty<Guid>(),
-                    includeKindergarten: TransferKindergarten,
-                    includeEducators: TransferEducators,
-                    includeGuardians: TransferChildren && TransferGuardians,
-                    includePortraits: TransferChildren && TransferPortraits)
+                    CopyKindergarten: TransferKindergarten,
+                    CopyEducators: TransferEducators,
+                    CopyGuardians: TransferChildren && TransferGuardians,
+                    CopyPortraits: TransferChildren && TransferPortraits)
                 : null;
             var result = await _manager.CreateAsync(SetupFolder, setup, transfer);
             if (result.IsOpen)
@@ -196,7 +196,7 @@ public sealed partial class WorkspaceViewModel : ViewModelBase, IDisposable
     [RelayCommand(CanExecute = nameof(CanAct))]
     private async Task RetryAsync()
     {
-        if (_manager is not null && _recoveryStatus is WorkspaceOpenStatus.MigrationNeedsRetry or WorkspaceOpenStatus.FolderInUse
+        if (_manager is not null && _recoveryStatus is WorkspaceOpenStatus.MigrationSuspended or WorkspaceOpenStatus.InUse
             && RecoveryFolder is { } folder)
         {
             await OpenAsync(folder, retryMigration: true);
@@ -277,7 +277,7 @@ public sealed partial class WorkspaceViewModel : ViewModelBase, IDisposable
         var masterData = await store.GetMasterDataAsync();
         if (Store is not null && !ReferenceEquals(Store, store))
         {
-            await Store.SuspendAsync();
+            await Store.SuspendAsync(CancellationToken.None);
         }
         Adopt(store, masterData);
     }
@@ -388,7 +388,7 @@ public sealed partial class WorkspaceViewModel : ViewModelBase, IDisposable
         catch (Exception ex) when (ex is IOException or SqliteException or InvalidOperationException or UnauthorizedAccessException)
         {
             TransferChildren = false;
-            SetSetupProblem(WorkspaceOpenStatus.ReadFailed);
+            SetSetupProblem(WorkspaceOpenStatus.AccessDenied);
         }
         finally
         {
