@@ -70,12 +70,12 @@ public sealed partial class UpdateViewModel : ViewModelBase, System.IDisposable
     [RelayCommand]
     private System.Threading.Tasks.Task<bool> ExecuteActionAsync() => _coordinator.State.Status switch
     {
-        UpdateStatus.Available or UpdateStatus.Ready => _coordinator.InstallUpdateAsync(),
+        UpdateStatus.UpdateAvailable or UpdateStatus.ReadyToInstall => _coordinator.InstallUpdateAsync(),
         UpdateStatus.Failed => _coordinator.RetryAsync(),
         _ => _coordinator.CheckForUpdateAsync(),
     };
 
-    public bool CanCheckAgain => Status is UpdateStatus.Available or UpdateStatus.Ready;
+    public bool CanCheckAgain => Status is UpdateStatus.UpdateAvailable or UpdateStatus.ReadyToInstall;
 
     [RelayCommand]
     private System.Threading.Tasks.Task<bool> CheckAgainAsync() => _coordinator.CheckForUpdateAsync();
@@ -91,15 +91,15 @@ public sealed partial class UpdateViewModel : ViewModelBase, System.IDisposable
         var version = state.AvailableVersion?.ToString();
         (string Status, string? Action) text = state.Status switch
         {
-            UpdateStatus.Unsupported => (DescribeUnsupported(_coordinator.Environment.Availability), null),
+            UpdateStatus.NotSupported => (DescribeUnsupported(_coordinator.Environment.Availability), null),
             UpdateStatus.Idle => (Text.UpdateIdle, Text.UpdateCheck),
             UpdateStatus.Checking => (Text.UpdateChecking, null),
             UpdateStatus.UpToDate => (Text.UpdateUpToDate, Text.UpdateCheck),
-            UpdateStatus.Available => (Format(Text.UpdateAvailableFormat, version), Text.UpdateInstall),
+            UpdateStatus.UpdateAvailable => (Format(Text.UpdateAvailableFormat, version), Text.UpdateInstall),
             UpdateStatus.Downloading => (
                 Format(Text.UpdateDownloadingFormat, (state.DownloadProgress ?? 0) / 100.0), null),
-            UpdateStatus.Ready => (Format(Text.UpdateReadyFormat, version), Text.UpdateInstall),
-            UpdateStatus.Applying => (Text.UpdatePreparing, null),
+            UpdateStatus.ReadyToInstall => (Format(Text.UpdateReadyFormat, version), Text.UpdateInstall),
+            UpdateStatus.PreparingRestart => (Text.UpdatePreparing, null),
             UpdateStatus.Failed => (
                 Format(Text.UpdateFailedFormat, DescribeError(state.ErrorKind)), Text.UpdateRetry),
             _ => (string.Empty, null),
@@ -141,11 +141,11 @@ public sealed partial class UpdateViewModel : ViewModelBase, System.IDisposable
         UpdateErrorKind.SecureConnection => Text.UpdateErrorSecureConnection,
         UpdateErrorKind.InvalidFeed => Text.UpdateErrorInvalidFeed,
         UpdateErrorKind.InvalidPackage => Text.UpdateErrorInvalidPackage,
-        UpdateErrorKind.DiskSpace => Text.UpdateErrorDiskSpace,
+        UpdateErrorKind.InsufficientDiskSpace => Text.UpdateErrorDiskSpace,
         UpdateErrorKind.AccessDenied => Text.UpdateErrorAccessDenied,
-        UpdateErrorKind.InProgress => Text.UpdateErrorInProgress,
+        UpdateErrorKind.UpdateInProgress => Text.UpdateErrorInProgress,
         UpdateErrorKind.NotSupported => Text.UpdateErrorNotSupported,
-        UpdateErrorKind.ShutdownFailed => Text.UpdateErrorShutdown,
+        UpdateErrorKind.ShutdownPreparation => Text.UpdateErrorShutdown,
         _ => Text.UpdateErrorUnknown,
     };
 }
