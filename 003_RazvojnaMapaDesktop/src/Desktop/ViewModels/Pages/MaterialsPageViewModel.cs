@@ -39,11 +39,25 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
     /// <summary>Kept for cards the table virtualizes away, so panning does not decode them again.</summary>
     private readonly ThumbnailCache _cache;
     private Guid? _anchor;
-    private ThumbnailSize _size = GalleryPreferences.Load().Size;
+    private ThumbnailSize _size = GalleryPreferences.ThumbnailSize;
 
     public MaterialsPageViewModel(WorkspaceViewModel workspace)
         : this(workspace, (store, id, token) => store.TryOpenImageAsync(id, token))
     {
+    }
+
+    public MaterialsPageViewModel(
+        WorkspaceViewModel workspace,
+        Func<IMaterialLibrary, Guid, CancellationToken, Task<Stream?>> openImage)
+    {
+        _workspace = workspace ?? throw new ArgumentNullException(nameof(workspace));
+        _openImage = openImage ?? throw new ArgumentNullException(nameof(openImage));
+        _cache = new ThumbnailCache(200);
+        KindFilters = [.. Enum.GetValues<MaterialKind>().Select(NewKind)];
+        CompositionFilters = [.. Enum.GetValues<PhotoComposition>().Select(NewComposition)];
+        CompositionOptions = [.. Enum.GetValues<PhotoComposition>()
+            .Where(value => value != PhotoComposition.NotAnalyzed)
+            .Select(Option)];
     }
 
     /// <inheritdoc cref="ThumbnailSize"/>
@@ -135,7 +149,7 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
         set { if (value != null && value.Sort != _sort) Sort = value.Sort; }
     }
 
-    private MaterialSort _sort = GalleryPreferences.Load().Sort;
+    private MaterialSort _sort = GalleryPreferences.Sort;
     private IReadOnlyList<MaterialSummary> _storeOrder = [];
 
     /// <summary>Reorders the current result without querying again; the choice is remembered with the tile size.</summary>
@@ -234,6 +248,9 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
     public ObservableCollection<TagChoice> CustomTags { get; } = [];
     public IReadOnlyList<CompositionChoice> CompositionFilters { get; }
 
+    /// <summary>Compositions a correction of the selected photos can choose.</summary>
+    public IReadOnlyList<CompositionOption> CompositionOptions { get; }
+
     /// <summary>Cheaper than enumerating four collections to ask a boolean question.</summary>
     public bool HasActiveFilters =>
         NewOnly || UntaggedOnly || !string.IsNullOrWhiteSpace(Search)
@@ -263,6 +280,8 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
     public bool HasKindFilters => KindFilterCount > 0;
     public bool HasChildFilters => ChildFilterCount > 0;
     public bool HasTagFilters => TagFilterCount > 0;
+    /// <inheritdoc cref="KindFilterCount"/>
+    public int MoreFilterCount => (UntaggedOnly ? 1 : 0) + (FromDate != null ? 1 : 0) + (ToDate != null ? 1 : 0);
     public bool HasMoreFilters => MoreFilterCount > 0;
 
     public string KindFilterLabel => Counted(Text.MaterialsFilterType, KindFilterCount);
@@ -1335,7 +1354,7 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
     public bool IsReviewingFaces => _reviewQueue != null;
 
     /// <summary>Any step that reads a photo's faces waits here, since a fresh workspace starts with none loaded.</summary>
-    public Task PrepareFacesAsync() => _faces?.LoadAsync(retryAbsent: true) ?? Task.CompletedTask;
+    public Task PrepareFacesAsync() => _faces?.LoadAsync(checkModel: true) ?? Task.CompletedTask;
 
     /// <summary>Only the library's own definition decides which of the selection are photos at all.</summary>
     [RelayCommand]
@@ -1504,7 +1523,7 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
             CloseDetail();
             SetStatus("FacesReviewDone");
         }
-        _faces?.LoadAsync(retryAbsent: false);
+        _faces?.LoadAsync(checkModel: false);
     });
 
     /// <summary>
@@ -1587,7 +1606,7 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
         Text.NoteLeaveText,
         [
             new DecisionOption("save", Text.LeaveSave, Primary: true),
-            new DecisionOption("discard", Text.LeaveDiscard, Destructive: true),
+            new DecisionOption("discard", Text.LeaveDiscard, Danger: true),
             new DecisionOption("continue", Text.LeaveContinue),
         ]);
 
@@ -1680,6 +1699,8 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
     /// <inheritdoc cref="TypeFilterSummary"/>
     public string? TagFilterSummary => Active(CustomTags.Count(tag => tag.IsSelected));
     public string? MoreFilterSummary => Active(UntaggedOnly ? 1 : 0);
+    /// <inheritdoc cref="TypeFilterSummary"/>
+    public string? DateFilterSummary => Active((FromDate != null ? 1 : 0) + (ToDate != null ? 1 : 0));
 
     /// <summary>The control's own badge, so the header shows how much is filtered without opening the popover.</summary>
     public string? FilterBadge => ActiveFilters.Count > 0 ? ActiveFilters.Count.ToString(Text.Culture) : null;
@@ -1694,7 +1715,7 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
         nameof(CompositionFilterSummary),
         nameof(TagFilterSummary),
         nameof(MoreFilterSummary),
-        "DateFilterSummary",
+        nameof(DateFilterSummary),
         nameof(FilterBadge),
         nameof(FilterBadgeDescription),
     ];
@@ -1815,14 +1836,14 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
         if (details != null)
         {
             rows.Add(new(Text.MaterialsPropSource,
-                details.Source == CaptureSource.Computer ? Text.MaterialsPropSourceDesktop : Text.MaterialsFromPhone));
+                details.Source == CaptureSource.Desktop ? Text.MaterialsPropSourceDesktop : Text.MaterialsFromPhone));
         }
         rows.Add(new(Text.MaterialsPropChildren, card.Summary.Children.Count == 0 ? "–" : string.Join(", ", card.Summary.Children.Select(ChildName))));
         rows.Add(new(Text.MaterialsPropTags, card.Summary.Tags.Count == 0 ? "–" : string.Join(", ", card.Summary.Tags.Select(TagName))));
         if (card.IsPhoto)
         {
             rows.Add(new(Text.MaterialsPropAnalysis,
-                card.Summary.Composition == PhotoComposition.Unanalyzed
+                card.Summary.Composition == PhotoComposition.NotAnalyzed
                     ? Text.CompositionNotAnalyzed
                     : CompositionChoice.Name(Text, card.Summary.Composition)
                         + (card.Summary.CompositionIsManual ? " (" + Text.MaterialsPropCorrected + ")" : "")

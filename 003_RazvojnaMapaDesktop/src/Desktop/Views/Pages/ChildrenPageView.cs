@@ -80,7 +80,7 @@ public partial class ChildrenPageView : UserControl {
                     return bytes;
                 });
                 await store.SetPortraitAsync(form.ChildId, new Application.Documentation.CaptureFile(
-                    file.Name, Application.Documentation.MaterialKind.Image, () => new MemoryStream(data, writable: false)));
+                    file.Name, Application.Documentation.MaterialKind.Photo, () => new MemoryStream(data, writable: false)));
                 form.PortraitRemovalPending = false;
                 form.SetPortraitStatus(true);
                 await model.PortraitChangedAsync(form.ChildId);

@@ -67,7 +67,7 @@ public sealed partial class MaterialDetailViewModel : ViewModelBase, IDisposable
     ///<summary>Gets the origin.</summary>
     public string Origin => _details.Source switch
     {
-        CaptureSource.Phone => Text.MaterialsFromPhone,
+        CaptureSource.Educator => Text.MaterialsFromPhone,
         CaptureSource.Guardian => Text.MaterialsFromGuardian,
         _ => Text.MaterialsFromComputer
     };
@@ -176,9 +176,9 @@ public sealed partial class MaterialDetailViewModel : ViewModelBase, IDisposable
     ///<summary>Gets the face summary.</summary>
     public string? FaceSummary => !IsPhoto ? null : FaceState switch
     {
-        FaceAnalysisState.Found => string.Format(Text.Culture, Text.FacesFoundFormat,
+        FaceAnalysisState.Faces => string.Format(Text.Culture, Text.FacesFoundFormat,
             Faces.Count, PendingFaceCount),
-        FaceAnalysisState.None => Text.FacesNone,
+        FaceAnalysisState.NoFaces => Text.FacesNone,
         FaceAnalysisState.Failed => Text.FacesFailed,
         FaceAnalysisState.Unavailable => Text.FacesUnavailable,
         _ => Text.FacesNotAnalyzed,
@@ -202,7 +202,16 @@ public sealed partial class MaterialDetailViewModel : ViewModelBase, IDisposable
     [ObservableProperty, NotifyPropertyChangedFor(nameof(FaceChildChoices))]
     public partial string? FaceChildFilter { get; set; }
     ///<summary>Gets the composition.</summary>
-    public PhotoComposition Composition => _analysis?.Composition ?? PhotoComposition.Unknown;
+    public PhotoComposition Composition => _analysis?.Composition ?? PhotoComposition.NotAnalyzed;
+
+    ///<summary>Indicates whether a person has corrected the composition.</summary>
+    public bool HasManualComposition => _analysis?.Manual is not null;
+
+    ///<summary>Gets the compositions a correction can choose, the current one marked.</summary>
+    public IReadOnlyList<CompositionOption> CompositionOptions =>
+        [.. Enum.GetValues<PhotoComposition>()
+            .Where(value => value != PhotoComposition.NotAnalyzed)
+            .Select(CreateCompositionOption)];
 
     ///<summary>Gets the composition text.</summary>
     public string CompositionText
@@ -213,7 +222,7 @@ public sealed partial class MaterialDetailViewModel : ViewModelBase, IDisposable
             if (HasManualComposition)
                 return string.Format(Text.Culture, Text.CompositionManualFormat, automatic);
             FaceAnalysis? analysis = _analysis;
-            return analysis is not { Automatic: not PhotoComposition.Unknown } ? automatic : string.Format(
+            return analysis is not { Automatic: not PhotoComposition.NotAnalyzed } ? automatic : string.Format(
                 Text.Culture, Text.CompositionAutomaticFormat,
                 automatic, analysis.FaceCount, analysis.PersonCount);
         }

@@ -11,14 +11,8 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RazvojnaMapa.Application.Associations;
 using RazvojnaMapa.Application.Documentation;
-using RazvojnaMapa.Application.Relations;
-using RazvojnaMapa.Desktop.Components;
-using RazvojnaMapa.Desktop.Dialogs;
-using RazvojnaMapa.Desktop.Features;
 using RazvojnaMapa.Desktop.Localization;
-using RazvojnaMapa.Desktop.ViewModels.Dialogs;
 
 namespace RazvojnaMapa.Desktop.ViewModels.Pages;
 

@@ -20,6 +20,7 @@ public sealed partial class FaceRegionViewModel : ViewModelBase
     public bool IsPending => Region.Pending;
     public bool IsIgnored => Region.Ignored;
     public Guid? ChildId => Region.ChildId;
+    public bool IsAssigned => ChildId is not null;
     public string Label => ChildId is { } id && _owner.ChildName(id) is { Length: > 0 } name
         ? name : IsIgnored ? Text.FacesIgnoredLabel : Number.ToString(Text.Culture);
     public string AutomationName => string.Format(
