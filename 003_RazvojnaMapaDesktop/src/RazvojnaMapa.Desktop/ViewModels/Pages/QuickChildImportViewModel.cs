@@ -243,15 +243,23 @@ public sealed partial class QuickChildImportViewModel : ViewModelBase
             return;
         }
 
+        bool hadHeader = _detected is { Header: true };
         _detected = detected;
-        if (detected is not { } found)
-        {
-            return;
-        }
 
         _detecting = true;
         try
         {
+            if (detected is not { } found)
+            {
+                // Zaglavlje prepoznato u prijašnjem tekstu ne preskače prvi redak novog.
+                if (hadHeader)
+                {
+                    HasHeaderRow = false;
+                }
+
+                return;
+            }
+
             SelectedDelimiterIndex = (int)found.Delimiter;
             HasHeaderRow = found.Header;
 
