@@ -67,7 +67,7 @@ public sealed partial class MaterialDetailViewModel : ViewModelBase, IDisposable
     ///<summary>Gets the origin.</summary>
     public string Origin => _details.Source switch
     {
-        CaptureSource.Educator => Text.MaterialsFromPhone,
+        CaptureSource.Educator or CaptureSource.Import => Text.MaterialsFromPhone,
         CaptureSource.Guardian => Text.MaterialsFromGuardian,
         _ => Text.MaterialsFromComputer
     };
