@@ -60,7 +60,7 @@ internal static class UploadEnvelope
         using var head = Parse(header, 6);
         JsonElement value = head.RootElement;
         if (!value[4].TryGetInt32(out int length) || value[4].GetRawText() != length.ToString(System.Globalization.CultureInfo.InvariantCulture) ||
-            length < (bin is null ? -1 : 0) || length > MaxFile || length < 0 == (bin is null) ||
+            length < (bin is null ? -1 : 0) || length > MaxFile || length < 0 != (bin is null) ||
             (bin is not null && bin.CanSeek && bin.Length - bin.Position != length) ||
             metadata.Length is < TagSize or > 65_536 + TagSize ||
             tags.Length != Count(length) * TagSize)

@@ -120,6 +120,93 @@ internal sealed class OnlineSync(OnlineClient client, string directory)
             }, false, token);
     }
 
+    /// <summary>Imports the phone packages waiting in the inbox into the workspace, exactly once: each batch
+    /// is reserved for one workspace in the journal, submitted in parts and acknowledged afterwards. A batch
+    /// with parts still missing waits <see cref="IncompleteBatchWait"/>. Returns the packages imported.</summary>
+    internal async Task<int> ImportAsync(InstallationIdentity identity, Guid epoch,
+        UploadCapability capability, WorkspaceStore store, CancellationToken token)
+    {
+        Rejected = 0; StorageFull = false; ImportFailed = false; ImportRecoveryRequired = false; UnresolvedTags = 0;
+        var inbox = await client.SendAsync(identity, "/v1/inbox", epoch, null, false, token);
+        var listed = inbox.GetProperty("items").EnumerateArray().Select(item => new Listed(
+            item.GetProperty("id").GetString() ?? throw new InvalidDataException("Invalid inbox item."),
+            item.GetProperty("package").GetGuid(), item.GetProperty("batch").GetGuid(),
+            item.GetProperty("size").GetInt64(),
+            DateTimeOffset.FromUnixTimeSeconds(item.GetProperty("created").GetInt64()),
+            item.GetProperty("cfg").GetBytesFromBase64())).ToList();
+        if (listed.Count == 0) return 0;
+
+        var workspace = await store.GetWorkspaceIdAsync();
+        var key = workspace.ToString("N");
+        var children = (await store.GetChildrenAsync()).Select(child => child.Id).ToHashSet();
+        var staging = Path.Combine(directory, "relay-staging");
+        if (Directory.Exists(staging)) foreach (var stale in Directory.EnumerateFiles(staging)) TryDelete(stale);
+        Directory.CreateDirectory(staging);
+        var macKey = capability.MacKey();
+        var downloads = new Counter(listed.Count(item => item.Size > 0));
+        var imported = 0;
+        using var journal = new RelayImportJournal(directory, identity.Id);
+        try
+        {
+            foreach (var batch in listed.GroupBy(item => item.Batch))
+            {
+                var opened = new List<Opened>();
+                try
+                {
+                    foreach (var item in batch.OrderBy(item => item.Created))
+                    {
+                        if (await OpenAsync(identity, epoch, macKey, staging, item, downloads, token) is { } open)
+                            opened.Add(open);
+                        else
+                        {
+                            Rejected++;
+                            await AckAsync(identity, epoch, item.Id, token);
+                        }
+                    }
+                    if (opened.Count == 0) continue;
+                    var count = opened[0].Meta.Count;
+                    var complete = opened.Select(item => item.Meta.Index).Distinct().Count() >= count;
+                    if (!complete && batch.Min(item => item.Created) + IncompleteBatchWait > DateTimeOffset.UtcNow) continue;
+
+                    var resolved = journal.Reserve(batch.Key, key, count, opened.ToDictionary(
+                        item => item.Item.Package, item => new RelayImportPart(item.Digest, item.Meta.Index)));
+                    if (resolved != key)
+                    {
+                        // Reserved for another workspace: it is finished there, or waits until that one is open.
+                        if (!opened.All(item => journal.IsCommitted(item.Item.Package))) { ImportRecoveryRequired = true; continue; }
+                    }
+                    else
+                    {
+                        var (tags, missing) = ResolveTags(opened, workspace, children);
+                        UnresolvedTags += missing;
+                        var pending = opened.Where(item => !journal.IsCommitted(item.Item.Package))
+                            .OrderBy(item => item.Meta.Index).ToList();
+                        foreach (var part in Parts(pending))
+                        {
+                            var capture = Build(batch.Key, part, opened, tags);
+                            if (capture is { Text.Length: > 0 } && await store.HasImportedNoteAsync(batch.Key))
+                                capture = capture with { Text = "" };
+                            if (capture is not null && (capture.Text.Length > 0 || capture.Files.Count > 0)
+                                && await store.SubmitAuthenticatedAsync(new AuthenticatedCapture(identity.Id,
+                                    part.Select(item => new ImportedPackage(item.Item.Package, item.Digest)).ToList(), capture), token))
+                                imported += part.Count;
+                            journal.MarkCommitted(part.Select(item => item.Item.Package));
+                        }
+                    }
+                    foreach (var item in opened) await AckAsync(identity, epoch, item.Item.Id, token);
+                }
+                catch (MaterialStorageFullException) { StorageFull = true; break; }
+                catch (Exception error) when (error is InvalidDataException or ArgumentException) { ImportFailed = true; }
+                finally
+                {
+                    foreach (var item in opened) if (item.File is not null) TryDelete(item.File);
+                }
+            }
+        }
+        finally { CryptographicOperations.ZeroMemory(macKey); }
+        return imported;
+    }
+
     private async Task<Opened?> OpenAsync(InstallationIdentity identity, Guid epoch,
         byte[] macKey, string staging, Listed item, Counter downloads,
         CancellationToken token)
@@ -208,13 +295,13 @@ internal sealed class OnlineSync(OnlineClient client, string directory)
         var files = part.Where(item => item.File is not null).Select(item =>
         {
             var name = SafeName(item.Meta);
-            var suggested = item.Meta.Kind == "photo" ? MaterialKind.Photo : MaterialRules.Classify(name) ?? MaterialKind.Other;
+            var suggested = item.Meta.Kind == "photo" ? MaterialKind.Photo : MaterialRules.Classify(name) ?? MaterialKind.Document;
             return new CaptureFile(name, suggested, () => File.OpenRead(item.File!), item.Meta.Captured);
         }).ToList();
         if (files.Count == 0 && note.Length == 0) return null;
         var captured = part.Concat(all).Min(item => item.Meta.Captured);
         return new IncomingCapture(
-            batch, note, captured, CaptureSource.IosShare, files, sender, context, children);
+            batch, note, captured, CaptureSource.Import, files, sender, context, children);
     }
 
     internal static (IReadOnlyList<Guid> Tags, int Missing) ResolveTags(IEnumerable<UploadMetadata> metas,

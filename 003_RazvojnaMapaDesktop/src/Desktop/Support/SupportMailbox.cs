@@ -14,6 +14,7 @@ internal sealed class SupportMailbox
     internal const int PendingLimit = 16;
     internal const int AttachmentLimit = 1024 * 1024;
     internal const int PendingAttachmentLimit = 4;
+    internal const int MaximumFailures = 8;
     private const int WrappedSize = 384;
     private const int Header = 413;
     private const int FileLimit = 1024 * 1024;
@@ -60,7 +61,7 @@ internal sealed class SupportMailbox
         }
     }
 
-    internal InstallationIdentity OpenIdentity() => InstallationIdentity.Open(_identityPath, create: false);
+    internal InstallationIdentity OpenIdentity() => InstallationIdentity.Open(_identityPath, initialize: false);
 
     internal static bool ValidText(string? value) =>
         !string.IsNullOrEmpty(value) && value.Trim(' ', '\t', '\r', '\n').Length > 0 &&

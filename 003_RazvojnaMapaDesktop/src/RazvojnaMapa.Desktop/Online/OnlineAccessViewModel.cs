@@ -329,6 +329,11 @@ public sealed partial class OnlineAccessViewModel : ViewModelBase, IDisposable
         { DiagnosticReference = null; Connection = OnlineConnection.IdentityError; return false; }
         finally { CheckingConnection = false; _gate.Release(); }
     }
+    private async Task PublishRosterAsync(InstallationIdentity identity, OnlineStatus status, RosterAccess roster, CancellationToken token)
+    {
+        var next = await _sync.PublishRosterAsync(identity, status, roster, Workspace?.Store, DateOnly.FromDateTime(DateTime.Now), token);
+        if (next is not null) Apply(next);
+    }
     private async Task ImportAsync(InstallationIdentity identity, Guid epoch, UploadCapability capability, CancellationToken token)
     {
         var store = Workspace?.Store;

@@ -1,5 +1,4 @@
 using System.Net.Http;
-using RazvojnaMapa.Infrastructure.Online;
 
 namespace RazvojnaMapa.Desktop.Online;
 
