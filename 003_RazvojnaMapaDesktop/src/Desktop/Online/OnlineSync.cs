@@ -166,7 +166,9 @@ internal sealed class OnlineSync(OnlineClient client, string directory)
                     if (opened.Count == 0) continue;
                     var count = opened[0].Meta.Count;
                     var complete = opened.Select(item => item.Meta.Index).Distinct().Count() >= count;
-                    if (!complete && batch.Min(item => item.Created) + IncompleteBatchWait > DateTimeOffset.UtcNow) continue;
+                    // A batch whose first parts were imported already does not wait again for the rest.
+                    if (!complete && !journal.HasBatch(batch.Key)
+                        && batch.Min(item => item.Created) + IncompleteBatchWait > DateTimeOffset.UtcNow) continue;
 
                     var resolved = journal.Reserve(batch.Key, key, count, opened.ToDictionary(
                         item => item.Item.Package, item => new RelayImportPart(item.Digest, item.Meta.Index)));
@@ -177,10 +179,15 @@ internal sealed class OnlineSync(OnlineClient client, string directory)
                     }
                     else
                     {
+                        // Packages the workspace holds already (imported before the journal noted it) are done.
+                        var known = await store.GetImportedPackagesAsync(identity.Id, opened.Select(item => item.Item.Package).ToList());
+                        var done = opened.Where(item => known.TryGetValue(item.Item.Package, out var digest) && digest == item.Digest)
+                            .Select(item => item.Item.Package).ToList();
+                        if (done.Count > 0) journal.MarkCommitted(done);
                         var (tags, missing) = ResolveTags(opened, workspace, children);
-                        UnresolvedTags += missing;
                         var pending = opened.Where(item => !journal.IsCommitted(item.Item.Package))
                             .OrderBy(item => item.Meta.Index).ToList();
+                        if (pending.Count > 0) UnresolvedTags += missing;
                         foreach (var part in Parts(pending))
                         {
                             var capture = Build(batch.Key, part, opened, tags);
