@@ -19,27 +19,30 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
     const int RequiredFreeSpaceFactor = 3;
 
     readonly UpdateManager? _manager;
+    readonly IVelopackLocator? _locator;
     readonly string? _localSourceDirectory;
     public UpdateEnvironment Environment { get; }
 
     public VelopackApplicationUpdater(
         UpdateSource updateSource,
-        AppVersion assemblyVersion)
+        AppVersion assemblyVersion,
+        IVelopackLocator? locator = null)
     {
         ArgumentNullException.ThrowIfNull(updateSource);
         ArgumentNullException.ThrowIfNull(assemblyVersion);
 
-        var locator = VelopackLocator.IsCurrentSet ? VelopackLocator.Current : null;
+        locator ??= VelopackLocator.IsCurrentSet ? VelopackLocator.Current : null;
+        _locator = locator;
         var installed = locator?.CurrentlyInstalledVersion;
         var installedByVelopack = installed is not null && locator?.IsPortable == false;
 
         var availability = !installedByVelopack
-            ? UpdateAvailability.Disabled
+            ? UpdateAvailability.NotInstalled
             : updateSource.Kind switch
             {
-                UpdateSourceKind.None => UpdateAvailability.NotConfigured,
-                UpdateSourceKind.Invalid => UpdateAvailability.InvalidSource,
-                _ => UpdateAvailability.Enabled,
+                UpdateSourceKind.NotConfigured => UpdateAvailability.SourceNotConfigured,
+                UpdateSourceKind.Invalid => UpdateAvailability.SourceInvalid,
+                _ => UpdateAvailability.Supported,
             };
 
         var version = installedByVelopack
@@ -53,7 +56,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
             installedByVelopack ? locator!.Channel : null,
             installedByVelopack ? locator!.RootAppDir : null);
 
-        if (availability != UpdateAvailability.Enabled)
+        if (availability != UpdateAvailability.Supported)
         {
             return;
         }
@@ -70,13 +73,15 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
                 new SimpleWebSource(
                     updateSource.Location,
                     new MinimalDisclosureFileDownloader()),
-                options),
+                options,
+                locator),
             _ => new LatestOnlyUpdateManager(
                 new SimpleFileSource(new DirectoryInfo(updateSource.Location)),
-                options),
+                options,
+                locator),
         };
 
-        _localSourceDirectory = updateSource.Kind == UpdateSourceKind.Path
+        _localSourceDirectory = updateSource.Kind == UpdateSourceKind.LocalDirectory
             ? updateSource.Location
             : null;
     }
@@ -88,7 +93,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
         if (_localSourceDirectory is not null && !Directory.Exists(_localSourceDirectory))
         {
             throw new UpdateException(
-                UpdateErrorKind.Feed,
+                UpdateErrorKind.InvalidFeed,
                 $"The local update directory '{_localSourceDirectory}' is not available.");
         }
 
@@ -107,7 +112,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
                     out var version))
             {
                 throw new UpdateException(
-                    UpdateErrorKind.Manifest,
+                    UpdateErrorKind.InvalidFeed,
                     "The release feed contains an invalid version.");
             }
 
@@ -170,7 +175,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
         if (pending is null)
         {
             throw new UpdateException(
-                UpdateErrorKind.Verification,
+                UpdateErrorKind.InvalidPackage,
                 "No downloaded update is waiting to be applied.");
         }
 
@@ -179,12 +184,12 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
 
     UpdateManager RequireManager() =>
         _manager ?? throw new UpdateException(
-            UpdateErrorKind.Disabled,
+            UpdateErrorKind.NotSupported,
             "Updates are not supported in this installation.");
 
     void EnsureEnoughDiskSpace(long packageSize)
     {
-        var packages = VelopackLocator.Current.PackagesDir ?? Environment.InstallationDirectory;
+        var packages = _locator?.PackagesDir ?? Environment.InstallationDirectory;
 
         if (string.IsNullOrEmpty(packages) || packageSize <= 0)
         {
@@ -204,7 +209,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
         if (available < required)
         {
             throw new UpdateException(
-                UpdateErrorKind.DiskSpace,
+                UpdateErrorKind.InsufficientDiskSpace,
                 $"At least {required} bytes of free space are required, {available} available.");
         }
     }
@@ -228,7 +233,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
         if (exception is ChecksumFailedException)
         {
             return new UpdateException(
-                UpdateErrorKind.Verification,
+                UpdateErrorKind.InvalidPackage,
                 exception.Message,
                 exception);
         }
@@ -236,7 +241,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
         if (exception is AcquireLockFailedException)
         {
             return new UpdateException(
-                UpdateErrorKind.ApplyBusy,
+                UpdateErrorKind.UpdateInProgress,
                 exception.Message,
                 exception);
         }
@@ -244,7 +249,7 @@ public sealed class VelopackApplicationUpdater : IApplicationUpdater
         if (exception is NotInstalledException)
         {
             return new UpdateException(
-                UpdateErrorKind.Disabled,
+                UpdateErrorKind.NotSupported,
                 exception.Message,
                 exception);
         }
