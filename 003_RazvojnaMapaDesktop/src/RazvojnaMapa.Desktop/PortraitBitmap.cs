@@ -17,7 +17,7 @@ internal static class PortraitBitmap
         int narrowWidth;
         try
         {
-            using var codec = SKCodec.Create(new SKManagedStream(stream, ownsStream: false));
+            using var codec = SKCodec.Create(new SKManagedStream(stream, disposeManagedStream: false));
             if (codec is null || codec.Info.Width <= 0 || codec.Info.Height <= 0 ||
                 (long)codec.Info.Width * codec.Info.Height > 64_000_000 ||
                 Math.Max(codec.Info.Width, codec.Info.Height) > 16_000)
