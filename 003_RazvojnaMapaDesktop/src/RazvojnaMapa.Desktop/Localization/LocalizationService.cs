@@ -1048,7 +1048,9 @@ public sealed class SupportedLanguage : INotifyPropertyChanged {
     public string? CultureName { get; }
     public CultureInfo ResourceCulture { get; }
     public string? PreferenceId { get; }
-    public string Label => LocalizationService.Current.Get(LabelKey);
+    public string Label => CultureName is null
+        ? LocalizationService.Current.LanguageAutomatic
+        : LocalizationService.Current.Get(LabelKey);
     public string LabelKey { get; }
     public bool IsIncomplete { get; }
 
