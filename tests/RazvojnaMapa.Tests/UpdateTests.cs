@@ -16,12 +16,12 @@ public sealed class UpdateTests : IDisposable
     private readonly string _root = Directory.CreateTempSubdirectory("razvojnamapa-tests-").FullName;
     private readonly FakeShutdown _shutdown = new();
 
-    private string Feed => Path.Combine(_root, "feed");
+    internal string Feed => Path.Combine(_root, "feed");
 
     private string Packages => Path.Combine(_root, "app", "packages");
 
     // Velopack's own stand-in for an installed copy of version 1.0.0 on the "stable" channel.
-    private TestVelopackLocator InstalledCopy()
+    internal TestVelopackLocator InstalledCopy()
     {
         var app = Directory.CreateDirectory(Path.Combine(_root, "app")).FullName;
         Directory.CreateDirectory(Packages);
@@ -40,7 +40,7 @@ public sealed class UpdateTests : IDisposable
         _shutdown);
 
     // A feed folder as Velopack publishes it: releases.<channel>.json listing a full package of 2.0.0.
-    private void PublishVersion2()
+    internal void PublishVersion2()
     {
         Directory.CreateDirectory(Feed);
         var fileName = $"{AppId}-2.0.0-{Channel}-full.nupkg";
@@ -182,7 +182,7 @@ public sealed class UpdateTests : IDisposable
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
     // Stands for the Desktop's shutdown: records what the coordinator asked of it.
-    private sealed class FakeShutdown : IApplicationShutdown
+    internal sealed class FakeShutdown : IApplicationShutdown
     {
         public List<string> Calls { get; } = [];
 
