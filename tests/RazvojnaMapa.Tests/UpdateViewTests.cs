@@ -1,5 +1,7 @@
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using RazvojnaMapa.Application.Storage;
 using RazvojnaMapa.Application.Updates;
@@ -7,7 +9,9 @@ using RazvojnaMapa.Application.Versioning;
 using RazvojnaMapa.Application.Workspaces;
 using RazvojnaMapa.Desktop.Startup;
 using RazvojnaMapa.Desktop.ViewModels;
+using RazvojnaMapa.Desktop.ViewModels.Pages;
 using RazvojnaMapa.Desktop.ViewModels.Workspace;
+using RazvojnaMapa.Desktop.Views;
 using RazvojnaMapa.Infrastructure.Updates;
 using RazvojnaMapa.Infrastructure.Workspaces;
 
@@ -16,20 +20,28 @@ namespace RazvojnaMapa.Tests;
 public sealed class UpdateViewTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("razvojnamapa-tests-").FullName;
+    private WorkspaceManager? _manager;
+
+    // A workspace created in a temporary folder and opened as the program opens it at start.
+    private async Task<WorkspaceViewModel> ReadyWorkspaceAsync()
+    {
+        _manager = new WorkspaceManager(
+            UserDataPaths.Resolve(Path.Combine(_root, "LocalAppData"), isInstalledBuild: false, [AppContext.BaseDirectory]),
+            Path.Combine(_root, "Documents"), "1.0.0", [AppContext.BaseDirectory]);
+        var year = new PedagogicalYearDetails("2025/2026", new DateOnly(2025, 9, 1), new DateOnly(2026, 8, 31));
+        (await _manager.CreateAsync(Path.Combine(_root, "Documents", "2025-2026"),
+            new WorkspaceSetup("Vrtić Sunce", "Leptirići", year))).Store!.Dispose();
+        var workspace = new WorkspaceViewModel(_manager, () => Task.FromResult<string?>(null));
+        await workspace.LoadAsync();
+        return workspace;
+    }
 
     // desktop.Shutdown() is not reached: Avalonia's lifetime would shut down the dispatcher that the headless
     // tests share, and the lifetime interface cannot be implemented by a test. An update that cannot start stops just before it.
     [AvaloniaFact]
     public async Task InstallSuspendsTheWorkspaceStoreAndResumesItWhenTheUpdateCannotStart()
     {
-        using var manager = new WorkspaceManager(
-            UserDataPaths.Resolve(Path.Combine(_root, "LocalAppData"), isInstalledBuild: false, [AppContext.BaseDirectory]),
-            Path.Combine(_root, "Documents"), "1.0.0", [AppContext.BaseDirectory]);
-        var year = new PedagogicalYearDetails("2025/2026", new DateOnly(2025, 9, 1), new DateOnly(2026, 8, 31));
-        (await manager.CreateAsync(Path.Combine(_root, "Documents", "2025-2026"),
-            new WorkspaceSetup("Vrtić Sunce", "Leptirići", year))).Store!.Dispose();
-        using var workspace = new WorkspaceViewModel(manager, () => Task.FromResult<string?>(null));
-        await workspace.LoadAsync();
+        using var workspace = await ReadyWorkspaceAsync();
         Exception? refused = null;
         var updater = new ScriptedUpdater
         {
@@ -51,6 +63,27 @@ public sealed class UpdateViewTests : IDisposable
         Assert.Equal(UpdateErrorKind.AccessDenied, coordinator.State.ErrorKind);
         Assert.True(workspace.OpenFolderCommand.CanExecute(null));
         Assert.Equal("Leptirići", (await workspace.Store!.GetMasterDataAsync()).GroupName);
+    }
+
+    [AvaloniaFact]
+    public async Task StatusBarIndicatorOfAFoundUpdateOpensSettingsUpdates()
+    {
+        using var workspace = await ReadyWorkspaceAsync();
+        using var coordinator = new UpdateCoordinator(new ScriptedUpdater { Found = new AppVersion(2, 0, 0) }, new UpdateTests.FakeShutdown());
+        var shell = new MainWindowViewModel(new("1.0.0", null), new UpdateViewModel(coordinator), workspace);
+        var window = new MainWindow { DataContext = shell };
+        window.Show();
+        await coordinator.CheckForUpdateAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(window.UpdateIndicator.IsEffectivelyVisible);
+        Assert.Equal("Update 2.0.0 available", shell.Updates.UpdateIndicatorText);
+
+        window.UpdateIndicator.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        window.UpdateLayout();
+
+        var settings = Assert.IsType<SettingsPageViewModel>(shell.CurrentPage);
+        Assert.Null(settings.PendingSection);
+        window.Close();
     }
 
     [Fact]
@@ -98,7 +131,11 @@ public sealed class UpdateViewTests : IDisposable
         Assert.Equal(Enum.GetValues<UpdateErrorKind>().Length, failures.Count);
     }
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
+    public void Dispose()
+    {
+        _manager?.Dispose();
+        Directory.Delete(_root, recursive: true);
+    }
 
     // Stands for Velopack: a check finds Found or fails with Error; a download reports 42 and 100 percent.
     private sealed class ScriptedUpdater : IApplicationUpdater
