@@ -19,7 +19,7 @@ internal sealed class PortfolioEditSurface : Control
 {
     private const double HandleSize = 8, RotateDistance = 22, SnapPixels = 6, DragPixels = 3;
 
-    private static readonly IBrush Accent = new ImmutableSolidColorBrush(Color.FromRgb(0x25, 0x63, 0xEB));
+    private static readonly ImmutableSolidColorBrush Accent = new(Color.FromRgb(0x25, 0x63, 0xEB));
     private static readonly IPen SelectionPen = new ImmutablePen(Accent, 1.5);
     private static readonly IPen LockedPen = new ImmutablePen(Accent, 1, new ImmutableDashStyle([3, 3], 0));
     private static readonly IPen GuidePen = new ImmutablePen(new ImmutableSolidColorBrush(Color.FromRgb(0xE1, 0x1D, 0x74)), 1);

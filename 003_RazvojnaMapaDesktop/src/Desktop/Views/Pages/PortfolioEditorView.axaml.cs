@@ -8,15 +8,165 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
+using System.ComponentModel;
 using RazvojnaMapa.Application.Portfolios;
-using RazvojnaMapa.Desktop.Frame;
 using RazvojnaMapa.Desktop.Portfolio;
+using RazvojnaMapa.Desktop.Portfolio.Export;
 using RazvojnaMapa.Desktop.ViewModels.Pages;
 
 namespace RazvojnaMapa.Desktop.Views.Pages;
 
 public partial class PortfolioEditorView : UserControl
 {
+    private const double PointToMillimetre = PortfolioRendering.PointToMillimetre;
+
+    /// <summary>Screen pixels per millimetre at 100 %.</summary>
+    private const double PixelsPerMillimetre = 96 / PortfolioRendering.MillimetresPerInch;
+
+    /// <summary>The space around the page on the stage and in the preview.</summary>
+    private const double StageMargin = 32, DefaultPagesWidth = 180, MinimumPagesWidth = 120;
+
+    private PortfolioEditorViewModel? _editor;
+    private object? _dragItem;
+    private bool _dragging;
+    private Point _dragStart;
+    private PortfolioPageItem? _pageDrag;
+    private Point _pageDragStart;
+    private bool _pageDragging;
+
+    public PortfolioEditorView()
+    {
+        InitializeComponent();
+        // Tunnelling, so a drag starts even on the buttons that place a picture with a click.
+        ToolPanel.AddHandler(PointerPressedEvent, DragPressed, RoutingStrategies.Tunnel);
+        ToolPanel.AddHandler(PointerMovedEvent, DragMoved, RoutingStrategies.Tunnel);
+        ToolPanel.AddHandler(PointerReleasedEvent, DragReleased, RoutingStrategies.Tunnel);
+        Thumbnails.AddHandler(PointerPressedEvent, PagePressed, RoutingStrategies.Tunnel);
+        Thumbnails.AddHandler(PointerMovedEvent, PageMoved, RoutingStrategies.Tunnel);
+        Thumbnails.AddHandler(PointerReleasedEvent, PageReleased, RoutingStrategies.Tunnel);
+    }
+
+    /// <summary>Follows an editor: its page size, its text editing, and the dialogs it asks the view for.</summary>
+    private void Watch(PortfolioEditorViewModel? editor)
+    {
+        if (!ReferenceEquals(_editor, editor))
+        {
+            if (_editor is not null) _editor.PropertyChanged -= EditorChanged;
+            _editor = editor;
+            if (editor is not null) editor.PropertyChanged += EditorChanged;
+            Interaction.Editor = editor;
+        }
+        if (editor is null) return;
+
+        editor.PickPdfPath = PickPdfPath;
+        if (WindowsPrintJob.IsSupported)
+            editor.ShowPrintDialog = ShowPrintDialog;
+        ApplyPagesWidth();
+        SizePreview();
+        SizeView();
+        PlaceTextEditor();
+    }
+
+    private void EditorChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        switch (e.PropertyName)
+        {
+            case nameof(PortfolioEditorViewModel.EditingText):
+                PlaceTextEditor();
+                break;
+            case nameof(PortfolioEditorViewModel.PagesCollapsed):
+                ApplyPagesWidth();
+                break;
+            case nameof(PortfolioEditorViewModel.ViewFit) or nameof(PortfolioEditorViewModel.ViewZoom)
+                or nameof(PortfolioEditorViewModel.ViewIndex) or nameof(PortfolioEditorViewModel.Mode):
+                SizeView();
+                break;
+            case nameof(PortfolioEditorViewModel.CurrentPage) or nameof(PortfolioEditorViewModel.Zoom)
+                or nameof(PortfolioEditorViewModel.FitToPage):
+                SizePreview();
+                break;
+        }
+    }
+
+    private async Task<string?> PickPdfPath(string suggestedName, string? folder)
+    {
+        if (TopLevel.GetTopLevel(this)?.StorageProvider is not { } provider)
+            return null;
+        var file = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            SuggestedFileName = suggestedName,
+            DefaultExtension = "pdf",
+            ShowOverwritePrompt = true,
+            SuggestedStartLocation = folder is { Length: > 0 } && Directory.Exists(folder)
+                ? await provider.TryGetFolderFromPathAsync(folder)
+                : null,
+            FileTypeChoices = [new FilePickerFileType("PDF") { Patterns = ["*.pdf"] }]
+        });
+        return file?.TryGetLocalPath();
+    }
+
+    private (WindowsPrintJob Job, PrintChoice Choice)? ShowPrintDialog(int pageCount, int currentPage)
+    {
+        var owner = TopLevel.GetTopLevel(this)?.TryGetPlatformHandle()?.Handle ?? IntPtr.Zero;
+        return WindowsPrintJob.Show(owner, pageCount, currentPage);
+    }
+
+    /// <summary>Sizes the page on the stage: fitted to the space, or at the editor's zoom.</summary>
+    private void SizePreview()
+    {
+        if (_editor?.CurrentPage is not { Width: > 0, Height: > 0 } page)
+            return;
+        var space = Stage.Bounds.Size;
+        if (space.Width > StageMargin * 2 && space.Height > StageMargin * 2)
+        {
+            _editor.FitZoom = Math.Clamp(100 * Math.Min(
+                (space.Width - StageMargin * 2) / (page.Width * PixelsPerMillimetre),
+                (space.Height - StageMargin * 2) / (page.Height * PixelsPerMillimetre)), 10, 400);
+        }
+        var scale = PixelsPerMillimetre * (_editor.FitToPage ? _editor.FitZoom : _editor.Zoom) / 100;
+        Preview.Width = Math.Round(page.Width * scale);
+        Preview.Height = Math.Round(page.Height * scale);
+        if (_editor.IsEditingText)
+            PlaceTextEditor();
+    }
+
+    /// <summary>Sizes the page of the preview and the presentation: whole, to its width, or at a zoom.</summary>
+    private void SizeView()
+    {
+        if (_editor?.ViewPage?.Page is not { Width: > 0, Height: > 0 } page)
+            return;
+        var margin = _editor.IsPresenting ? 0 : StageMargin;
+        var space = ViewScroller.Bounds.Size;
+        if (space.Width > margin * 2 && space.Height > margin * 2)
+        {
+            var width = 100 * (space.Width - margin * 2) / (page.Width * PixelsPerMillimetre);
+            var height = 100 * (space.Height - margin * 2) / (page.Height * PixelsPerMillimetre);
+            _editor.ViewFitZoom = Math.Max(5, _editor.ViewFit == PreviewFit.Width && !_editor.IsPresenting
+                ? width : Math.Min(width, height));
+        }
+        var zoom = _editor.ViewFit == PreviewFit.Zoom && !_editor.IsPresenting ? _editor.ViewZoom : _editor.ViewFitZoom;
+        Shown.Width = Math.Round(page.Width * PixelsPerMillimetre * zoom / 100);
+        Shown.Height = Math.Round(page.Height * PixelsPerMillimetre * zoom / 100);
+    }
+
+    /// <summary>The page list's width: the one last dragged to, or none while it is collapsed.</summary>
+    private void ApplyPagesWidth()
+    {
+        var column = EditorGrid.ColumnDefinitions[0];
+        var collapsed = _editor?.PagesCollapsed == true;
+        column.MinWidth = collapsed ? 0 : MinimumPagesWidth;
+        column.Width = collapsed
+            ? GridLength.Auto
+            : new GridLength(EditorPreferences.Current.PagesWidth ?? DefaultPagesWidth);
+    }
+
+    private void RememberPagesWidth()
+    {
+        var width = EditorGrid.ColumnDefinitions[0].ActualWidth;
+        if (double.IsFinite(width) && width > 0)
+            EditorPreferences.Update(values => values with { PagesWidth = Math.Round(width) });
+    }
+
     private void PlaceTextEditor()
     {
         if (_editor?.EditingText is not { } text || _editor.CurrentPage is not { } page)
