@@ -7,6 +7,7 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using System.ComponentModel;
 using RazvojnaMapa.Application.Portfolios;
@@ -77,8 +78,14 @@ public partial class PortfolioEditorView : UserControl
             case nameof(PortfolioEditorViewModel.PagesCollapsed):
                 ApplyPagesWidth();
                 break;
+            case nameof(PortfolioEditorViewModel.Mode):
+                SizeView();
+                // The keys step the pages of a preview and end it, so the view keeps the focus.
+                Dispatcher.UIThread.Post(() => (_editor?.IsViewing == true ? (InputElement)this : Interaction).Focus(),
+                    DispatcherPriority.Loaded);
+                break;
             case nameof(PortfolioEditorViewModel.ViewFit) or nameof(PortfolioEditorViewModel.ViewZoom)
-                or nameof(PortfolioEditorViewModel.ViewIndex) or nameof(PortfolioEditorViewModel.Mode):
+                or nameof(PortfolioEditorViewModel.ViewIndex):
                 SizeView();
                 break;
             case nameof(PortfolioEditorViewModel.CurrentPage) or nameof(PortfolioEditorViewModel.Zoom)
