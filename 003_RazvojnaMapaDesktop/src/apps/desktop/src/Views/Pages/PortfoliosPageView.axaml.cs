@@ -7,6 +7,6 @@ public partial class PortfoliosPageView : UserControl
 {
     public PortfoliosPageView()
     {
-        try { InitializeComponent(); Console.WriteLine("PPV ok"); } catch (Exception ex) { Console.WriteLine("PPV " + ex); throw; }
+        InitializeComponent();
     }
 }
