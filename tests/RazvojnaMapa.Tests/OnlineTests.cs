@@ -7,7 +7,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using RazvojnaMapa.Application.Workspaces;
 using RazvojnaMapa.Desktop.Online;
-using Xunit;
 
 namespace RazvojnaMapa.Tests;
 

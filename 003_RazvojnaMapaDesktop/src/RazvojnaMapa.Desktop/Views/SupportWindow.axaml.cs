@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Runtime.Versioning;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -6,6 +7,7 @@ using RazvojnaMapa.Desktop.Support;
 
 namespace RazvojnaMapa.Desktop.Views;
 
+[SupportedOSPlatform("windows")]
 public partial class SupportWindow : Window
 {
     private INotifyPropertyChanged? _model;
