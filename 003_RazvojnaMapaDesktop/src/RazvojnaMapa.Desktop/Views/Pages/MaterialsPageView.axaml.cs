@@ -52,6 +52,57 @@ public partial class MaterialsPageView : UserControl
             }
         }, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         GalleryAndDetail.SizeChanged += (_, args) => ArrangeDetail(args.NewSize);
+        DropZone.AddHandler(DragDrop.DropEvent, OnDrop);
+        DropZone.AddHandler(DragDrop.DragOverEvent, OnDragOver);
+        FaceBoxes.ContainerPrepared += (_, args) => PlaceFaceBox(args.Container);
+        FaceBoxes.SizeChanged += (_, _) => PlaceFaceBoxes();
+    }
+
+    private void OnDragOver(object? sender, DragEventArgs e)
+    {
+        e.DragEffects = e.DataTransfer.Contains(DataFormat.File)
+            ? DragDropEffects.Copy
+            : DragDropEffects.None;
+    }
+
+    private async void OnDrop(object? sender, DragEventArgs e)
+    {
+        if (!e.DataTransfer.Contains(DataFormat.File)) return;
+        if (e.DataTransfer.TryGetFiles() is not { } items) return;
+
+        var paths = items
+            .Select(static item => item.TryGetLocalPath())
+            .Where(static path => path is not null && File.Exists(path))
+            .Cast<string>()
+            .ToArray();
+
+        if (paths.Length > 0 && _model is not null)
+            await _model.ImportFilesAsync(
+                paths.Select(path => (Path.GetFileName(path), (Func<Stream>)(() => File.OpenRead(path)))).ToList());
+    }
+
+    private void BulkChildrenOpening(object? sender, EventArgs args) => _model?.PrepareBulkChildren();
+
+    private void PlaceFaceBoxes()
+    {
+        foreach (var container in FaceBoxes.GetRealizedContainers())
+        {
+            PlaceFaceBox(container);
+        }
+    }
+
+    /// <summary>The regions are normalized to the photo; the frame holds the preview at its shown size.</summary>
+    private void PlaceFaceBox(Control container)
+    {
+        if (container.DataContext is not FaceRegionViewModel face)
+        {
+            return;
+        }
+        var size = FaceBoxes.Bounds.Size;
+        Canvas.SetLeft(container, face.X * size.Width);
+        Canvas.SetTop(container, face.Y * size.Height);
+        container.Width = face.Width * size.Width;
+        container.Height = face.Height * size.Height;
     }
 
     private void GalleryKeyDown(object? sender, KeyEventArgs args)
@@ -370,6 +421,33 @@ public partial class MaterialsPageView : UserControl
                 }
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
+        }
+    }
+
+    private async void OpenFile(object? sender, RoutedEventArgs args)
+    {
+        var top = TopLevel.GetTopLevel(this);
+        var store = _model?.Store;
+        var detail = _model?.Detail;
+        if (top is null || store is null || detail is not { CanOpen: true, FileName: { } name })
+        {
+            return;
+        }
+        // The default application gets its own copy, so nothing it does reaches the workspace.
+        var root = Path.Combine(Path.GetTempPath(), "RazvojnaMapa", "open");
+        CleanOldCopies(root);
+        var path = Path.Combine(root, Guid.NewGuid().ToString("N"), Path.GetFileName(name));
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            await store.ExportAsync(detail.Id, () => new FileStream(path, FileMode.CreateNew,
+                FileAccess.Write, FileShare.None));
+            await top.Launcher.LaunchFileInfoAsync(new FileInfo(path));
+        }
+        catch (Exception exception) when (
+            exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            // A copy that could not be written is not opened.
         }
     }
 
