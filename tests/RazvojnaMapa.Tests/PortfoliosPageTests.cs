@@ -1,0 +1,138 @@
+using RazvojnaMapa.Application.Documentation;
+using RazvojnaMapa.Application.Portfolios;
+using RazvojnaMapa.Application.Storage;
+using RazvojnaMapa.Application.Workspaces;
+using RazvojnaMapa.Desktop.Navigation;
+using RazvojnaMapa.Desktop.Portfolio;
+using RazvojnaMapa.Desktop.ViewModels.Pages;
+using RazvojnaMapa.Desktop.ViewModels.Workspace;
+using RazvojnaMapa.Infrastructure.Workspaces;
+
+namespace RazvojnaMapa.Tests;
+
+public sealed class PortfoliosPageTests : IAsyncLifetime
+{
+    private static readonly DateOnly Today = new(2026, 5, 20);
+    private readonly string _root = Directory.CreateTempSubdirectory("razvojnamapa-portfolios-").FullName;
+    private WorkspaceManager _manager = null!;
+    private WorkspaceViewModel _workspace = null!;
+
+    private WorkspaceStore Store => _workspace.Store!;
+
+    // A workspace made as the setup form makes it, then opened as the program opens it.
+    public async ValueTask InitializeAsync()
+    {
+        _manager = new(
+            UserDataPaths.Resolve(Path.Combine(_root, "LocalAppData"), isInstalledBuild: false, [AppContext.BaseDirectory]),
+            Path.Combine(_root, "Documents"), "1.0.0", [AppContext.BaseDirectory]);
+        var year = new PedagogicalYearDetails("2025./2026.", new(2025, 9, 1), new(2026, 8, 31));
+        var created = await _manager.CreateAsync(Path.Combine(_root, "Documents", "2025-2026"),
+            new WorkspaceSetup("Dječji vrtić Sunce", "Leptirići", year));
+        created.Store!.Dispose();
+        _workspace = new WorkspaceViewModel(_manager, () => Task.FromResult<string?>(null), () => Today);
+        await _workspace.LoadAsync();
+    }
+
+    public ValueTask DisposeAsync()
+    {
+        _workspace.Dispose();
+        _manager.Dispose();
+        Directory.Delete(_root, recursive: true);
+        return ValueTask.CompletedTask;
+    }
+
+    [Fact]
+    public async Task ChildWithMaterialsFillsThePages()
+    {
+        var child = await SaveChildAsync("Ana", "Horvat");
+        await Store.SetPortraitAsync(child.Id, Photo("portret.jpg", 3));
+        var photos = await Store.AddFilesAsync([Photo("kula.jpg", 1), Photo("vrt.jpg", 2)]);
+        var note = await Store.AddNoteAsync("Ana broji do dvadeset.");
+        await Store.AddTagsAsync([.. photos, note], [], [child.Id]);
+
+        var document = await GenerateAsync(child);
+
+        var texts = Elements<TextElement>(document).Select(text => text.Text).ToList();
+        Assert.Contains("Ana Horvat", texts);
+        Assert.Contains("Skupina Leptirići", texts);
+        Assert.Contains("Ana broji do dvadeset.", texts);
+        var images = Elements<ImageElement>(document).ToList();
+        Assert.All(images.Where(image => image.Binding?.Path == "child.portrait"),
+            image => Assert.Equal(ImageSourceKind.Media, image.Source!.Kind));
+        Assert.Equal(photos.Order(), images.Select(image => image.Source?.MaterialId).OfType<Guid>().Distinct().Order());
+    }
+
+    [Fact]
+    public async Task ChildWithoutMaterialsKeepsThePlaceholders()
+    {
+        var child = await SaveChildAsync("Luka", "Babić");
+
+        var document = await GenerateAsync(child);
+
+        Assert.Contains("Luka Babić", Elements<TextElement>(document).Select(text => text.Text));
+        var images = Elements<ImageElement>(document).Where(image => image.Binding is not null).ToList();
+        Assert.All(images, image => Assert.Null(image.Source));
+        Assert.All(images.Where(image => image.Binding!.Path == "child.portrait"), image => Assert.Equal("LB", image.Fallback));
+        Assert.All(images.Where(image => image.Binding!.Path == "photo"), image => Assert.NotNull(image.Placeholder));
+    }
+
+    [Fact]
+    public async Task PortfolioIsCreatedOpenedAndDeletedOnThePage()
+    {
+        var child = await SaveChildAsync("Ana", "Horvat");
+        var page = NewPage();
+        _ = page.LoadAsync();   // as navigating to the page does, before the Children page's open-portfolios
+        await page.ShowChildAsync(child.Id);
+        Assert.Equal(child.Id, page.SelectedChild!.Details.Id);
+
+        await page.CreateCommand.ExecuteAsync(null);
+        var created = page.Editor!.Document;
+        Assert.Equal(child.Id, created.Subject.ChildId);
+        Assert.Equal(created.Id, Assert.Single(page.Portfolios).Summary.Id);
+
+        await page.ShowChildAsync(child.Id);
+        Assert.Null(page.Editor);
+        var item = Assert.Single(page.Portfolios);
+        await item.OpenCommand.ExecuteAsync(null);
+        Assert.Equal(created.Id, page.Editor!.Document.Id);
+
+        item.DeletePending = true;
+        await item.ConfirmDeleteCommand.ExecuteAsync(null);
+        Assert.Empty(page.Portfolios);
+        Assert.Empty(await Store.Portfolios.GetPortfoliosAsync());
+    }
+
+    [Fact]
+    public async Task DeletedChildsKeptPortfolioIsRetained()
+    {
+        var child = await SaveChildAsync("Ana", "Horvat");
+        var page = NewPage();
+        await page.ShowChildAsync(child.Id);
+        await page.CreateCommand.ExecuteAsync(null);
+
+        await Store.DeleteChildAsync(child.Id, deletePortfolios: false);
+        await page.LoadAsync();
+
+        Assert.Empty(page.Children);
+        Assert.Equal(page.Editor!.Document.Id, Assert.Single(page.Retained).Summary.Id);
+    }
+
+    private PortfoliosPageViewModel NewPage() =>
+        new(NavigationCatalog.Get(NavigationDestination.Portfolios), _workspace, () => Today);
+
+    private Task<ChildDetails> SaveChildAsync(string first, string last) =>
+        Store.SaveChildAsync(new ChildDetails(Guid.Empty, first, last, new(2021, 3, 4), new(2025, 9, 1), null, []));
+
+    private async Task<PortfolioDocument> GenerateAsync(ChildDetails child)
+    {
+        var template = PortfolioContent.Library.Portfolios["wellevel.portfolio.story"];
+        var data = await PortfolioDataBuilder.BuildAsync(Store, _workspace.MasterData!, child, template, "hr-HR", Today);
+        return new PortfolioGenerator(PortfolioContent.Library).Generate(template, template.Theme, data, "hr-HR", DateTimeOffset.Now);
+    }
+
+    private static IEnumerable<T> Elements<T>(PortfolioDocument document) where T : PageElement =>
+        document.Pages.SelectMany(page => page.Elements).OfType<T>().Where(element => element.Visible);
+
+    private static CaptureFile Photo(string name, byte seed) =>
+        new(name, MaterialKind.Photo, () => new MemoryStream([.. Enumerable.Range(0, 64).Select(index => (byte)(index * seed))]));
+}
