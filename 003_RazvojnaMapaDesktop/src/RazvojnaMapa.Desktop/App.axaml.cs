@@ -96,8 +96,10 @@ public sealed class App : Avalonia.Application
         var start = (initial is null ? null
             : await owner.StorageProvider.TryGetFolderFromPathAsync(initial)) ??
               await owner.StorageProvider.TryGetWellKnownFolderAsync(WellKnownFolder.Documents);
+        var settings = (owner.DataContext as MainWindowViewModel)?.CurrentPage as SettingsPageViewModel;
         try
         {
+            settings?.SetBrowseFailed(false);
             var folders = await owner.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
             {
                 SuggestedStartLocation = start,
@@ -114,6 +116,12 @@ public sealed class App : Avalonia.Application
             {
                 foreach (var folder in folders) folder.Dispose();
             }
+        }
+        catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException)
+        {
+            // The picker could not hand back a usable folder (e.g. a typed path that does not exist): nothing is chosen.
+            settings?.SetBrowseFailed(true);
+            return null;
         }
         finally
         {
