@@ -219,6 +219,8 @@ internal sealed class PortfolioEditSurface : Control
         base.OnPointerReleased(e);
         var gesture = _gesture;
         var started = _started;
+        var marquee = _marquee;
+        _marquee = null;
         _gesture = Gesture.None;
         _started = false;
         _guides = [];
@@ -226,13 +228,12 @@ internal sealed class PortfolioEditSurface : Control
         if (_editor is null || Page is not { } page)
             return;
 
-        if (gesture == Gesture.Marquee && _marquee is { } marquee)
+        if (gesture == Gesture.Marquee && marquee is { } drawn)
         {
-            _marquee = null;
             if (started)
             {
-                var (x1, y1) = ToPage(marquee.TopLeft);
-                var (x2, y2) = ToPage(marquee.BottomRight);
+                var (x1, y1) = ToPage(drawn.TopLeft);
+                var (x2, y2) = ToPage(drawn.BottomRight);
                 var area = new Box(x1, y1, x2 - x1, y2 - y1);
                 var add = (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Shift | KeyModifiers.Meta)) != 0;
                 _editor.SelectMany(page.Elements.Where(element => element.Visible && !element.Locked
