@@ -25,7 +25,10 @@ public partial class PortfolioEditorView : UserControl
     private const double PixelsPerMillimetre = 96 / PortfolioRendering.MillimetresPerInch;
 
     /// <summary>The space around the page on the stage and in the preview.</summary>
-    private const double StageMargin = 32, DefaultPagesWidth = 180, MinimumPagesWidth = 120;
+    private const double StageMargin = 32;
+
+    /// <summary>The page list's width when none was remembered, and the least it is dragged to.</summary>
+    private const double DefaultPagesWidth = 180, MinimumPagesWidth = 120;
 
     private PortfolioEditorViewModel? _editor;
     private object? _dragItem;
