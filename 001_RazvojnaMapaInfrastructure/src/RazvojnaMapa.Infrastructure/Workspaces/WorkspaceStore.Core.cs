@@ -92,6 +92,33 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         });
     }
 
+#if WORKSPACE_STORE_OLDER_YEAR_MODEL // older year model (StartDate, AdmissionCutOffDate, entry.Child); the current ones are in app/.../WorkspaceStore.cs
+    public Task<WorkspaceMasterData> SaveYearAsync(PedagogicalYearDetails year)
+    {
+        ArgumentNullException.ThrowIfNull(year);
+        Ensure(MasterDataRules.ValidateYear(year));
+        return ChildrenChange(Run(context =>
+        {
+            WorkspaceRow row = context.Workspace.Single();
+            PedagogicalYearDetails old = ToYear(row);
+            bool changed = old == null
+                ? year.StartDate != default && year.EndDate != default
+                : !year.ApplySuccessfulYearChanges(old).Equals(year);
+            row.AdmissionCutOffDate = year.AdmissionCutOffDate;
+            if (changed || old == null) row.PedagogicalYear++;
+            row.PlanningStartDate = year.PlanningStartDate;
+            row.PlanningEndDate = year.PlanningEndDate;
+            ApplyGroupType(row, year.Type);
+            row.StartDate = year.StartDate;
+            row.EndDate = year.EndDate;
+            row.UpdatedUtc = _time.GetUtcNow();
+            context.SaveChanges();
+            return Load(context);
+        }));
+    }
+
+
+#endif
     public Task<EducatorDetails> AddEducatorAsync(string firstName, string lastName, string title)
     {
         Ensure(MasterDataRules.ValidateEducator(firstName, lastName, title));
@@ -233,6 +260,89 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         return result;
     }
 
+#if WORKSPACE_STORE_OLDER_YEAR_MODEL // older year model (StartDate, AdmissionCutOffDate, entry.Child); the current ones are in app/.../WorkspaceStore.cs
+    public Task<(ChildImportOutcome Outcome, int Count)> ImportChildrenAsync(
+        DateOnly? admission, IReadOnlyList<ChildImportEntry> entries)
+    {
+        ArgumentNullException.ThrowIfNull(entries);
+        return ChildrenChange(Run(context =>
+        {
+            WorkspaceRow workspace = context.Workspace.Single();
+            PedagogicalYearDetails current = ToYear(workspace)
+                ?? throw new MasterDataValidationException(ValidationResult.Failure("Pedagoška leta"));
+            if (current.StartDate is null || current.EndDate is null)
+                throw new MasterDataValidationException(ValidationResult.Failure("Pedagoška leta"));
+            bool admissionPeriod = current.AdmissionCutOffDate.HasValue
+                && current.AdmissionCutOffDate <= Today
+                && current.EndDate > Today;
+            if (!admissionPeriod) return (ChildImportOutcome.AdmissionPeriod, 0);
+            if (current.EndDate <= Today) return (ChildImportOutcome.YearEnded, 0);
+            PedagogicalYearDetails kindergartenYear = current
+                .WithAdmissionCutOffDate(admission == current.AdmissionCutOffDate
+                    ? current.AdmissionCutOffDate
+                    : default);
+
+            int saved = 0;
+            foreach (ChildImportEntry entry in entries)
+            {
+                Ensure(MasterDataRules.ValidateChild(entry.Child, kindergartenYear, Today));
+                DateTimeOffset now = _time.GetUtcNow();
+                var candidates = context.Children
+                    .Where(child => child.FirstName == MasterDataRules.Normalize(entry.Child.FirstName)
+                                 && child.LastName == MasterDataRules.Normalize(entry.Child.LastName)
+                                 && child.BirthDate == entry.Child.BirthDate)
+                    .ToList();
+                if (candidates.Count > 1)
+                    throw new MasterDataValidationException(ValidationResult.Failure("Otrok"));
+                ChildRow? existing = candidates.SingleOrDefault();
+                var child = existing == null
+                    ? new ChildRow { Id = Guid.NewGuid(), CreatedUtc = now }
+                    : context.Children.Include(row => row.Guardians).Single(row => row.Id == existing.Id);
+
+                if (kindergartenYear.IsCurrent(Today) && entry.Child.AdmissionDate == null)
+                    child.AdmissionDate = Today;
+                else if (entry.Child.AdmissionDate != null
+                    && kindergartenYear.Admits(entry.Child.AdmissionDate.Value))
+                    child.AdmissionDate = entry.Child.AdmissionDate;
+                child.FirstName = MasterDataRules.Normalize(child.FirstName ?? entry.Child.FirstName);
+                child.LastName = MasterDataRules.Normalize(child.LastName ?? entry.Child.LastName);
+                if (child.BirthDate == null && entry.Child.BirthDate != null)
+                    child.BirthDate = entry.Child.BirthDate;
+                child.WithdrawalDate = entry.Child.WithdrawalDate;
+                child.UpdatedUtc = now;
+
+                for (int ordinal = 1; ordinal <= entry.Child.Guardians.Count; ordinal++)
+                {
+                    GuardianContactDetails value = entry.Child.Guardians[ordinal - 1];
+                    if (existing is not null
+                        && (string.IsNullOrWhiteSpace(value.DisplayName)
+                            || string.IsNullOrWhiteSpace(value.Email)))
+                        continue;
+                    GuardianContactRow guardian = child.Guardians.SingleOrDefault(
+                        guardian => guardian.Ordinal == ordinal)
+                        ?? new GuardianContactRow
+                        {
+                            Id = Guid.NewGuid(),
+                            ChildId = child.Id,
+                            Ordinal = ordinal,
+                            CreatedUtc = now
+                        };
+                    if (guardian.DisplayName == null) guardian.DisplayName = MasterDataRules.Normalize(value.DisplayName);
+                    if (guardian.Email == null) guardian.Email = MasterDataRules.Normalize(value.Email);
+                    guardian.NotificationsEnabled = value.NotificationsEnabled;
+                    guardian.UpdatedUtc = now;
+                    if (guardian.Id != Guid.Empty && context.Entry(guardian).State == EntityState.Detached)
+                        context.GuardianContacts.Add(guardian);
+                }
+                if (existing == null) context.Children.Add(child);
+                saved++;
+            }
+            context.SaveChanges();
+            return (ChildImportOutcome.Imported, saved);
+        }));
+    }
+
+#endif
     private Task<WorkspaceMasterData> Update(Action<WorkspaceRow> change)
         => Run(context =>
         {
