@@ -164,7 +164,7 @@ public sealed partial class MaterialCard : ViewModelBase
   }
 
   /// <summary>Bez povratnog javljanja vlasniku — za odabir koji postavlja sam vlasnik.</summary>
-  internal void SetSelectedSilently(bool value) => SetProperty(ref _selected, value);
+  internal void SetSelectedSilently(bool value) => SetProperty(ref _selected, value, nameof(IsSelected));
 
   /// <summary>Primjerak je prikazan — sličica se uzima iz predmemorije ili se učitava.</summary>
   internal async Task RealizeAsync()
