@@ -209,8 +209,11 @@ public sealed class MaterialsTests : IDisposable
         var page = await OpenAsync();
         await page.ImportFilesAsync(Staged(Photo("a.png"), Photo("b.png"), Photo("c.png"), Photo("d.png")));
         var cards = page.Cards;
+        var changed = new List<string?>();
+        cards[0].PropertyChanged += (_, args) => changed.Add(args.PropertyName);
 
         page.Click(cards[0], toggle: false, range: false);
+        Assert.Contains(nameof(MaterialCard.IsSelected), changed);
         page.Click(cards[2], toggle: true, range: false);
         Assert.Equal(2, page.SelectedCount);
         page.Click(cards[3], toggle: false, range: true);
@@ -269,7 +272,7 @@ public sealed class MaterialsTests : IDisposable
         var page = await OpenAsync();
         await page.ImportFilesAsync(Staged(Photo("a.png")));
         page.Click(page.Cards[0], toggle: false, range: false);
-        page.NewTagName = "";
+        // The name field as it opens, never typed in.
         await page.CreateTagForSelectionCommand.ExecuteAsync(null);
         Assert.True(page.TagNameInvalid);
         page.NewTagName = new string('x', 300);

@@ -827,7 +827,7 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
         MaterialTag tag;
         try
         {
-            tag = await store.CreateTagAsync(NewTagName);
+            tag = await store.CreateTagAsync(NewTagName ?? "");
         }
         catch (TagNameException)
         {
