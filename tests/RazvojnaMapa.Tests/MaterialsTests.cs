@@ -357,6 +357,7 @@ public sealed class MaterialsTests : IDisposable
         var ana = await ChildAsync("Ana");
         await page.ImportFilesAsync(Staged(Photo("square.png", square: true)));
         await page.RefreshAsync();
+        await Until(() => faces.CanStartRemaining); // counted without automatic detection
         page.Click(page.Cards[0], toggle: false, range: false);
 
         await page.AnalyzeSelectionFacesCommand.ExecuteAsync(null);

@@ -543,6 +543,8 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
         NotifyResults();
         PanelsAfterResults();
         CountsChanged?.Invoke(this, result.Counts);
+        // Imports without automatic detection and deletions change what the faces panel counts.
+        _faces?.LoadAsync();
     }
 
     private void BuildRows()
