@@ -543,6 +543,8 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
         NotifyResults();
         PanelsAfterResults();
         CountsChanged?.Invoke(this, result.Counts);
+        // Imports without automatic detection and deletions change what the faces panel counts.
+        _faces?.LoadAsync();
     }
 
     private void BuildRows()
@@ -827,7 +829,7 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
         MaterialTag tag;
         try
         {
-            tag = await store.CreateTagAsync(NewTagName);
+            tag = await store.CreateTagAsync(NewTagName ?? "");
         }
         catch (TagNameException)
         {
