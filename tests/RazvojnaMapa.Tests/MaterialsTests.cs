@@ -1,9 +1,17 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Platform.Storage;
 using RazvojnaMapa.Application.Children;
 using RazvojnaMapa.Application.Documentation;
 using RazvojnaMapa.Application.Storage;
 using RazvojnaMapa.Application.Workspaces;
 using RazvojnaMapa.Desktop.ViewModels.Pages;
 using RazvojnaMapa.Desktop.ViewModels.Workspace;
+using RazvojnaMapa.Desktop.Views.Pages;
 using RazvojnaMapa.Infrastructure.Vision;
 using RazvojnaMapa.Infrastructure.Workspaces;
 using SkiaSharp;
@@ -103,6 +111,27 @@ public sealed class MaterialsTests : IDisposable
         page.FitColumns(3 * 160 + 2 * 8, 8);
         Assert.Equal(3, page.Columns);
         Assert.Equal([3, 1], page.Rows.Select(row => row.Cards.Count));
+    }
+
+    [AvaloniaFact]
+    public async Task TwoPhotosDroppedOnThePageAreImported()
+    {
+        var page = await OpenAsync();
+        var view = new MaterialsPageView { DataContext = page };
+        var window = new Window { Width = 1100, Height = 800, Content = view };
+        window.Show();
+        var drop = new DataTransfer();
+        foreach (var path in new[] { Photo("a.png"), Photo("b.png") })
+            drop.Add(DataTransferItem.CreateFile((await window.StorageProvider.TryGetFileFromPathAsync(path))!));
+        var zone = view.FindControl<Border>("DropZone")!;
+        var point = zone.TranslatePoint(new Point(zone.Bounds.Width / 2, zone.Bounds.Height / 2), window)!.Value;
+
+        window.DragDrop(point, RawDragEventType.DragEnter, drop, DragDropEffects.Copy);
+        window.DragDrop(point, RawDragEventType.Drop, drop, DragDropEffects.Copy);
+
+        await Until(() => page.Total == 2);
+        Assert.Equal(["a.png", "b.png"], page.Cards.Where(card => card.IsPhoto).Select(card => card.Title).Order());
+        window.Close();
     }
 
     [Fact]
