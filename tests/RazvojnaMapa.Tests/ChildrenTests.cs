@@ -6,7 +6,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using RazvojnaMapa.Application.Documentation;
 using RazvojnaMapa.Application.Portfolios;
-using RazvojnaMapa.Application.Storage;
 using RazvojnaMapa.Application.Workspaces;
 using RazvojnaMapa.Desktop.Navigation;
 using RazvojnaMapa.Desktop.ViewModels.Pages;
@@ -22,29 +21,19 @@ namespace RazvojnaMapa.Tests;
 public sealed class ChildrenTests : IDisposable
 {
     private static readonly DateOnly Today = new(2026, 3, 16);
-    private readonly string _root = Directory.CreateTempSubdirectory("razvojnamapa-children-").FullName;
-    private readonly WorkspaceManager _manager;
-    private readonly WorkspaceViewModel _workspace;
+    private readonly TestWorkspace _test = new("children", () => Today);
 
-    public ChildrenTests()
-    {
-        _manager = new(
-            UserDataPaths.Resolve(Path.Combine(_root, "LocalAppData"), isInstalledBuild: false, [AppContext.BaseDirectory]),
-            Path.Combine(_root, "Documents"), "1.0.0", [AppContext.BaseDirectory]);
-        _workspace = new WorkspaceViewModel(_manager, () => Task.FromResult<string?>(null), () => Today);
-    }
+    private WorkspaceViewModel Workspace => _test.Workspace;
 
-    private WorkspaceStore Store => _workspace.Store!;
+    private WorkspaceStore Store => Workspace.Store!;
 
     private async Task<ChildrenPageViewModel> OpenPageAsync()
     {
-        var year = new PedagogicalYearDetails("2025/2026", new(2025, 9, 1), new(2026, 8, 31));
-        var created = await _manager.CreateAsync(
-            Path.Combine(_root, "Documents", "2025-2026"), new WorkspaceSetup("Dječji vrtić Sunce", "Leptirići", year));
-        _workspace.Adopt(created.Store!, await created.Store!.GetMasterDataAsync());
+        var created = await _test.CreateAsync();
+        Workspace.Adopt(created.Store!, await created.Store!.GetMasterDataAsync());
         var page = new ChildrenPageViewModel(
             new NavigationEntry(NavigationDestination.Children, "NavChildren", "ChildrenDescription", "IconChildren"),
-            _workspace, () => Today);
+            Workspace, () => Today);
         await page.LoadAsync();
         return page;
     }
@@ -304,8 +293,6 @@ public sealed class ChildrenTests : IDisposable
 
     public void Dispose()
     {
-        _workspace.Dispose();
-        _manager.Dispose();
-        Directory.Delete(_root, recursive: true);
+        _test.Dispose();
     }
 }

@@ -7,7 +7,6 @@ using Avalonia.Input.Raw;
 using Avalonia.Platform.Storage;
 using RazvojnaMapa.Application.Children;
 using RazvojnaMapa.Application.Documentation;
-using RazvojnaMapa.Application.Storage;
 using RazvojnaMapa.Application.Workspaces;
 using RazvojnaMapa.Desktop.ViewModels.Pages;
 using RazvojnaMapa.Desktop.ViewModels.Workspace;
@@ -21,39 +20,23 @@ namespace RazvojnaMapa.Tests;
 // The materials page on a real workspace, opened as the program opens it: WorkspaceManager, then WorkspaceViewModel.
 public sealed class MaterialsTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("razvojnamapa-materials-").FullName;
-    private readonly WorkspaceManager _manager;
-    private readonly WorkspaceViewModel _workspace;
+    private readonly TestWorkspace _test = new("materials");
 
-    public MaterialsTests()
-    {
-        _manager = new WorkspaceManager(
-            UserDataPaths.Resolve(Path.Combine(_root, "LocalAppData"), isInstalledBuild: false, [AppContext.BaseDirectory]),
-            Path.Combine(_root, "Documents"), "1.0.0", [AppContext.BaseDirectory]);
-        _workspace = new WorkspaceViewModel(_manager, () => Task.FromResult<string?>(null));
-        GalleryPreferences.Load(Directory.CreateDirectory(Path.Combine(_root, "Settings")).FullName);
-    }
+    public MaterialsTests() =>
+        GalleryPreferences.Load(Directory.CreateDirectory(Path.Combine(_test.Root, "Settings")).FullName);
 
     public void Dispose()
     {
         GalleryPreferences.Reset();
-        _workspace.Dispose();
-        _manager.Dispose();
-        Directory.Delete(_root, recursive: true);
+        _test.Dispose();
     }
 
     private async Task<MaterialsPageViewModel> OpenAsync(FaceDetectionViewModel? faces = null)
     {
-        if (_workspace.Store is null)
-        {
-            var year = new PedagogicalYearDetails("2025/2026", new(2025, 9, 1), new(2026, 8, 31));
-            var created = await _manager.CreateAsync(Path.Combine(_root, "Documents", "2025-2026"),
-                new WorkspaceSetup("Dječji vrtić Sunce", "Leptirići", year));
-            created.Store!.Dispose();
-            await _workspace.LoadAsync();
-        }
+        if (_test.Workspace.Store is null)
+            await _test.OpenAsync();
         // The gallery never decodes here: tests run without a renderer.
-        var page = new MaterialsPageViewModel(_workspace, (_, _, _) => Task.FromResult<Stream?>(null)) { Faces = faces };
+        var page = new MaterialsPageViewModel(_test.Workspace, (_, _, _) => Task.FromResult<Stream?>(null)) { Faces = faces };
         await page.RefreshAsync();
         return page;
     }
@@ -67,7 +50,7 @@ public sealed class MaterialsTests : IDisposable
             if (square)
                 canvas.DrawRect(new SKRect(400, 150, 520, 270), new SKPaint { Color = SKColors.White });
         }
-        var path = Path.Combine(Directory.CreateDirectory(Path.Combine(_root, "in")).FullName, name);
+        var path = Path.Combine(Directory.CreateDirectory(Path.Combine(_test.Root, "in")).FullName, name);
         using (var file = File.Create(path))
             bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
         return path;
@@ -75,7 +58,7 @@ public sealed class MaterialsTests : IDisposable
 
     private string Document(string name, string text)
     {
-        var path = Path.Combine(Directory.CreateDirectory(Path.Combine(_root, "in")).FullName, name);
+        var path = Path.Combine(Directory.CreateDirectory(Path.Combine(_test.Root, "in")).FullName, name);
         File.WriteAllText(path, text);
         return path;
     }
@@ -84,7 +67,7 @@ public sealed class MaterialsTests : IDisposable
     private static List<(string Name, Func<Stream> Open)> Staged(params string[] paths) =>
         [.. paths.Select(path => (Path.GetFileName(path), (Func<Stream>)(() => File.OpenRead(path))))];
 
-    private async Task<ChildDetails> ChildAsync(string first) => await _workspace.Store!.SaveChildAsync(
+    private async Task<ChildDetails> ChildAsync(string first) => await _test.Workspace.Store!.SaveChildAsync(
         new ChildDetails(Guid.Empty, first, "Horvat", new(2021, 3, 4), new(2025, 9, 1), null, []));
 
     private static async Task Until(Func<bool> done)
@@ -175,7 +158,7 @@ public sealed class MaterialsTests : IDisposable
         var page = await OpenAsync();
         var ana = await ChildAsync("Ana");
         await page.ImportFilesAsync(Staged(Photo("kula.png"), Photo("vrt.png"), Document("plan.txt", "plan")));
-        var library = _workspace.Store!.Materials;
+        var library = _test.Workspace.Store!.Materials;
         var trip = await library.CreateTagAsync("Izlet");
         var kula = Card(page, "kula.png").Id;
         await library.AddTagsAsync([kula], [trip.Id], [ana.Id]);
@@ -226,7 +209,7 @@ public sealed class MaterialsTests : IDisposable
         Assert.Equal(newest.AsEnumerable().Reverse(), page.Cards.Select(card => card.Id));
 
         GalleryPreferences.Reset();
-        GalleryPreferences.Load(Path.Combine(_root, "Settings"));
+        GalleryPreferences.Load(Path.Combine(_test.Root, "Settings"));
         var restarted = await OpenAsync();
         Assert.Equal(MaterialSort.Oldest, restarted.Sort);
         Assert.Equal(ThumbnailSize.Large, restarted.ThumbnailSize);
@@ -381,7 +364,7 @@ public sealed class MaterialsTests : IDisposable
     [Fact]
     public async Task FoundFaceIsAssignedToAChildThroughTheReview()
     {
-        using var faces = new FaceDetectionViewModel(_workspace, new LocalPhotoDetector([LocalPhotoDetector.BundledDirectory]));
+        using var faces = new FaceDetectionViewModel(_test.Workspace, new LocalPhotoDetector([LocalPhotoDetector.BundledDirectory]));
         var page = await OpenAsync(faces);
         var ana = await ChildAsync("Ana");
         await page.ImportFilesAsync(Staged(Photo("square.png", square: true)));

@@ -1,6 +1,5 @@
 using RazvojnaMapa.Application.Documentation;
 using RazvojnaMapa.Application.Portfolios;
-using RazvojnaMapa.Application.Storage;
 using RazvojnaMapa.Application.Workspaces;
 using RazvojnaMapa.Desktop.Navigation;
 using RazvojnaMapa.Desktop.Portfolio;
@@ -13,31 +12,17 @@ namespace RazvojnaMapa.Tests;
 public sealed class PortfoliosPageTests : IAsyncLifetime
 {
     private static readonly DateOnly Today = new(2026, 5, 20);
-    private readonly string _root = Directory.CreateTempSubdirectory("razvojnamapa-portfolios-").FullName;
-    private WorkspaceManager _manager = null!;
-    private WorkspaceViewModel _workspace = null!;
+    private readonly TestWorkspace _test = new("portfolios", () => Today);
 
-    private WorkspaceStore Store => _workspace.Store!;
+    private WorkspaceViewModel Workspace => _test.Workspace;
 
-    // A workspace made as the setup form makes it, then opened as the program opens it.
-    public async ValueTask InitializeAsync()
-    {
-        _manager = new(
-            UserDataPaths.Resolve(Path.Combine(_root, "LocalAppData"), isInstalledBuild: false, [AppContext.BaseDirectory]),
-            Path.Combine(_root, "Documents"), "1.0.0", [AppContext.BaseDirectory]);
-        var year = new PedagogicalYearDetails("2025./2026.", new(2025, 9, 1), new(2026, 8, 31));
-        var created = await _manager.CreateAsync(Path.Combine(_root, "Documents", "2025-2026"),
-            new WorkspaceSetup("Dječji vrtić Sunce", "Leptirići", year));
-        created.Store!.Dispose();
-        _workspace = new WorkspaceViewModel(_manager, () => Task.FromResult<string?>(null), () => Today);
-        await _workspace.LoadAsync();
-    }
+    private WorkspaceStore Store => _test.Store;
+
+    public async ValueTask InitializeAsync() => await _test.OpenAsync("2025./2026.");
 
     public ValueTask DisposeAsync()
     {
-        _workspace.Dispose();
-        _manager.Dispose();
-        Directory.Delete(_root, recursive: true);
+        _test.Dispose();
         return ValueTask.CompletedTask;
     }
 
@@ -118,7 +103,7 @@ public sealed class PortfoliosPageTests : IAsyncLifetime
     }
 
     private PortfoliosPageViewModel NewPage() =>
-        new(NavigationCatalog.Get(NavigationDestination.Portfolios), _workspace, () => Today);
+        new(NavigationCatalog.Get(NavigationDestination.Portfolios), Workspace, () => Today);
 
     private Task<ChildDetails> SaveChildAsync(string first, string last) =>
         Store.SaveChildAsync(new ChildDetails(Guid.Empty, first, last, new(2021, 3, 4), new(2025, 9, 1), null, []));
@@ -126,7 +111,7 @@ public sealed class PortfoliosPageTests : IAsyncLifetime
     private async Task<PortfolioDocument> GenerateAsync(ChildDetails child)
     {
         var template = PortfolioContent.Library.Portfolios["wellevel.portfolio.story"];
-        var data = await PortfolioDataBuilder.BuildAsync(Store, _workspace.MasterData!, child, template, "hr-HR", Today);
+        var data = await PortfolioDataBuilder.BuildAsync(Store, Workspace.MasterData!, child, template, "hr-HR", Today);
         return new PortfolioGenerator(PortfolioContent.Library).Generate(template, template.Theme, data, "hr-HR", DateTimeOffset.Now);
     }
 

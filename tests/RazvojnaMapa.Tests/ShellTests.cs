@@ -4,7 +4,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using RazvojnaMapa.Application.Storage;
 using RazvojnaMapa.Application.Workspaces;
 using RazvojnaMapa.Desktop;
 using RazvojnaMapa.Desktop.Localization;
@@ -12,7 +11,6 @@ using RazvojnaMapa.Desktop.Startup;
 using RazvojnaMapa.Desktop.ViewModels;
 using RazvojnaMapa.Desktop.ViewModels.Workspace;
 using RazvojnaMapa.Desktop.Views.Controls;
-using RazvojnaMapa.Infrastructure.Workspaces;
 
 namespace RazvojnaMapa.Tests;
 
@@ -24,31 +22,20 @@ public sealed class ShellCollection;
 [Collection(nameof(ShellTests))]
 public sealed class ShellTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("razvojnamapa-shell-").FullName;
-    private readonly WorkspaceManager _manager;
-    private readonly WorkspaceViewModel _workspace;
+    private readonly TestWorkspace _test = new("shell", () => new DateOnly(2026, 3, 16));
 
-    public ShellTests()
-    {
-        _manager = new WorkspaceManager(
-            UserDataPaths.Resolve(Path.Combine(_root, "LocalAppData"), isInstalledBuild: false, [AppContext.BaseDirectory]),
-            Path.Combine(_root, "Documents"), "1.0.0", [AppContext.BaseDirectory]);
-        _workspace = new WorkspaceViewModel(_manager, () => Task.FromResult<string?>(null), () => new DateOnly(2026, 3, 16));
-    }
+    private string Root => _test.Root;
 
-    public void Dispose()
-    {
-        _workspace.Dispose();
-        _manager.Dispose();
-        Directory.Delete(_root, recursive: true);
-    }
+    private WorkspaceViewModel Workspace => _test.Workspace;
+
+    public void Dispose() => _test.Dispose();
 
     [AvaloniaFact]
     public async Task TheProgramStartsOnTheWorkspaceSetupWhenNoWorkspaceIsRemembered()
     {
         string[] variables = ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME"];
         var saved = variables.ToDictionary(name => name, Environment.GetEnvironmentVariable);
-        Environment.SetEnvironmentVariable("HOME", Path.Combine(_root, "home"));
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         using var desktop = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
@@ -66,8 +53,8 @@ public sealed class ShellTests : IDisposable
             Assert.True(shell.Workspace.IsSetup);
             Dispatcher.UIThread.RunJobs();
             Assert.True(window.GetVisualDescendants().OfType<WorkspaceSetupView>().Single().IsEffectivelyVisible);
-            Assert.StartsWith(Path.Combine(_root, "home"), services.Profile!.SettingsDirectory);
-            Assert.StartsWith(Path.Combine(_root, "home", "Documents", "Wellevel Dev"), shell.Workspace.SetupFolder);
+            Assert.StartsWith(Path.Combine(Root, "home"), services.Profile!.SettingsDirectory);
+            Assert.StartsWith(Path.Combine(Root, "home", "Documents", "Wellevel Dev"), shell.Workspace.SetupFolder);
             desktop.Shutdown();
         }
         finally
@@ -79,40 +66,40 @@ public sealed class ShellTests : IDisposable
     [Fact]
     public async Task AWorkspaceIsCreatedOnlyWhenEveryFieldIsFilled()
     {
-        _workspace.SetupKindergartenName = "Dječji vrtić Sunce";
-        await _workspace.CompleteSetupCommand.ExecuteAsync(null);
+        Workspace.SetupKindergartenName = "Dječji vrtić Sunce";
+        await Workspace.CompleteSetupCommand.ExecuteAsync(null);
 
-        Assert.Equal(LocalizationService.Current.Problem(ValidationProblem.Required), _workspace.SetupGroupError);
-        Assert.Null(_workspace.SetupKindergartenError);
-        Assert.False(Directory.Exists(_workspace.SetupFolder));
-        Assert.Null(_workspace.Store);
+        Assert.Equal(LocalizationService.Current.Problem(ValidationProblem.Required), Workspace.SetupGroupError);
+        Assert.Null(Workspace.SetupKindergartenError);
+        Assert.False(Directory.Exists(Workspace.SetupFolder));
+        Assert.Null(Workspace.Store);
 
-        _workspace.SetupGroupName = "Leptirići";
-        _workspace.GroupType.Selected = _workspace.GroupType.Choices.Single(choice => choice.Kind == EducationalGroupKind.Preschool);
-        await _workspace.CompleteSetupCommand.ExecuteAsync(null);
+        Workspace.SetupGroupName = "Leptirići";
+        Workspace.GroupType.Selected = Workspace.GroupType.Choices.Single(choice => choice.Kind == EducationalGroupKind.Preschool);
+        await Workspace.CompleteSetupCommand.ExecuteAsync(null);
 
-        Assert.True(_workspace.IsReady);
-        Assert.Null(_workspace.SetupGroupError);
-        Assert.Equal("Dječji vrtić Sunce · Leptirići · 2025/2026", _workspace.ContextText);
-        Assert.Equal(EducationalGroupKind.Preschool, _workspace.MasterData!.GroupType!.Kind);
-        Assert.True(File.Exists(Path.Combine(_workspace.SetupFolder, "workspace.json")));
-        Assert.Equal(Path.Combine(_root, "Documents", "2025-2026"), _workspace.SetupFolder);
+        Assert.True(Workspace.IsReady);
+        Assert.Null(Workspace.SetupGroupError);
+        Assert.Equal("Dječji vrtić Sunce · Leptirići · 2025/2026", Workspace.ContextText);
+        Assert.Equal(EducationalGroupKind.Preschool, Workspace.MasterData!.GroupType!.Kind);
+        Assert.True(File.Exists(Path.Combine(Workspace.SetupFolder, "workspace.json")));
+        Assert.Equal(Path.Combine(Root, "Documents", "2025-2026"), Workspace.SetupFolder);
     }
 
     [Fact]
     public async Task MasterDataIsSavedOnlyWithoutFieldErrors()
     {
-        _workspace.SetupKindergartenName = "Dječji vrtić Sunce";
-        _workspace.SetupGroupName = "Leptirići";
-        await _workspace.CompleteSetupCommand.ExecuteAsync(null);
-        var settings = new MasterDataSettingsViewModel(_workspace);
+        Workspace.SetupKindergartenName = "Dječji vrtić Sunce";
+        Workspace.SetupGroupName = "Leptirići";
+        await Workspace.CompleteSetupCommand.ExecuteAsync(null);
+        var settings = new MasterDataSettingsViewModel(Workspace);
 
         settings.KgCity = "Zagreb";
         settings.KgEmail = "vrtic-sunce";
         await settings.SaveKindergartenCommand.ExecuteAsync(null);
         Assert.Equal(LocalizationService.Current.Problem(ValidationProblem.InvalidEmail), settings.KgEmailError);
         Assert.Null(settings.KgStatus);
-        Assert.Null((await _workspace.Store!.GetMasterDataAsync()).Kindergarten.City);
+        Assert.Null((await Workspace.Store!.GetMasterDataAsync()).Kindergarten.City);
 
         settings.KgEmail = "info@sunce.hr";
         await settings.SaveKindergartenCommand.ExecuteAsync(null);
@@ -126,7 +113,7 @@ public sealed class ShellTests : IDisposable
 
         Assert.Null(settings.KgEmailError);
         Assert.Equal(LocalizationService.Current.CommonSaved, settings.KgStatus);
-        var stored = await _workspace.Store.GetMasterDataAsync();
+        var stored = await Workspace.Store.GetMasterDataAsync();
         Assert.Equal(("Zagreb", "info@sunce.hr"), (stored.Kindergarten.City, stored.Kindergarten.Email));
         Assert.Equal("Ivana Horvat", Assert.Single(stored.Educators).FullName);
     }
@@ -134,7 +121,7 @@ public sealed class ShellTests : IDisposable
     [Fact]
     public void TheChosenLanguageIsSavedAndReadAtTheNextStart()
     {
-        var file = Path.Combine(_root, "Settings", "ui-language.txt");
+        var file = Path.Combine(Root, "Settings", "ui-language.txt");
         var text = new LocalizationService(CultureInfo.GetCultureInfo("en-GB"));
         text.LoadPreference(file);
         Assert.Equal("en-GB", text.Culture.Name);

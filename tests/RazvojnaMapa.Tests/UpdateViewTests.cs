@@ -3,7 +3,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using RazvojnaMapa.Application.Storage;
 using RazvojnaMapa.Application.Updates;
 using RazvojnaMapa.Application.Versioning;
 using RazvojnaMapa.Application.Workspaces;
@@ -19,21 +18,13 @@ namespace RazvojnaMapa.Tests;
 
 public sealed class UpdateViewTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("razvojnamapa-tests-").FullName;
-    private WorkspaceManager? _manager;
+    private readonly TestWorkspace _test = new("updates");
 
     // A workspace created in a temporary folder and opened as the program opens it at start.
     private async Task<WorkspaceViewModel> ReadyWorkspaceAsync()
     {
-        _manager = new WorkspaceManager(
-            UserDataPaths.Resolve(Path.Combine(_root, "LocalAppData"), isInstalledBuild: false, [AppContext.BaseDirectory]),
-            Path.Combine(_root, "Documents"), "1.0.0", [AppContext.BaseDirectory]);
-        var year = new PedagogicalYearDetails("2025/2026", new DateOnly(2025, 9, 1), new DateOnly(2026, 8, 31));
-        (await _manager.CreateAsync(Path.Combine(_root, "Documents", "2025-2026"),
-            new WorkspaceSetup("Vrtić Sunce", "Leptirići", year))).Store!.Dispose();
-        var workspace = new WorkspaceViewModel(_manager, () => Task.FromResult<string?>(null));
-        await workspace.LoadAsync();
-        return workspace;
+        await _test.OpenAsync();
+        return _test.Workspace;
     }
 
     // desktop.Shutdown() is not reached: Avalonia's lifetime would shut down the dispatcher that the headless
@@ -41,7 +32,7 @@ public sealed class UpdateViewTests : IDisposable
     [AvaloniaFact]
     public async Task InstallSuspendsTheWorkspaceStoreAndResumesItWhenTheUpdateCannotStart()
     {
-        using var workspace = await ReadyWorkspaceAsync();
+        var workspace = await ReadyWorkspaceAsync();
         Exception? refused = null;
         var updater = new ScriptedUpdater
         {
@@ -68,7 +59,7 @@ public sealed class UpdateViewTests : IDisposable
     [AvaloniaFact]
     public async Task StatusBarIndicatorOfAFoundUpdateOpensSettingsUpdates()
     {
-        using var workspace = await ReadyWorkspaceAsync();
+        var workspace = await ReadyWorkspaceAsync();
         using var coordinator = new UpdateCoordinator(new ScriptedUpdater { Found = new AppVersion(2, 0, 0) }, new UpdateTests.FakeShutdown());
         var shell = new MainWindowViewModel(new("1.0.0", null), new UpdateViewModel(coordinator), workspace);
         var window = new MainWindow { DataContext = shell };
@@ -131,11 +122,7 @@ public sealed class UpdateViewTests : IDisposable
         Assert.Equal(Enum.GetValues<UpdateErrorKind>().Length, failures.Count);
     }
 
-    public void Dispose()
-    {
-        _manager?.Dispose();
-        Directory.Delete(_root, recursive: true);
-    }
+    public void Dispose() => _test.Dispose();
 
     // Stands for Velopack: a check finds Found or fails with Error; a download reports 42 and 100 percent.
     private sealed class ScriptedUpdater : IApplicationUpdater
