@@ -65,6 +65,14 @@ public sealed class PortfolioEditorTests : IAsyncLifetime
         Assert.Equal("mraz.story.closing", editor.Document.Pages[0].Template!.Id);
         await editor.FlushAsync();
         Assert.Equal(count + 2, (await Store.Portfolios.GetPortfolioAsync(editor.Document.Id))!.Pages.Count);
+
+        editor.SelectedTheme = editor.Themes.First(choice => choice.Id == "wellevel.theme.meadow");
+        var heading = editor.Document.Pages.SelectMany(page => page.Elements).OfType<TextElement>().First(text => text.Style == "heading");
+        Assert.Equal("#FAFDF7", ColorValue.Resolve(editor.CurrentPage!.Background.Color, editor.CurrentPage, editor.Theme));
+        Assert.Equal("#4F8A4B", StyleResolver.Resolve(heading, null, editor.Theme).Color);
+        Assert.All(editor.Pages, item => Assert.Equal("wellevel.theme.meadow", item.Theme.Id));
+        await editor.FlushAsync();
+        Assert.Equal("wellevel.theme.meadow", (await Store.Portfolios.GetPortfolioAsync(editor.Document.Id))!.Theme.Id);
     }
 
     [AvaloniaFact]
