@@ -66,7 +66,10 @@ public sealed class PortfolioEditorTests : IAsyncLifetime
         await editor.FlushAsync();
         Assert.Equal(count + 2, (await Store.Portfolios.GetPortfolioAsync(editor.Document.Id))!.Pages.Count);
 
+        var current = editor.SelectedPage!.Number;
         editor.SelectedTheme = editor.Themes.First(choice => choice.Id == "wellevel.theme.meadow");
+        Assert.Equal(current, editor.SelectedPage!.Number);
+        Assert.Equal("#FAFDF7", editor.PageColors.First(choice => choice.Value == "@paper").Hex);
         var heading = editor.Document.Pages.SelectMany(page => page.Elements).OfType<TextElement>().First(text => text.Style == "heading");
         Assert.Equal("#FAFDF7", ColorValue.Resolve(editor.CurrentPage!.Background.Color, editor.CurrentPage, editor.Theme));
         Assert.Equal("#4F8A4B", StyleResolver.Resolve(heading, null, editor.Theme).Color);

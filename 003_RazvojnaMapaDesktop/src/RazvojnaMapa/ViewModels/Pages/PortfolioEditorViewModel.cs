@@ -207,7 +207,7 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
     private Task ApplyAsync(Action<PortfolioDocument> change) => ApplyAsync(document =>
     {
         change(document);
-        return document.Pages.Count == 0 ? -1 : SelectedPage?.Number ?? 1;
+        return document.Pages.Count == 0 ? -1 : SelectedPage?.Number - 1 ?? 0;
     });
 
     private Task ApplyAsync(Func<PortfolioDocument, int> change)
@@ -367,6 +367,7 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
         _restoreSelection = null;
         Revision++;
         OnPropertyChanged(nameof(Theme));
+        BuildColors();
         OnPropertyChanged(nameof(PageText));
         OnPropertyChanged(nameof(CanMoveUp));
         OnPropertyChanged(nameof(CanMoveDown));
