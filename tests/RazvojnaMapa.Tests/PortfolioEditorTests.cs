@@ -2,7 +2,6 @@ using System.Text.RegularExpressions;
 using Avalonia.Headless.XUnit;
 using RazvojnaMapa.Application.Documentation;
 using RazvojnaMapa.Application.Portfolios;
-using RazvojnaMapa.Application.Storage;
 using RazvojnaMapa.Application.Workspaces;
 using RazvojnaMapa.Desktop.Navigation;
 using RazvojnaMapa.Desktop.Portfolio;
@@ -17,30 +16,17 @@ namespace RazvojnaMapa.Tests;
 public sealed class PortfolioEditorTests : IAsyncLifetime
 {
     private static readonly DateOnly Today = new(2026, 5, 20);
-    private readonly string _root = Directory.CreateTempSubdirectory("razvojnamapa-editor-").FullName;
-    private WorkspaceManager _manager = null!;
-    private WorkspaceViewModel _workspace = null!;
+    private readonly TestWorkspace _test = new("editor", () => Today);
 
-    private WorkspaceStore Store => _workspace.Store!;
+    private WorkspaceViewModel Workspace => _test.Workspace;
 
-    public async ValueTask InitializeAsync()
-    {
-        _manager = new(
-            UserDataPaths.Resolve(Path.Combine(_root, "LocalAppData"), isInstalledBuild: false, [AppContext.BaseDirectory]),
-            Path.Combine(_root, "Documents"), "1.0.0", [AppContext.BaseDirectory]);
-        var year = new PedagogicalYearDetails("2025./2026.", new(2025, 9, 1), new(2026, 8, 31));
-        var created = await _manager.CreateAsync(Path.Combine(_root, "Documents", "2025-2026"),
-            new WorkspaceSetup("Dječji vrtić Sunce", "Leptirići", year));
-        created.Store!.Dispose();
-        _workspace = new WorkspaceViewModel(_manager, () => Task.FromResult<string?>(null), () => Today);
-        await _workspace.LoadAsync();
-    }
+    private WorkspaceStore Store => _test.Store;
+
+    public async ValueTask InitializeAsync() => await _test.OpenAsync("2025./2026.");
 
     public ValueTask DisposeAsync()
     {
-        _workspace.Dispose();
-        _manager.Dispose();
-        Directory.Delete(_root, recursive: true);
+        _test.Dispose();
         return ValueTask.CompletedTask;
     }
 
@@ -202,7 +188,7 @@ public sealed class PortfolioEditorTests : IAsyncLifetime
     public async Task PdfHasTheChosenPages()
     {
         var editor = await OpenAsync();
-        var path = Path.Combine(_root, "portfolio.pdf");
+        var path = Path.Combine(_test.Root, "portfolio.pdf");
         editor.Scope = ExportScope.Range;
         editor.RangeText = "1-2";
 
@@ -250,7 +236,7 @@ public sealed class PortfolioEditorTests : IAsyncLifetime
         var child = await Store.SaveChildAsync(new ChildDetails(Guid.Empty, "Ana", "Horvat", new(2021, 3, 4), new(2025, 9, 1), null, []));
         var photos = await Store.AddFilesAsync([new CaptureFile("kula.jpg", MaterialKind.Photo, () => new MemoryStream(Jpeg()))]);
         await Store.AddTagsAsync(photos, [], [child.Id]);
-        var page = new PortfoliosPageViewModel(NavigationCatalog.Get(NavigationDestination.Portfolios), _workspace, () => Today);
+        var page = new PortfoliosPageViewModel(NavigationCatalog.Get(NavigationDestination.Portfolios), Workspace, () => Today);
         await page.ShowChildAsync(child.Id);
         await page.CreateCommand.ExecuteAsync(null);
         return page.Editor!;
