@@ -1,6 +1,8 @@
+using System.Collections;
 using System.Globalization;
 using System.Reflection;
 using System.Resources;
+using System.Text.RegularExpressions;
 using RazvojnaMapa.Application.Children;
 using RazvojnaMapa.Desktop.Localization;
 using RazvojnaMapa.Desktop.Navigation;
@@ -42,5 +44,34 @@ public sealed class StringKeysTest
             Read("QuickDelimiter" + value, () => new QuickChildImportViewModel.DelimiterChoice(value).Label);
 
         Assert.Empty(missing);
+    }
+
+    [Fact]
+    public void EveryLanguageHoldsEachKeyWithTheSamePlaceholders()
+    {
+        var resources = new ResourceManager("RazvojnaMapa.Desktop.Localization.Resources.Strings", typeof(LocalizationService).Assembly);
+        static Dictionary<string, string> Placeholders(ResourceSet set) => set.Cast<DictionaryEntry>().ToDictionary(
+            entry => (string)entry.Key,
+            entry => string.Join(" ", Regex.Matches((string)entry.Value!, @"\{\d+(:[^}]*)?\}").Select(match => match.Value).Order()));
+        var neutral = Placeholders(resources.GetResourceSet(CultureInfo.InvariantCulture, true, false)!);
+        var faults = new List<string>();
+        foreach (var language in LocalizationService.Languages.Where(language => language.CultureName != "en-GB"))
+        {
+            ResourceSet? set = null;
+            for (var culture = language.ResourceCulture; set is null && !culture.Equals(CultureInfo.InvariantCulture); culture = culture.Parent)
+                set = resources.GetResourceSet(culture, true, false);
+            if (set is null)
+            {
+                faults.Add(language.CultureName + ": no resources");
+                continue;
+            }
+            var translated = Placeholders(set);
+            foreach (var (key, placeholders) in neutral)
+                if (!translated.TryGetValue(key, out var found) || found != placeholders)
+                    faults.Add(language.CultureName + ": " + key);
+            faults.AddRange(translated.Keys.Except(neutral.Keys).Select(key => language.CultureName + ": unknown " + key));
+        }
+
+        Assert.Empty(faults);
     }
 }
