@@ -47,6 +47,18 @@ public sealed class StringKeysTest
     }
 
     [Fact]
+    public void EveryLanguagesPasteExampleImportsAsItReads()
+    {
+        foreach (var language in LocalizationService.Languages)
+        {
+            var example = LocalizationService.GetContent("QuickPasteExample", language.CultureName);
+            var (delimiter, _, header, format) = ChildImport.Detect(example)!.Value;
+            var line = Assert.Single(ChildImport.Parse(example, format ?? ChildImportFormat.FirstLastBirth, delimiter, header));
+            Assert.True(line is { InvalidColumns: false, First.Length: > 0, Last.Length: > 0 } && ChildImport.TryDate(line.Birth, out _), language.CultureName + ": " + example);
+        }
+    }
+
+    [Fact]
     public void EveryLanguageHoldsEachKeyWithTheSamePlaceholders()
     {
         var resources = new ResourceManager("RazvojnaMapa.Desktop.Localization.Resources.Strings", typeof(LocalizationService).Assembly);
