@@ -177,6 +177,7 @@ public sealed partial class SupportViewModel : ViewModelBase, IDisposable
             if (_stopped) return;
             _force = false;
             _failures = 0;
+            if (_status == "SupportError") SetStatus(null);
             _due = DateTimeOffset.UtcNow.Add(TimeSpan.FromMinutes(1));
             if (changed) await RefreshAsync();
         }
