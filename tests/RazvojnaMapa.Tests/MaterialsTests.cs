@@ -230,6 +230,9 @@ public sealed class MaterialsTests : IDisposable
         Assert.Equal(2, page.SelectedCount);
         page.Click(cards[3], toggle: false, range: true);
         Assert.Equal([cards[2].Id, cards[3].Id], page.SelectedIds.OrderBy(id => cards.ToList().FindIndex(card => card.Id == id)));
+        page.Click(cards[0], toggle: false, range: true);
+        Assert.Equal(3, page.SelectedCount);
+        Assert.False(cards[3].IsSelected);
         page.SelectAllCommand.Execute(null);
         Assert.Equal(4, page.SelectedCount);
         page.ClearSelectionCommand.Execute(null);

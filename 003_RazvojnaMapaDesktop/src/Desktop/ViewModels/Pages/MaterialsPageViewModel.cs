@@ -639,6 +639,7 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
             if (!toggle)
             {
                 ClearSelectionCore();
+                _anchor = _cards[from].Id;
             }
             for (var index = Math.Min(from, at); index <= Math.Max(from, at); index++)
             {
