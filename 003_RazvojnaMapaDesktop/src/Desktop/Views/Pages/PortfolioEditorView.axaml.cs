@@ -466,7 +466,8 @@ public partial class PortfolioEditorView : UserControl
         => Thumbnails
             .GetVisualDescendants()
             .OfType<ListBoxItem>()
-            .FirstOrDefault(item => item.Bounds.Contains(point))
+            .FirstOrDefault(item => Thumbnails.TranslatePoint(point, item) is { } local
+                                    && new Rect(item.Bounds.Size).Contains(local))
             ?.DataContext as PortfolioPageItem;
 
     private void LayerTapped(object? sender, TappedEventArgs e)
