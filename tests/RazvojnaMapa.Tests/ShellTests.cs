@@ -102,7 +102,9 @@ public sealed class ShellTests : IDisposable
         Assert.Null((await Workspace.Store!.GetMasterDataAsync()).Kindergarten.City);
 
         settings.KgEmail = "info@sunce.hr";
+        settings.GroupName = "Sovice";
         await settings.SaveKindergartenCommand.ExecuteAsync(null);
+        Assert.Equal("Sovice", settings.GroupName);
         settings.NewEducatorFirstName = "Maja";
         settings.NewEducatorLastName = "Kovač";
         await settings.AddEducatorCommand.ExecuteAsync(null);

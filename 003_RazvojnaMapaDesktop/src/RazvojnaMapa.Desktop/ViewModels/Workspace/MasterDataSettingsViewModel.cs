@@ -78,7 +78,12 @@ public sealed partial class MasterDataSettingsViewModel : ViewModelBase
     {
         var details = new KindergartenDetails(KgName, KgShortName, KgStreet, KgPostalCode, KgCity, KgCountry, KgPhone, KgEmail, KgWebsite);
         _kg = MasterDataRules.ValidateKindergarten(details);
-        _kgOutcome = await SaveAsync(_kg, () => Store.SaveKindergartenAsync(details));
+        _kgOutcome = await SaveAsync(_kg, async () =>
+        {
+            var data = await Store.SaveKindergartenAsync(details);
+            LoadKindergarten(data);
+            return data;
+        });
         Raise(nameof(KgNameError), nameof(KgEmailError), nameof(KgOtherError), nameof(KgStatus));
     }
 
@@ -86,7 +91,12 @@ public sealed partial class MasterDataSettingsViewModel : ViewModelBase
     private async Task SaveGroupAsync()
     {
         _group = MasterDataRules.ValidateGroupName(GroupName, GroupType.Value);
-        _groupOutcome = await SaveAsync(_group, () => Store.SaveGroupAsync(GroupName, GroupType.Value, true));
+        _groupOutcome = await SaveAsync(_group, async () =>
+        {
+            var data = await Store.SaveGroupAsync(GroupName, GroupType.Value, true);
+            LoadGroup(data);
+            return data;
+        });
         Raise(nameof(GroupError), nameof(GroupStatus));
     }
 
@@ -99,7 +109,12 @@ public sealed partial class MasterDataSettingsViewModel : ViewModelBase
         _yearOutcome = SaveOutcome.None;
         try
         {
-            _yearOutcome = await SaveAsync(result, () => Store.SaveYearAsync(details));
+            _yearOutcome = await SaveAsync(result, async () =>
+            {
+                var data = await Store.SaveYearAsync(details);
+                LoadYear(data);
+                return data;
+            });
         }
         catch (MasterDataValidationException ex)
         {
@@ -172,10 +187,9 @@ public sealed partial class MasterDataSettingsViewModel : ViewModelBase
         }
         return await RunAsync(async () =>
         {
-            // The database is the truth, not what was typed: apply it to the open workspace and to the screen.
+            // The database is the truth, not what was typed: apply it to the open workspace; each caller applies its own section to the screen.
             var data = await save();
             _workspace.UpdateMasterData(data);
-            Load(data);
         });
     }
 
@@ -200,19 +214,39 @@ public sealed partial class MasterDataSettingsViewModel : ViewModelBase
     {
         var data = await Store.GetMasterDataAsync();
         _workspace.UpdateMasterData(data);
-        Load(data);
+        LoadEducators(data);
     }
 
     private void Load(WorkspaceMasterData data)
     {
+        LoadKindergarten(data);
+        LoadGroup(data);
+        LoadYear(data);
+        LoadEducators(data);
+    }
+
+    private void LoadKindergarten(WorkspaceMasterData data)
+    {
         var kg = data.Kindergarten;
         (KgName, KgShortName, KgStreet, KgPostalCode, KgCity, KgCountry, KgPhone, KgEmail, KgWebsite) =
             (kg.Name, kg.ShortName, kg.Street, kg.PostalCode, kg.City, kg.Country, kg.Phone, kg.Email, kg.Website);
+    }
+
+    private void LoadGroup(WorkspaceMasterData data)
+    {
         GroupName = data.GroupName;
         GroupType.Load(data.GroupType);
+    }
+
+    private void LoadYear(WorkspaceMasterData data)
+    {
         YearLabel = data.Year.Label;
         YearStart = data.Year.Start.ToDateTime(TimeOnly.MinValue);
         YearEnd = data.Year.End.ToDateTime(TimeOnly.MinValue);
+    }
+
+    private void LoadEducators(WorkspaceMasterData data)
+    {
         Educators.Clear();
         foreach (var educator in data.Educators)
         {
