@@ -228,7 +228,7 @@ public partial class PortfoliosPageView : UserControl
                                         TextTrimming = TextTrimming.CharacterEllipsis };
             title.Classes.Add("body");
             title.FontWeight = Avalonia.Media.FontWeight.SemiBold;
-            MineHost.Children.Add(new Border { Classes = { "portfolioRow" },
+            MineHost.Children.Add(new Border { Classes = { "portfolioRow" }, DataContext = item,
                 Child = new Grid
                 {
                     ColumnDefinitions = new ColumnDefinitions("1*,Auto"),
