@@ -1,8 +1,11 @@
+using Avalonia.Headless.XUnit;
 using RazvojnaMapa.Application.Documentation;
 using RazvojnaMapa.Application.Portfolios;
+using RazvojnaMapa.Application.Updates;
 using RazvojnaMapa.Application.Workspaces;
 using RazvojnaMapa.Desktop.Navigation;
 using RazvojnaMapa.Desktop.Portfolio;
+using RazvojnaMapa.Desktop.ViewModels;
 using RazvojnaMapa.Desktop.ViewModels.Pages;
 using RazvojnaMapa.Desktop.ViewModels.Workspace;
 using RazvojnaMapa.Infrastructure.Workspaces;
@@ -100,6 +103,23 @@ public sealed class PortfoliosPageTests : IAsyncLifetime
 
         Assert.Empty(page.Children);
         Assert.Equal(page.Editor!.Document.Id, Assert.Single(page.Retained).Summary.Id);
+    }
+
+    [AvaloniaFact]
+    public async Task AnotherWorkspaceOpenedOnThePortfoliosPageIsLoaded()
+    {
+        using var coordinator = new UpdateCoordinator(new UpdateViewTests.ScriptedUpdater(), new UpdateTests.FakeShutdown());
+        var shell = new MainWindowViewModel(new("1.0.0", null), new UpdateViewModel(coordinator), Workspace);
+        shell.NavigateTo(NavigationDestination.Portfolios);
+
+        var other = (await _test.Manager.CreateAsync(Path.Combine(_test.Root, "Documents", "other"),
+            new WorkspaceSetup("Dječji vrtić Zvjezdica", "Sovice", new("2025/2026", new(2025, 9, 1), new(2026, 8, 31))))).Store!;
+        await other.SaveChildAsync(new ChildDetails(Guid.Empty, "Ana", "Horvat", new(2021, 3, 4), new(2025, 9, 1), null, []));
+        Workspace.Adopt(other, await other.GetMasterDataAsync());
+
+        var page = Assert.IsType<PortfoliosPageViewModel>(shell.CurrentPage);
+        await page.Loading;
+        Assert.Equal("Ana Horvat", Assert.Single(page.Children).Name);
     }
 
     private PortfoliosPageViewModel NewPage() =>

@@ -125,7 +125,7 @@ public sealed class UpdateViewTests : IDisposable
     public void Dispose() => _test.Dispose();
 
     // Stands for Velopack: a check finds Found or fails with Error; a download reports 42 and 100 percent.
-    private sealed class ScriptedUpdater : IApplicationUpdater
+    internal sealed class ScriptedUpdater : IApplicationUpdater
     {
         private AppVersion? _pending;
 

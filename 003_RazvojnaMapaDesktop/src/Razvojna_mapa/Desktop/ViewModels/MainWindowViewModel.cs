@@ -628,6 +628,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDecisionHost
             {
                 materials.RefreshAsync();
             }
+            else if (CurrentPage is PortfoliosPageViewModel portfolios)
+            {
+                portfolios.LoadAsync();
+            }
         }
 
         _ = RefreshMaterialCountsAsync();
