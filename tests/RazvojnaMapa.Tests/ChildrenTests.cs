@@ -6,10 +6,13 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using RazvojnaMapa.Application.Documentation;
 using RazvojnaMapa.Application.Portfolios;
+using RazvojnaMapa.Application.Updates;
 using RazvojnaMapa.Application.Workspaces;
 using RazvojnaMapa.Desktop.Navigation;
+using RazvojnaMapa.Desktop.ViewModels;
 using RazvojnaMapa.Desktop.ViewModels.Pages;
 using RazvojnaMapa.Desktop.ViewModels.Workspace;
+using RazvojnaMapa.Desktop.Views;
 using RazvojnaMapa.Desktop.Views.Pages;
 using RazvojnaMapa.Infrastructure.Workspaces;
 using SkiaSharp;
@@ -45,6 +48,29 @@ public sealed class ChildrenTests : IDisposable
         (form.FirstName, form.LastName, form.BirthDate) = (first, last, birth);
         await form.SaveCommand.ExecuteAsync(null);
         return form;
+    }
+
+    [AvaloniaFact]
+    public async Task ClosingTheWindowWithAnUnfinishedChildIsRefusedEachTime()
+    {
+        await _test.OpenAsync();
+        using var coordinator = new UpdateCoordinator(new UpdateViewTests.ScriptedUpdater(), new UpdateTests.FakeShutdown());
+        var shell = new MainWindowViewModel(new("1.0.0", null), new UpdateViewModel(coordinator), Workspace);
+        var window = new MainWindow { DataContext = shell };
+        window.Show();
+        shell.NavigateTo(NavigationDestination.Children);
+        var page = Assert.IsType<ChildrenPageViewModel>(shell.CurrentPage);
+        await page.AddChildCommand.ExecuteAsync(null);
+        page.Form!.LastName = "Horvat";
+
+        window.Close();
+        Dispatcher.UIThread.RunJobs();
+        window.Close();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(window.IsVisible);
+        page.Form.CancelCommand.Execute(null);
+        window.Close();
     }
 
     [Fact]

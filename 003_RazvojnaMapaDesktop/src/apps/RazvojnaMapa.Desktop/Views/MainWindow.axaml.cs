@@ -103,7 +103,11 @@ public partial class MainWindow : Window
             args.Cancel = true;
             _closingChecked = true;
             if (await shell.CommitPendingChildChangesAsync()) Close();
-            else shell.ShowPendingChild();
+            else
+            {
+                _closingChecked = false;
+                shell.ShowPendingChild();
+            }
             return;
         }
         if (_importChecked || !shell.HasUnfinishedImport) return;
