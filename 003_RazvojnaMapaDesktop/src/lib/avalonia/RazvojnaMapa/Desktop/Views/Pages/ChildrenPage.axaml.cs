@@ -30,7 +30,7 @@ public partial class ChildrenPage : PageBody
     private async void RemovePortrait(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (Form is null) return;
-        if (Form.HasSaveState) { await Task.Delay(60); DiscardRequested?.Invoke(this, EventArgs.Empty); return; }
+        if (Form.HasSaveState) { Form.Portrait = null; Form.PortraitRemovalPending = Form.SubjectId is not null; return; }
         if (!await Shell!.AskUserAsync(StatusText.Localized(Form.SubjectId is null ? "Dialog.ReviewDiscard.Title" : "Dialog.LeaveEdit.Title"), StatusText.Localized(Form.SubjectId is null ? "Dialog.ReviewDiscard.Message" : "Dialog.LeaveEdit.Message"), StatusText.Localized(Form.SubjectId is null ? "Dialog.ReviewDiscard.Confirm" : "Dialog.LeaveEdit.Confirm"), Localized("Dialog.StayInForm"), false, true))
             return;
         Form.Portrait = null;
