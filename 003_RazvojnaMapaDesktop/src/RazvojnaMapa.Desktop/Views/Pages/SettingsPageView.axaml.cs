@@ -1,67 +1,88 @@
-using Avalonia;
-using Avalonia.Automation;
 using Avalonia.Controls;
-using Avalonia.Data;
-using Avalonia.Data.Converters;
-using Avalonia.Layout;
-using Avalonia.Media;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using RazvojnaMapa.Desktop.ViewModels.Pages;
 
 namespace RazvojnaMapa.Desktop.Views.Pages;
 
 public partial class SettingsPageView : UserControl
 {
-    private Control BuildEducatorRow()
+    private SettingsPageViewModel? _model;
+
+    public SettingsPageView()
     {
-        var border = new Border();
-        border.BorderBrush = this.FindResource("BorderBrush") as IBrush;
-        border.BorderThickness = new Thickness(0, 0, 0, 1);
-        border.Padding = new Thickness(0, 6, 0, 6);
+        InitializeComponent();
+        AttachedToVisualTree += (_, _) => ObserveSectionRequests();
+        DetachedFromVisualTree += (_, _) => ObserveSectionRequests(detached: true);
+        LayoutUpdated += (_, _) => ShowRequestedSection();
+    }
 
-        var grid = new Grid
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        ObserveSectionRequests();
+    }
+
+    private void ObserveSectionRequests(bool detached = false)
+    {
+        if (_model is not null) _model.SectionRequested -= OnSectionRequested;
+        _model = !detached && TopLevel.GetTopLevel(this) is not null
+            ? DataContext as SettingsPageViewModel
+            : null;
+        if (_model is not null) _model.SectionRequested += OnSectionRequested;
+    }
+
+    private void OnSectionRequested(object? _, EventArgs __) => ShowRequestedSection();
+
+    /// <summary>Scrolls only after the requested card has real geometry and keeps keyboard focus near it.</summary>
+    private void ShowRequestedSection()
+    {
+        if (_model?.PendingSection is not { } section) return;
+        if (section is SettingsSection.Top)
         {
-            ColumnDefinitions = new ColumnDefinitions("*,Auto")
-        };
-        border.Child = grid;
+            _model.PendingSection = null;
+            SettingsScroll.Offset = default;
+            return;
+        }
 
-        var textPanel = new StackPanel
+        var target = section is SettingsSection.Updates ? UpdatesCard : OnlineCard;
+        if (!target.IsArrangeValid || target.Bounds.Height <= 0
+            || SettingsScroll.Viewport.Height <= 0) return;
+
+        _model.PendingSection = null;
+        if (section is SettingsSection.MobileUpload) OnlineToggle.Focus();
+        target.BringIntoView(new Avalonia.Rect(
+            0, 0, target.Bounds.Width, Math.Min(target.Bounds.Height, SettingsScroll.Viewport.Height)));
+    }
+
+    /// <summary>Shares the QR's exact upload URL.</summary>
+    private async void CopyUploadLink(object? sender, RoutedEventArgs args)
+    {
+        if (OperatingSystem.IsWindows()
+            && sender is Control { DataContext: Online.OnlineAccessViewModel
+                { UploadUrl: { } url } model }
+            && TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
         {
-            VerticalAlignment = VerticalAlignment.Center
-        };
-        grid.Children.Add(textPanel);
+            await clipboard.SetTextAsync(url);
+            model.ShowCopied();
+        }
+    }
 
-        var statusText = new TextBlock();
-        statusText.Classes.Add("body");
-        statusText.FontWeight = FontWeight.SemiBold;
-        statusText.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsPageViewModel.StatusMessage)));
-        statusText.TextWrapping = TextWrapping.Wrap;
-        textPanel.Children.Add(statusText);
-
-        var educatorText = new TextBlock();
-        educatorText.Classes.Add("caption");
-        educatorText.Classes.Add("muted");
-        educatorText.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsPageViewModel.EducatorStatus)));
-        educatorText.Bind(Visual.IsVisibleProperty, new Binding(nameof(SettingsPageViewModel.EducatorStatus))
+    /// <summary>Opens the generated print page for the upload QR.</summary>
+    private async void PrintUploadQr(object? sender, RoutedEventArgs args)
+    {
+        if (OperatingSystem.IsWindows()
+            && sender is Control { DataContext: Online.OnlineAccessViewModel model } control
+            && TopLevel.GetTopLevel(this) is { } top)
         {
-            Converter = StringConverters.IsNotNullOrEmpty
-        });
-        textPanel.Children.Add(educatorText);
-
-        var deleteButton = new Button();
-        grid.Children.Add(deleteButton);
-        Grid.SetColumn(deleteButton, 1);
-        deleteButton.Classes.Add("tool");
-        deleteButton.Bind(Button.CommandProperty, new Binding(nameof(SettingsPageViewModel.DeleteEducatorCommand)));
-        deleteButton.VerticalAlignment = VerticalAlignment.Center;
-        deleteButton.Bind(ToolTip.TipProperty, new Binding(nameof(SettingsPageViewModel.DeleteEducatorLabel)));
-        deleteButton.Bind(AutomationProperties.NameProperty, new Binding(nameof(SettingsPageViewModel.DeleteEducatorButtonTip)));
-        AutomationProperties.SetAutomationId(deleteButton, "Settings.Educator.Delete");
-
-        var deleteIcon = new PathIcon();
-        deleteButton.Content = deleteIcon;
-        deleteIcon.Classes.Add("small");
-        deleteIcon.Data = this.FindResource("IconDelete") as Geometry;
-
-        return border;
+            try
+            {
+                if (model.WritePrintPage() is { } path)
+                    await top.Launcher.LaunchFileInfoAsync(new FileInfo(path));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException) { }
+        }
     }
 }
