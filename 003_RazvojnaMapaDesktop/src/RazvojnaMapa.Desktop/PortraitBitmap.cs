@@ -14,7 +14,7 @@ internal static class PortraitBitmap
     public static Bitmap? Decode(Stream stream, int width)
     {
         if (!stream.CanSeek) return null;
-        int narrowWidth;
+        int encodedWidth;
         try
         {
             using var codec = SKCodec.Create(new SKManagedStream(stream, disposeManagedStream: false));
@@ -23,7 +23,7 @@ internal static class PortraitBitmap
                 Math.Max(codec.Info.Width, codec.Info.Height) > 16_000)
                 return null;
             if (codec.EncodedOrigin != SKEncodedOrigin.TopLeft) return DecodeOriented(codec, width);
-            narrowWidth = codec.Info.Width;
+            encodedWidth = codec.Info.Width;
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException)
         {
@@ -32,7 +32,7 @@ internal static class PortraitBitmap
         stream.Position = 0;
         try
         {
-            return Bitmap.DecodeToWidth(stream, Math.Min(width, narrowWidth), Avalonia.Media.Imaging.BitmapInterpolationMode.HighQuality);
+            return Bitmap.DecodeToWidth(stream, Math.Min(width, encodedWidth), Avalonia.Media.Imaging.BitmapInterpolationMode.HighQuality);
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException)
         {

@@ -198,8 +198,8 @@ public sealed partial class LocalPhotoDetector : IPhotoDetector, IDisposable
         bool rotated = origin is SKEncodedOrigin.LeftTop or SKEncodedOrigin.RightTop
             or SKEncodedOrigin.RightBottom or SKEncodedOrigin.LeftBottom;
         float scale = Math.Min(1f, maxEdge / (float)Math.Max(codec.Info.Width, codec.Info.Height));
-        SKSizeI share = codec.GetScaledDimensions(scale);
-        using SKBitmap raw = SKBitmap.Decode(codec, new SKImageInfo(share.Width, share.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
+        SKSizeI scaled = codec.GetScaledDimensions(scale);
+        using SKBitmap raw = SKBitmap.Decode(codec, new SKImageInfo(scaled.Width, scaled.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
         if (raw is null)
             return null;
         float rawWidth = raw.Width, rawHeight = raw.Height;
@@ -256,12 +256,12 @@ public sealed partial class LocalPhotoDetector : IPhotoDetector, IDisposable
             (height - bitmap.Height * scale) / 2,
             bitmap.Width * scale,
             bitmap.Height * scale);
-        using var canvas = new SKBitmap(width, height, SKColorType.Bgra8888, SKAlphaType.Opaque);
-        using (var target = new SKCanvas(canvas))
+        using var letterboxed = new SKBitmap(width, height, SKColorType.Bgra8888, SKAlphaType.Opaque);
+        using (var canvas = new SKCanvas(letterboxed))
         {
-            target.Clear(SKColors.Black);
+            canvas.Clear(SKColors.Black);
             using var image = SKImage.FromBitmap(bitmap);
-            target.DrawImage(
+            canvas.DrawImage(
                 image,
                 new SKRect(content.X, content.Y, content.X + content.Width, content.Y + content.Height),
                 new SKSamplingOptions(SKFilterMode.Linear));
@@ -271,8 +271,8 @@ public sealed partial class LocalPhotoDetector : IPhotoDetector, IDisposable
             ? new DenseTensor<float>([1, 3, height, width])
             : new DenseTensor<float>(buffer.AsMemory(0, capacity), [1, 3, height, width]);
         Span<float> data = tensor.Buffer.Span;
-        ReadOnlySpan<SKColor> pixels = MemoryMarshal.Cast<byte, SKColor>(canvas.GetPixelSpan());
-        int rowPixels = canvas.RowBytes / sizeof(uint);
+        ReadOnlySpan<SKColor> pixels = MemoryMarshal.Cast<byte, SKColor>(letterboxed.GetPixelSpan());
+        int rowPixels = letterboxed.RowBytes / sizeof(uint);
         int plane = width * height;
         for (int y = 0; y < height; y++)
         {
@@ -359,9 +359,9 @@ public sealed partial class LocalPhotoDetector : IPhotoDetector, IDisposable
             try
             {
                 using FileStream stream = File.OpenRead(path);
-                if (stream.Length != _model.Size)
+                if (stream.Length != _model.FileSize)
                     return FaceModelStatus.Invalid;
-                byte[] weights = new byte[_model.Size];
+                byte[] weights = new byte[_model.FileSize];
                 stream.ReadExactly(weights);
                 if (!Convert.ToHexStringLower(SHA256.HashData(weights)).Equals(_model.Hash, StringComparison.Ordinal))
                     return FaceModelStatus.Invalid;

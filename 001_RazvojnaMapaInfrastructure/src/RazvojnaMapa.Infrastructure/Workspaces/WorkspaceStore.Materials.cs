@@ -81,13 +81,13 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         var materials = new List<MaterialRow>();
         if (!string.IsNullOrWhiteSpace(capture.Text))
             materials.Add(NewMaterial(MaterialKind.Note, capture.Source, capture.CapturedAt, now, capture.Text, null, submission.Id));
-        long total = MaxCaptureBytes;
+        long remaining = MaxCaptureBytes;
         try
         {
             foreach (CaptureFile incoming in capture.Files)
             {
-                (MaterialRow material, long written) = ImportFile(incoming, total, capture.Source, incoming.CapturedAt ?? capture.CapturedAt, now, token);
-                material.SubmissionId = submission.Id; total -= written;
+                (MaterialRow material, long written) = ImportFile(incoming, remaining, capture.Source, incoming.CapturedAt ?? capture.CapturedAt, now, token);
+                material.SubmissionId = submission.Id; remaining -= written;
                 materials.Add(material);
             }
             token.ThrowIfCancellationRequested();
@@ -225,8 +225,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
             MaterialRow? row = context.Materials.AsNoTracking().Include(item => item.Children).Include(item => item.Tags)
                 .AsSplitQuery().SingleOrDefault(item => item.Id == id);
             if (row is null) return null;
-            Guid? owner = row.SubmissionId;
-            SubmissionRow? submission = owner is { } batch ? context.Submissions.AsNoTracking().SingleOrDefault(item => item.Id == batch) : null;
+            SubmissionRow? submission = row.SubmissionId is { } submissionId ? context.Submissions.AsNoTracking().SingleOrDefault(item => item.Id == submissionId) : null;
             return new MaterialDetails(row.Id, row.Kind, row.Text, row.FileName, row.Size, row.Date,
                 row.CapturedAt is { } captured ? DateTimeOffset.FromUnixTimeMilliseconds(captured) : null,
                 DateTimeOffset.FromUnixTimeMilliseconds(row.CreatedAt), row.Source, row.NewSince != null,

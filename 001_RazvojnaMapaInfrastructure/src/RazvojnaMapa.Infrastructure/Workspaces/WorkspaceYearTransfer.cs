@@ -53,9 +53,9 @@ public sealed record WorkspaceYearTransfer(WorkspaceStore Source, System.Collect
                 var bytes = Source.GetPortraitAsync(child.Id).GetAwaiter().GetResult();
                 if (bytes is not null)
                 {
-                    var result = media.Import(new("portrait", Kind: RazvojnaMapa.Application.Documentation.MaterialKind.Photo,
+                    var hash = media.Import(new("portrait", Kind: RazvojnaMapa.Application.Documentation.MaterialKind.Photo,
                         OpenRead: () => new System.IO.MemoryStream(bytes, writable: false)), 8L * 1024 * 1024, System.Threading.CancellationToken.None).Hash;
-                    context.Portraits.Add(new PortraitRow { ChildId = child.Id, Hash = result });
+                    context.Portraits.Add(new PortraitRow { ChildId = child.Id, Hash = hash });
                 }
             }
         }

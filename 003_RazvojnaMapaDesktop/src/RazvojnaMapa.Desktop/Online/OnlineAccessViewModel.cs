@@ -42,8 +42,8 @@ public sealed partial class OnlineAccessViewModel : ViewModelBase, IDisposable
         _syncPreference = Path.Combine(_directory, "sync-state");
         _client = new OnlineClient(api, app);
         _sync = new OnlineSync(_client, _directory);
-        var progress = new ProgressThrottle(progress => Dispatcher.UIThread.Post(() => ShowProgress(progress)), ProgressInterval);
-        _sync.Progress = progress.Report;
+        var throttle = new ProgressThrottle(progress => Dispatcher.UIThread.Post(() => ShowProgress(progress)), ProgressInterval);
+        _sync.Progress = throttle.Report;
         Workspace = workspace;
         if (workspace is not null)
         {

@@ -42,12 +42,12 @@ internal sealed class OnlineSync(OnlineClient client, string directory)
         }
         var workspace = await store.GetWorkspaceIdAsync();
         var entries = MobileRoster.Entries(await store.GetChildrenAsync(), today);
-        var all = await store.GetMasterDataAsync();
-        var digest = MobileRoster.Digest(workspace, all.GroupName, entries, roster.TokenHash);
+        var master = await store.GetMasterDataAsync();
+        var digest = MobileRoster.Digest(workspace, master.GroupName, entries, roster.TokenHash);
         if (state is [{ } priorDigest, { } priorRoster] && priorDigest == digest
             && priorRoster == status.Roster && status.Roster.Length > 0) return null;
         var fingerprint = UploadCapability.Fingerprint(identity);
-        var plain = MobileRoster.Serialize(workspace, all.GroupName, entries,
+        var plain = MobileRoster.Serialize(workspace, master.GroupName, entries,
             DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         string envelope;
         try { envelope = roster.Seal(plain, fingerprint); }

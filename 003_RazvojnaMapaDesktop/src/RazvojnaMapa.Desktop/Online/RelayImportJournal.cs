@@ -42,10 +42,10 @@ internal sealed class RelayImportJournal : IDisposable
                 ?? throw new InvalidDataException("Authenticated relay part count conflicts with the local import journal.");
             foreach (var (id, part) in packages)
             {
-                using var commandLocal = Command("INSERT INTO Package (installation, package, batch, digest, position)\r\nVALUES ($installation, $package, $batch, $digest, $position) ON CONFLICT DO NOTHING;\r\nSELECT COUNT(*) FROM Package WHERE installation=$installation AND package=$package\r\n    AND digest=$digest AND batch=$batch AND position=$position;", batch, id, transaction);
-                commandLocal.Parameters.AddWithValue("$digest", part.Digest);
-                commandLocal.Parameters.AddWithValue("$position", part.Index);
-                if ((long)commandLocal.ExecuteScalar()! != 1) throw new InvalidDataException("Authenticated relay identity conflicts with the local import journal.");
+                using var packageCommand = Command("INSERT INTO Package (installation, package, batch, digest, position)\r\nVALUES ($installation, $package, $batch, $digest, $position) ON CONFLICT DO NOTHING;\r\nSELECT COUNT(*) FROM Package WHERE installation=$installation AND package=$package\r\n    AND digest=$digest AND batch=$batch AND position=$position;", batch, id, transaction);
+                packageCommand.Parameters.AddWithValue("$digest", part.Digest);
+                packageCommand.Parameters.AddWithValue("$position", part.Index);
+                if ((long)packageCommand.ExecuteScalar()! != 1) throw new InvalidDataException("Authenticated relay identity conflicts with the local import journal.");
             }
             transaction.Commit();
             return resolved;

@@ -59,13 +59,13 @@ internal sealed class RosterAccess : IDisposable
     internal string Seal(ReadOnlySpan<byte> plaintext, string fingerprint)
     {
         var key = HMACSHA256.HashData(_secret, "mraz-roster-key-1"u8);
-        var sealed_ = new byte[12 + plaintext.Length + 16];
+        var sealedData = new byte[12 + plaintext.Length + 16];
         try
         {
-            RandomNumberGenerator.Fill(sealed_.AsSpan(0, 12));
+            RandomNumberGenerator.Fill(sealedData.AsSpan(0, 12));
             using var aes = new AesGcm(key, 16);
-            aes.Encrypt(sealed_.AsSpan(0, 12), plaintext, sealed_.AsSpan(12, plaintext.Length), sealed_.AsSpan(12 + plaintext.Length), Aad(fingerprint));
-            return Convert.ToBase64String(sealed_);
+            aes.Encrypt(sealedData.AsSpan(0, 12), plaintext, sealedData.AsSpan(12, plaintext.Length), sealedData.AsSpan(12 + plaintext.Length), Aad(fingerprint));
+            return Convert.ToBase64String(sealedData);
         }
         finally { CryptographicOperations.ZeroMemory(key); }
     }

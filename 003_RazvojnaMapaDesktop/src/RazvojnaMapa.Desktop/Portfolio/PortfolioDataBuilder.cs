@@ -132,14 +132,13 @@ internal static class PortfolioDataBuilder
             : Period(master, language);
         PortfolioSubject subject = new(null, name);
         ChildFacts facts = new(file.FirstName, file.LastName.Resolve(language), born, year.Start.AddYears(-1));
-        PeriodReference period1 = period;
         string? groupType = period.GroupType;
         List<string>? educators = [.. master?.Educators.Select(e => e.FullName) ?? []];
         string? portrait = file.Portrait;
         var portraitResource = portrait is null ? null : library.Resources.GetValueOrDefault(portrait);
-        ImageSource? portrait1 = portrait is null || portraitResource is null ? null : new(ImageSourceKind.Resource, 
+        ImageSource? portraitImage = portrait is null || portraitResource is null ? null : new(ImageSourceKind.Resource, 
             null, null, portrait, portraitResource.Width, portraitResource.Height);
-        PortfolioData data = new( subject, facts, period1, groupType, educators, portrait1, photos, notes, results, today, true);
+        PortfolioData data = new( subject, facts, period, groupType, educators, portraitImage, photos, notes, results, today, true);
         return (data, file.Title.Resolve(language) + " – " + name);
     }
     internal static void DemoText(DocumentPage page, string text, double x, double y, double width, double height, string style, double lineHeight)

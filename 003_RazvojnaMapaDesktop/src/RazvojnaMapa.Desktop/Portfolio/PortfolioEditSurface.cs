@@ -263,7 +263,7 @@ internal sealed class PortfolioEditSurface : Control
         a.X <= b.Right && a.Right >= b.X && a.Y <= b.Bottom && a.Bottom >= b.Y;
 
     /// <summary>The single unlocked selection, the one that shows handles.</summary>
-    private PageElement? Handled => _editor is { IsSingle: true, Primary: { Locked: false } element } ? element : null;
+    private PageElement? HandleTarget => _editor is { IsSingle: true, Primary: { Locked: false } element } ? element : null;
 
     private static IEnumerable<ResizeHandle> Handles(PageElement element) =>
         element is ShapeElement { Shape: ShapeKind.Line }
@@ -298,7 +298,7 @@ internal sealed class PortfolioEditSurface : Control
     /// <summary>The handle under a point: found with a resize handle, or with null for the rotation one.</summary>
     private (bool Found, ResizeHandle? Handle) HandleAt(Point position)
     {
-        if (Handled is not { } element) return (false, null);
+        if (HandleTarget is not { } element) return (false, null);
         if (Near(RotatePoint(element), position)) return (true, null);
         var box = PortfolioEditing.BoxOf(element);
         foreach (var handle in Handles(element))
@@ -317,7 +317,7 @@ internal sealed class PortfolioEditSurface : Control
         if (HandleAt(position) is (true, var found))
         {
             if (found is not { } resize) return new Cursor(StandardCursorType.Hand);
-            var angle = (Handled!.Rotation + resize switch
+            var angle = (HandleTarget!.Rotation + resize switch
             {
                 ResizeHandle.Top or ResizeHandle.Bottom => 90,
                 ResizeHandle.TopLeft or ResizeHandle.BottomRight => 45,
@@ -348,7 +348,7 @@ internal sealed class PortfolioEditSurface : Control
         foreach (var element in _editor.SelectedElements)
             DrawOutline(context, element, element.Locked ? LockedPen : SelectionPen);
 
-        if (Handled is { } single && _gesture != Gesture.Move)
+        if (HandleTarget is { } single && _gesture != Gesture.Move)
         {
             var box = PortfolioEditing.BoxOf(single);
             var (tx, ty) = PortfolioEditing.ToPage(box, single.Rotation, 0, -box.Height / 2);

@@ -201,8 +201,8 @@ public sealed partial class SupportViewModel : ViewModelBase, IDisposable
     {
         var draftThread = Selection?.Id;
         var thread = draftThread ?? Guid.NewGuid();
-        var started = Draft;
-        var text = started.Trim(' ', '\t', '\r', '\n');
+        var submittedDraft = Draft;
+        var text = submittedDraft.Trim(' ', '\t', '\r', '\n');
         var id = Guid.NewGuid();
         if (!SupportMailbox.ValidText(text)) return;
         var image = (byte[]?)null;
@@ -228,7 +228,7 @@ public sealed partial class SupportViewModel : ViewModelBase, IDisposable
             });
             image.AsSpan().Clear();
             if (!state.Outbox.Any(item => item.Id == id)) { SetStatus("SupportQueueFull"); return; }
-            if (Draft == started) Draft = "";
+            if (Draft == submittedDraft) Draft = "";
             _drafts.Remove(draftThread ?? Guid.Empty);
             if (image != null) RemoveScreenshot();
             _state = state;

@@ -162,9 +162,9 @@ public partial class MainWindow : Window
         if (DataContext is not MainWindowViewModel shell || shell.Support is not { } support) return null;
         if (!OperatingSystem.IsWindows() || !support.IsAvailable) return null;
         CloseTransferPopup();
-        (var module, var record) = shell.SupportLocation;
+        (var module, var section) = shell.SupportLocation;
         var context = SupportContext.Create(shell.ApplicationVersion,
-            shell.Text.Culture.Name, module, record, shell.Online?.DiagnosticReference);
+            shell.Text.Culture.Name, module, section, shell.Online?.DiagnosticReference);
         support.Begin(SupportScreenshot.Capture(this), context);
         var window = new SupportWindow { DataContext = support };
         AttachSupportWindow(support, window);

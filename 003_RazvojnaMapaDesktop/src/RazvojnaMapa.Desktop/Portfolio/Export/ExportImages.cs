@@ -178,11 +178,11 @@ internal sealed class ExportImages : IDisposable
       var canvas = surface.Canvas;
       canvas.Clear(SKColors.Transparent);
 
-      var targetW = decoded.Width;
-      var targetH = decoded.Height;
-      canvas.Scale((float)targetWidth / (swapped ? targetH : targetW),
-         (float)targetHeight / (swapped ? targetW : targetH));
-      canvas.Concat(Orientation(header.Origin, targetW, targetH));
+      var decodedWidth = decoded.Width;
+      var decodedHeight = decoded.Height;
+      canvas.Scale((float)targetWidth / (swapped ? decodedHeight : decodedWidth),
+         (float)targetHeight / (swapped ? decodedWidth : decodedHeight));
+      canvas.Concat(Orientation(header.Origin, decodedWidth, decodedHeight));
 
       using var source = SKImage.FromBitmap(decoded);
       canvas.DrawImage(source, 0, 0, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));

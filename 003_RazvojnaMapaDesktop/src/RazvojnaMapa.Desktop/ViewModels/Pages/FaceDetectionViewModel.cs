@@ -55,11 +55,11 @@ public sealed partial class FaceDetectionViewModel : ViewModelBase, IDisposable
     {
         get
         {
-            string base_ = string.Format(Text.Culture, Text.FacesUnanalyzedFormat,
+            string unanalyzedText = string.Format(Text.Culture, Text.FacesUnanalyzedFormat,
                 Counts.Unanalyzed, Counts.Photos);
             return Counts.Outdated > 0
-                ? base_ + " " + string.Format(Text.Culture, Text.FacesOutdatedFormat, Counts.Outdated)
-                : base_;
+                ? unanalyzedText + " " + string.Format(Text.Culture, Text.FacesOutdatedFormat, Counts.Outdated)
+                : unanalyzedText;
         }
     }
     public string ReviewText => string.Format(Text.Culture, Text.FacesReviewFormat, Counts.PendingFaces);

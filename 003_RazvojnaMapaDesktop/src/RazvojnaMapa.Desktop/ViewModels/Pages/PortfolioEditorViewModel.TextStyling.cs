@@ -372,12 +372,12 @@ public sealed partial class PortfolioEditorViewModel
     private void CloseView()
     {
         if (Mode == EditorMode.Edit) return;
-        var page = ViewIndex;
+        var pageIndex = ViewIndex;
         // A presentation entered from the preview falls back on the preview; one entered on its
         // own returns to the editor.
         Mode = Mode == EditorMode.Present && _presentFromPreview ? EditorMode.Preview : EditorMode.Edit;
         _presentFromPreview = false;
-        if (Mode == EditorMode.Edit && page >= 0 && page < Pages.Count && SelectedPage != Pages[page]) SelectedPage = Pages[page];
+        if (Mode == EditorMode.Edit && pageIndex >= 0 && pageIndex < Pages.Count && SelectedPage != Pages[pageIndex]) SelectedPage = Pages[pageIndex];
     }
 
     [RelayCommand]

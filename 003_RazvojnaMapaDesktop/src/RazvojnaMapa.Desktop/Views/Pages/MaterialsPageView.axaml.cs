@@ -352,8 +352,8 @@ public partial class MaterialsPageView : UserControl
         var viewport = MaterialGrid.GetVisualDescendants()
             .OfType<ScrollViewer>()
             .FirstOrDefault()?.Viewport.Width ?? 0;
-        double bounds = viewport > 0 ? viewport : MaterialGrid.Bounds.Width;
-        _model.FitColumns(bounds, CardSpacing);
+        double width = viewport > 0 ? viewport : MaterialGrid.Bounds.Width;
+        _model.FitColumns(width, CardSpacing);
     }
 
     private async void PickFiles(object? sender, RoutedEventArgs args)

@@ -6,14 +6,14 @@ namespace RazvojnaMapa.Desktop.Views.Pages;
 
 public partial class PortfolioEditorView : UserControl
 {
-    private void Init(object s, Avalonia.Input.FocusChangedEventArgs e) => _editor?.CommitTextEditing();
+    private void TextEditorLostFocus(object s, Avalonia.Input.FocusChangedEventArgs e) => _editor?.CommitTextEditing();
 
     private void Sized(object? s, SizeChangedEventArgs e)
     {
         SizePreview();
     }
 
-    private void Loaded(object? s, System.EventArgs e)
+    private void EditorDataContextChanged(object? s, System.EventArgs e)
     {
         Watch(DataContext as PortfolioEditorViewModel);
     }
@@ -22,5 +22,5 @@ public partial class PortfolioEditorView : UserControl
 
     private void OnResized(object? s, SizeChangedEventArgs e) => SizeView();
 
-    private void Splitter(object? s, VectorEventArgs e) => RememberPagesWidth();
+    private void PagesSplitterDragCompleted(object? s, VectorEventArgs e) => RememberPagesWidth();
 }

@@ -8,7 +8,7 @@ namespace RazvojnaMapa.Infrastructure.Vision;
 /// <param name="Version">model version.</param>
 /// <param name="Decoder">output decoder.</param>
 /// <param name="Hash">sha256 of the bundled file, exactly as the manifest records it.</param>
-/// <param name="Size">square input edge length: resize to Size×Size.</param>
+/// <param name="FileSize">byte length of the bundled file, as the manifest records it.</param>
 /// <param name="Edge">edge length in pixels.</param>
 /// <param name="Face">whether the model detects faces.</param>
 internal sealed record VisionModel(
@@ -16,7 +16,7 @@ internal sealed record VisionModel(
     string Version,
     string Decoder,
     string Hash,
-    int Size,
+    int FileSize,
     int Edge,
     bool Face)
 {
