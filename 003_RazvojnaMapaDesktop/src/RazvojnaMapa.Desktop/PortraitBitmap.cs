@@ -72,7 +72,6 @@ internal static class PortraitBitmap
             canvas.Clear(SKColors.Transparent);
             canvas.Scale((float)outputWidth / (quartered ? height : width),
                          (float)outputHeight / (quartered ? width : height));
-            origin = codec.EncodedOrigin;
             SKMatrix transform;
             switch (origin)
             {

@@ -49,8 +49,8 @@ public sealed partial class LocalPhotoDetector : IPhotoDetector, IDisposable
             : string.Empty;
         Revision = string.Create(
             CultureInfo.InvariantCulture,
-            $"{face.Version}:{face.Decoder}:{0.75f:0.00}{faceInput}|"
-            + $"{person.Version}:{person.Decoder}|nms{0.30f:0.00}:d007");
+            $"{face.Version}:{face.Decoder}:{DetectorOutput.ScoreThreshold:0.00}{faceInput}|"
+            + $"{person.Version}:{person.Decoder}|nms{DetectorOutput.OverlapThreshold:0.00}:d007");
     }
 
     // The long side of the bitmap given to the face detector.

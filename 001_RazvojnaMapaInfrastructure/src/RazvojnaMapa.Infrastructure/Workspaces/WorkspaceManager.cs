@@ -288,7 +288,7 @@ public sealed class WorkspaceManager : IDisposable
             Directory.CreateDirectory(WorkspaceLayout.TempDirectory(folder));
             // The marker commits last: a crash before this line leaves a folder the next attempt resumes.
             JsonFiles.WriteAtomic(Path.Combine(folder, "workspace.json"),
-                new WorkspaceMarker(1, identity, WorkspaceMarker.ApplicationName, _applicationVersion, _time.GetUtcNow()));
+                new WorkspaceMarker(WorkspaceMarker.CurrentFormat, identity, WorkspaceMarker.ApplicationName, _applicationVersion, _time.GetUtcNow()));
             (WorkspaceRegistryData.Load(_profile.SettingsDirectory) ?? WorkspaceRegistryData.Empty).WithCurrent(folder).Save(_profile.SettingsDirectory);
             var store = new WorkspaceStore(folder, _time, acquired);
             acquired = null;

@@ -115,10 +115,9 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
     {
         return Run(context =>
         {
-            var staged = Media.Import(new CaptureFile(
+            var (hash, _) = Media.Import(new CaptureFile(
                 Path.GetFileName(path), MaterialKind.Photo, () => File.OpenRead(path)),
                 MaxDocumentMediaBytes, token);
-            var hash = staged.Item1;
             if (context.Portfolios.Any(row => row.Id == portfolioId) &&
                 !context.PortfolioMedia.Any(row => row.PortfolioId == portfolioId && row.Hash == hash))
             {

@@ -67,7 +67,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
             if (imported.Count != 0) throw new InvalidDataException("Partially imported package set.");
         }
         if (capture.Id == Guid.Empty || !Enum.IsDefined(capture.Source) ||
-            capture.Text.Length > 32768 || capture.Files.Count > MaxCaptureFiles ||
+            capture.Text.Length > MaterialRules.MaxText || capture.Files.Count > MaxCaptureFiles ||
             capture.Sender?.Length > 200 || capture.Context?.Length > 400 ||
             string.IsNullOrWhiteSpace(capture.Text) && capture.Files.Count == 0) throw new ArgumentException("Invalid capture.");
         if (package is null && context.Submissions.Any(row => row.Id == capture.Id)) return false;

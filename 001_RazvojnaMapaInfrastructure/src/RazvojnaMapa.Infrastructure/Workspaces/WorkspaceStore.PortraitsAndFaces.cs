@@ -35,7 +35,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
             var row = context.Portraits.Find(childId);
             if (file is not null)
             {
-                var (hash, _) = Media.Import(file, 8388608, System.Threading.CancellationToken.None);
+                var (hash, _) = Media.Import(file, MaxPortraitBytes, System.Threading.CancellationToken.None);
                 if (row is null)
                 {
                     context.Portraits.Add(new PortraitRow { ChildId = childId, Hash = hash });
@@ -63,7 +63,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
             return null;
         }
         using var stream = Media.Open(hash);
-        if (stream.Length is <= 0 or > 8388608)
+        if (stream.Length is <= 0 or > MaxPortraitBytes)
         {
             throw new IOException("Invalid portrait size.");
         }
@@ -155,7 +155,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
     private static void ValidateNote(string text)
     {
         ArgumentNullException.ThrowIfNull(text);
-        if (string.IsNullOrWhiteSpace(text) || text.Length > 32 * 1024 || !UnicodeText.IsWellFormed(text))
+        if (string.IsNullOrWhiteSpace(text) || text.Length > MaterialRules.MaxText || !UnicodeText.IsWellFormed(text))
         {
             throw new ArgumentException("Invalid note.");
         }
@@ -167,7 +167,7 @@ public sealed partial class WorkspaceStore : IMaterialLibrary, IIncomingCaptureS
         // Collapse control and other whitespace so the same conceptual label cannot be
         // stored twice with invisible layout differences.
         var normalized = string.Join(' ', name.Split((char[]?)null, System.StringSplitOptions.RemoveEmptyEntries));
-        if (normalized.Length is 0 or > 60 || !UnicodeText.IsWellFormed(normalized) || normalized.Any(char.IsControl))
+        if (normalized.Length is 0 or > MaterialRules.MaxTagName || !UnicodeText.IsWellFormed(normalized) || normalized.Any(char.IsControl))
         {
             throw new TagNameException("Invalid tag name.");
         }

@@ -8,8 +8,8 @@ public sealed class PageTemplate
     public int Order { get; set; }
     public LocalizedText Name { get; set; } = new();
     public LocalizedText Description { get; set; } = new();
-    public double Width { get; set; } = 210;
-    public double Height { get; set; } = 297;
+    public double Width { get; set; } = PageSizes.A4Width;
+    public double Height { get; set; } = PageSizes.A4Height;
     public TemplateBackground Background { get; set; } = new();
     public Dictionary<string, TextStyle> Styles { get; set; } = [];
     public List<TemplateElement> Elements { get; set; } = [];

@@ -85,8 +85,8 @@ public sealed class DocumentPage
 
     public string? Name { get; set; }
 
-    public double Width { get; set; } = 210;
-    public double Height { get; set; } = 297;
+    public double Width { get; set; } = PageSizes.A4Width;
+    public double Height { get; set; } = PageSizes.A4Height;
 
     /// <summary>
     /// The template and its version for a page of its own.

@@ -27,7 +27,7 @@ public sealed partial class PortfolioGenerator(TemplateLibrary library)
     public static DocumentPage BlankPage(PortfolioDocument document, bool landscape = false)
         => new()
         {
-            Width = landscape ? 297 : 210, Height = landscape ? 210 : 297,
+            Width = landscape ? PageSizes.A4Height : PageSizes.A4Width, Height = landscape ? PageSizes.A4Width : PageSizes.A4Height,
             Background = new() { Color = "@paper", Image = new(ImageSourceKind.Resource, null, null, "@theme:background.page") }
         };
 

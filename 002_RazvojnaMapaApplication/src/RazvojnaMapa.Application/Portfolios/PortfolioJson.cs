@@ -27,7 +27,7 @@ public static class PortfolioJson
         try
         {
             using var preflight = JsonDocument.Parse(json, new JsonDocumentOptions { MaxDepth = 32 });
-            if (preflight.RootElement.TryGetProperty("schema", out var schemaValue) && schemaValue.TryGetInt32(out var schema) && schema > 1)
+            if (preflight.RootElement.TryGetProperty("schema", out var schemaValue) && schemaValue.TryGetInt32(out var schema) && schema > PortfolioDocument.CurrentSchema)
                 throw new PortfolioFormatException($"Document schema {schema} is newer than supported.");
             document = JsonSerializer.Deserialize<PortfolioDocument>(json, Options);
         }

@@ -12,9 +12,6 @@ namespace RazvojnaMapa.Desktop.Online;
 [SupportedOSPlatform("windows")]
 internal sealed class OnlineSync(OnlineClient client, string directory)
 {
-    private OnlineClient client = client;
-    private string directory = directory;
-
     internal int Rejected { get; private set; }
     internal bool StorageFull { get; private set; }
     internal bool ImportFailed { get; private set; }
@@ -227,7 +224,7 @@ internal sealed class OnlineSync(OnlineClient client, string directory)
                     identity.Wrapping, macKey, null, Stream.Null);
                 return new Opened(item, meta, null, Digest(item.Cfg));
             }
-            if (item.Size > 100_000_000) return null;
+            if (item.Size > UploadEnvelope.MaxFile) return null;
             var binPath = Path.Combine(staging, $"{Guid.NewGuid():N}.bin");
             try
             {

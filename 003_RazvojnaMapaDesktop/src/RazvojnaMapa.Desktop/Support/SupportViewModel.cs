@@ -208,7 +208,7 @@ public sealed partial class SupportViewModel : ViewModelBase, IDisposable
         var image = (byte[]?)null;
         if (AttachScreenshot && Screenshot is { } shot)
         {
-            if (_state?.Outbox.Count(item => item.Attachment) >= 4) { SetStatus("SupportAttachmentLimit"); return; }
+            if (_state?.Outbox.Count(item => item.Attachment) >= SupportMailbox.PendingAttachmentLimit) { SetStatus("SupportAttachmentLimit"); return; }
             try { image = shot.Redact(); }
             catch (InvalidDataException) { SetStatus("SupportAttachmentLimit"); return; }
         }
@@ -220,7 +220,7 @@ public sealed partial class SupportViewModel : ViewModelBase, IDisposable
                 if (image != null) _mailbox.SaveAttachment(id, image);
                 var next = _mailbox.Write(current =>
                 {
-                    if (current.Outbox.Count >= 16) return;
+                    if (current.Outbox.Count >= SupportMailbox.PendingLimit) return;
                     current.Outbox.Add(new SupportPending(thread, id, draftThread == null, text, _mailbox.Now, null, context, image != null));
                 }, true);
                 if (image != null && !next.Outbox.Any(item => item.Id == id)) _mailbox.DeleteAttachment(id);

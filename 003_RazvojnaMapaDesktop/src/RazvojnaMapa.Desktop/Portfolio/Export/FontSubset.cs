@@ -125,8 +125,8 @@ internal static class FontSubset
         if (font.AsSpan(0, 4).SequenceEqual("ttcf"u8))
         {
             var numFonts = BinaryPrimitives.ReadUInt32BigEndian(font.AsSpan(8, 4));
-            if (faceIndex < 0 || faceIndex >= numFonts || 12 + (int)faceIndex * 4 + 4 > font.Length) return null;
-            offsetTable = (int)BinaryPrimitives.ReadUInt32BigEndian(font.AsSpan(12 + (int)faceIndex * 4, 4));
+            if (faceIndex < 0 || faceIndex >= numFonts || 12 + faceIndex * 4 + 4 > font.Length) return null;
+            offsetTable = (int)BinaryPrimitives.ReadUInt32BigEndian(font.AsSpan(12 + faceIndex * 4, 4));
         }
         else if (faceIndex != 0) return null;
         var version = BinaryPrimitives.ReadUInt32BigEndian(font.AsSpan(offsetTable, 4));

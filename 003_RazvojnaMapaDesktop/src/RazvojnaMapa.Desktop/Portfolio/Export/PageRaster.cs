@@ -6,7 +6,7 @@ namespace RazvojnaMapa.Desktop.Portfolio.Export;
 internal static class PageRaster
 {
     public static (int Width, int Height) Size(DocumentPage page, double dpi) =>
-        (Math.Max(1, (int)Math.Round(page.Width / 25.4 * dpi)), Math.Max(1, (int)Math.Round(page.Height / 25.4 * dpi)));
+        (Math.Max(1, (int)Math.Round(page.Width / PortfolioRendering.MillimetresPerInch * dpi)), Math.Max(1, (int)Math.Round(page.Height / PortfolioRendering.MillimetresPerInch * dpi)));
 
     public static SKBitmap Render(CapturedPage page, ExportImages images, double dpi, RenderProblems problems, CancellationToken token, int top = 0, int? height = null)
     {
@@ -18,7 +18,7 @@ internal static class PageRaster
             using var canvas = new SKCanvas(bitmap);
             canvas.Clear(SKColors.White);
             canvas.Translate(0, -top);
-            canvas.Scale((float)(dpi / 25.4));
+            canvas.Scale((float)(dpi / PortfolioRendering.MillimetresPerInch));
             SkiaPageRenderer.Draw(canvas, page, images, dpi, problems, token);
             canvas.Flush();
             return bitmap;

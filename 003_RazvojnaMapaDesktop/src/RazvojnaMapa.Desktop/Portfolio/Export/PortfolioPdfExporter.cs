@@ -90,9 +90,9 @@ internal sealed class PortfolioPdfExporter
                             {
                                 token.ThrowIfCancellationRequested();
                                 var page = capturedPage.Page;
-                                var canvas = document.BeginPage((float)(page.Width * 2.834645669291339),
-                                    (float)(page.Height * 2.834645669291339));
-                                canvas.Scale(2.8346457f);
+                                var canvas = document.BeginPage((float)(page.Width * PortfolioRendering.MillimetreToPoint),
+                                    (float)(page.Height * PortfolioRendering.MillimetreToPoint));
+                                canvas.Scale((float)PortfolioRendering.MillimetreToPoint);
                                 SkiaPageRenderer.Draw(canvas, capturedPage, images, profile.Dpi, problems, token);
                                 document.EndPage();
                                 done++;

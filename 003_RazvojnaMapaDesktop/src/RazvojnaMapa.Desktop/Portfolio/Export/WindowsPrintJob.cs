@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using SkiaSharp;
+using RazvojnaMapa.Application.Portfolios;
 
 namespace RazvojnaMapa.Desktop.Portfolio.Export;
 
@@ -166,7 +167,7 @@ internal sealed class WindowsPrintJob : IDisposable
     {
         var device = Device();
         var (x, y, width, height) = Placement(page.Page.Width, page.Page.Height, device, fitToPaper);
-        var dpi = Math.Min(MaxRenderDpi, width / (page.Page.Width / 25.4));
+        var dpi = Math.Min(MaxRenderDpi, width / (page.Page.Width / PortfolioRendering.MillimetresPerInch));
         var rows = PageRaster.Size(page.Page, dpi).Height;
         SetStretchBltMode(_dc, HalfTone);
         SetBrushOrgEx(_dc, 0, 0, 0);
@@ -208,7 +209,7 @@ internal sealed class WindowsPrintJob : IDisposable
     internal static (double X, double Y, double Width, double Height) Placement(double pageWidthMm, double pageHeightMm,
         (int PaperWidth, int PaperHeight, int OffsetX, int OffsetY, int Width, int Height, int DpiX, int DpiY) device, bool fitToPaper)
     {
-        double width = pageWidthMm / 25.4 * device.DpiX, height = pageHeightMm / 25.4 * device.DpiY;
+        double width = pageWidthMm / PortfolioRendering.MillimetresPerInch * device.DpiX, height = pageHeightMm / PortfolioRendering.MillimetresPerInch * device.DpiY;
         if (fitToPaper && device.Width > 0 && device.Height > 0)
         {
             var ratio = Math.Min(device.Width / width, device.Height / height);

@@ -299,7 +299,7 @@ public sealed partial class ChildFormViewModel : ViewModelBase
             new(Guardian1Name, Guardian1Email, Notifications(0)),
             new(Guardian2Name, Guardian2Email, Notifications(1))
         };
-        guardians.AddRange(_original.Guardians.Skip(2));
+        guardians.AddRange(_original.Guardians.Skip(MasterDataRules.GuardiansInUi));
         return new ChildDetails(
             _original.Id,
             FirstName,

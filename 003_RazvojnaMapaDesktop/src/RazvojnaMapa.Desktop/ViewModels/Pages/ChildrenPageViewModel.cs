@@ -447,10 +447,9 @@ public sealed partial class ChildrenPageViewModel : ViewModelBase, IModulePage
             return;
         }
 
-        DateOnly quickToday = _today();
         QuickChildImportViewModel quick = new(
             store,
-            quickToday,
+            _today(),
             CompleteImportAsync,
             () => LeaveImportAsync());
         Import = quick;

@@ -112,7 +112,7 @@ public sealed partial class HomePageViewModel : ViewModelBase
         foreach (var item in _active.ToArray())
         {
             if (load != _loadSequence) break;
-            var portrait = await ChildrenPageViewModel.DecodePortraitAsync(library, item.Details.Id, 56);
+            var portrait = await ChildrenPageViewModel.DecodePortraitAsync(library, item.Details.Id, ChildrenPageViewModel.ListPortraitWidth);
             if (load == _loadSequence) item.SetPortrait(portrait);
             else portrait?.Dispose();
         }

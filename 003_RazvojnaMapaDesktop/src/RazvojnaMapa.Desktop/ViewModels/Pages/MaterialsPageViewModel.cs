@@ -1225,8 +1225,7 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
     {
         if (Store is not { } store || _deleting.Contains(card.Id))
         {
-            Task<Bitmap?> unavailable = Task.FromResult<Bitmap?>(null);
-            return unavailable;
+            return Task.FromResult<Bitmap?>(null);
         }
         return LoadImageAsync(store, card.Id, ThumbnailDecodeWidth, thumbnail: true, token);
     }
@@ -1791,15 +1790,13 @@ public sealed partial class MaterialsPageViewModel : ViewModelBase, IModulePage
         }
         var card = selected[0];
         MaterialDetails? details = null;
-        MediaInfo? media = null;
         MediaSize? dimensions = null;
         try
         {
             details = await store.Materials.GetAsync(card.Id);
             if (card.IsPhoto && await store.Portfolios.GetPhotoMediaAsync([card.Id]) is { Count: >= 1 } found && found[0] is { Width: > 0 } hit)
             {
-                media = hit;
-                dimensions = new MediaSize(media.Width, media.Height);
+                dimensions = new MediaSize(hit.Width, hit.Height);
             }
         }
         catch (Exception ex) when (ex is InvalidOperationException or Microsoft.Data.Sqlite.SqliteException or IOException)

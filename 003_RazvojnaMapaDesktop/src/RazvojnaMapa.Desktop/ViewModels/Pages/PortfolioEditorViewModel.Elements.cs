@@ -297,7 +297,7 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
             return;
         IReadOnlyList<PageElement> copies = [];
         // Pri lepljenju na staro mesto premakne element za nekaj točk, da se vidi, da je nastal nov.
-        var offset = _clipboard.All(element => page.Elements.Any(other => other.X == element.X && other.Y == element.Y)) ? 5d : 0d;
+        var offset = _clipboard.All(element => page.Elements.Any(other => other.X == element.X && other.Y == element.Y)) ? PortfolioEditing.CopyOffset : 0d;
         ChangeDocument(() => copies = PortfolioEditing.Paste(page, _clipboard, offset), page);
         RebuildLayers();
         SelectMany(copies, false);
@@ -374,13 +374,13 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
     public double ElementWidth
     {
         get => Primary?.Width ?? 0;
-        set { if (HasElement && Math.Abs(value - ElementWidth) >= .005) Apply<PageElement>("w", element => { if (!element.Locked) element.Width = Math.Round(Math.Max(2, value), 2); }); }
+        set { if (HasElement && Math.Abs(value - ElementWidth) >= .005) Apply<PageElement>("w", element => { if (!element.Locked) element.Width = Math.Round(Math.Max(PortfolioEditing.MinimumSize, value), 2); }); }
     }
 
     public double ElementHeight
     {
         get => Primary?.Height ?? 0;
-        set { if (HasElement && Math.Abs(value - ElementHeight) >= .005) Apply<PageElement>("h", element => { if (!element.Locked) element.Height = Math.Round(Math.Max(element is ShapeElement { Shape: ShapeKind.Line } ? 0 : 2, value), 2); }); }
+        set { if (HasElement && Math.Abs(value - ElementHeight) >= .005) Apply<PageElement>("h", element => { if (!element.Locked) element.Height = Math.Round(Math.Max(element is ShapeElement { Shape: ShapeKind.Line } ? 0 : PortfolioEditing.MinimumSize, value), 2); }); }
     }
 
     public double ElementRotation

@@ -223,9 +223,8 @@ public sealed partial class PortfolioEditorViewModel : ViewModelBase
         return Saving;
     }
 
-    private void ChangeDocument(Action change, DocumentPage? pageOnly, string? coalesce = null)
+    private void ChangeDocument(Action change, DocumentPage? page, string? coalesce = null)
     {
-        var page = pageOnly;
         Snapshot? before = coalesce != null && coalesce == _coalesceKey && DateTime.UtcNow < _coalesceUntil && _undo.Count > 0
             ? null
             : Capture(page);
