@@ -2,7 +2,7 @@ namespace RazvojnaMapa.Application.Workspaces;
 
 /// <summary>
 /// Presentation-facing representation of one educator of a workspace. These records
-/// are the immutable carriers the Blazor Server UI binds against — they cross the
+/// are the immutable carriers the Avalonia UI binds against — they cross the
 /// Application → Presentation boundary, so only primitives, Domain enums/value objects
 /// and other Application records appear here; never an EF Core entity.
 /// </summary>
@@ -27,7 +27,7 @@ public sealed record WorkspaceSetup(
 /// <summary>
 /// Everything the workspace shell needs to render its masthead and scope every page:
 /// the workspace itself plus the fields surfaced from its related registry data. This
-/// is the read model behind the workspace-scoped session (Decision 53).
+/// is the read model behind the workspace-scoped session.
 /// </summary>
 public sealed record WorkspaceMasterData(
     Guid WorkspaceId,
@@ -39,10 +39,10 @@ public sealed record WorkspaceMasterData(
 
 /// <summary>
 /// A guardian's contact details as the presentation layer views and edits them — the
-/// display name, the guardian email that Phase 8's email notifications target, and the
+/// display name, the guardian email that email notifications target, and the
 /// per-guardian notification opt-in. A pure value (no identity): the guardian row it
 /// belongs to is recognised later by matching <see cref="DisplayName"/>, mirroring how
-/// the registry matches rows (Decision 49).
+/// the registry matches rows.
 /// </summary>
 public sealed record GuardianContactDetails(string DisplayName, string Email, bool NotificationsEnabled = true)
 {
@@ -53,7 +53,7 @@ public sealed record GuardianContactDetails(string DisplayName, string Email, bo
 /// <summary>
 /// A child of the workspace as the presentation layer views and edits them: identity,
 /// the three enrolment dates that define registry membership, and the linked
-/// guardian(s) — the one or two adults shown together with the child (Decision 59).
+/// guardian(s) — the one or two adults shown together with the child.
 /// </summary>
 public sealed record ChildDetails(
     Guid Id,
@@ -69,7 +69,7 @@ public sealed record ChildDetails(
     /// <summary>
     /// True when <paramref name="date"/> falls on or after the admission date (or the
     /// admission date is unset) and the child was not yet withdrawn — i.e. the child is
-    /// a registry member on that date (Decision 58).
+    /// a registry member on that date.
     /// </summary>
     public bool IsMemberOn(DateOnly date) =>
         (AdmissionDate is null || AdmissionDate <= date) && !IsWithdrawn(date);
