@@ -1,5 +1,10 @@
 using System.Text.RegularExpressions;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
 using RazvojnaMapa.Application.Documentation;
 using RazvojnaMapa.Application.Portfolios;
 using RazvojnaMapa.Application.Workspaces;
@@ -7,6 +12,7 @@ using RazvojnaMapa.Desktop.Navigation;
 using RazvojnaMapa.Desktop.Portfolio;
 using RazvojnaMapa.Desktop.ViewModels.Pages;
 using RazvojnaMapa.Desktop.ViewModels.Workspace;
+using RazvojnaMapa.Desktop.Views.Pages;
 using RazvojnaMapa.Infrastructure.Workspaces;
 using SkiaSharp;
 
@@ -62,6 +68,34 @@ public sealed class PortfolioEditorTests : IAsyncLifetime
         Assert.All(editor.Pages, item => Assert.Equal("wellevel.theme.meadow", item.Theme.Id));
         await editor.FlushAsync();
         Assert.Equal("wellevel.theme.meadow", (await Store.Portfolios.GetPortfolioAsync(editor.Document.Id))!.Theme.Id);
+    }
+
+    [AvaloniaFact]
+    public async Task APageDraggedInTheScrolledPageListLandsWhereItIsDropped()
+    {
+        var editor = await OpenAsync();
+        var view = new PortfolioEditorView { DataContext = editor };
+        var window = new Window { Width = 1200, Height = 600, Content = view };
+        window.Show();
+        var dragged = editor.Pages[^1];
+        editor.SelectedPage = dragged;
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(view.Thumbnails.Scroll!.Offset.Y > 0);
+        Point Centre(PortfolioPageItem item)
+        {
+            var row = view.Thumbnails.ContainerFromItem(item)!;
+            return row.TranslatePoint(new Point(row.Bounds.Width / 2, row.Bounds.Height / 2), window)!.Value;
+        }
+        var (from, to) = (Centre(dragged), Centre(editor.Pages[^2]));
+
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(new Point(from.X, (from.Y + to.Y) / 2), RawInputModifiers.LeftMouseButton);
+        window.MouseMove(to, RawInputModifiers.LeftMouseButton);
+        window.MouseUp(to, MouseButton.Left);
+        await editor.FlushAsync();
+
+        Assert.Equal(dragged.Page.Id, editor.Document.Pages[^2].Id);
+        window.Close();
     }
 
     [AvaloniaFact]
