@@ -27,12 +27,9 @@ public partial class ChildrenPage : PageBody
         Form.PortraitRemovalPending = false;
     }
 
-    private async void RemovePortrait(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void RemovePortrait(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (Form is null) return;
-        if (Form.HasSaveState) { Form.Portrait = null; Form.PortraitRemovalPending = Form.SubjectId is not null; return; }
-        if (!await Shell!.AskUserAsync(StatusText.Localized(Form.SubjectId is null ? "Dialog.ReviewDiscard.Title" : "Dialog.LeaveEdit.Title"), StatusText.Localized(Form.SubjectId is null ? "Dialog.ReviewDiscard.Message" : "Dialog.LeaveEdit.Message"), StatusText.Localized(Form.SubjectId is null ? "Dialog.ReviewDiscard.Confirm" : "Dialog.LeaveEdit.Confirm"), Localized("Dialog.StayInForm"), false, true))
-            return;
         Form.Portrait = null;
         Form.PortraitRemovalPending = Form.SubjectId is not null;
     }

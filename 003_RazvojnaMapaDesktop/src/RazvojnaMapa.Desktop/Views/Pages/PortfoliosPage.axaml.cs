@@ -35,13 +35,10 @@ public partial class PortfoliosPage : PageBody
         form.PortraitRemovalPending = false;
     }
 
-    private async void RemovePortrait(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void RemovePortrait(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (sender is not Button { Tag: not RazvojnaMapa.Desktop.ViewModels.Pages.PortfolioTagEditor }) return;
         if (ViewModel?.Form is not { } form) return;
-        if (form.HasSaveState) { form.Portrait = null; form.PortraitRemovalPending = form.SubjectId is not null; return; }
-        if (!await Shell!.AskUserAsync(StatusText.Localized(form.SubjectId is null ? "Dialog.ReviewDiscard.Title" : "Dialog.LeaveEdit.Title"), StatusText.Localized(form.SubjectId is null ? "Dialog.ReviewDiscard.Message" : "Dialog.LeaveEdit.Message"), StatusText.Localized(form.SubjectId is null ? "Dialog.ReviewDiscard.Confirm" : "Dialog.LeaveEdit.Confirm"), Localized("Dialog.StayInForm"), false, true))
-            return;
         form.Portrait = null;
         form.PortraitRemovalPending = form.SubjectId is not null;
     }
